@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace PriraRix.Client.DesktopApp.Views;
+
+public partial class ConfirmProceedWithFailuresDialogView : UserControl
+{
+    public ConfirmProceedWithFailuresDialogView()
+    {
+        InitializeComponent();
+    }
+}

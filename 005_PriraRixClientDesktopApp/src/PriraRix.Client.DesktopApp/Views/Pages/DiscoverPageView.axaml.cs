@@ -1,0 +1,54 @@
+using System.CodeDom.Compiler;
+using System.Diagnostics.CodeAnalysis;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using PriraRix.Client.DesktopApp.ViewModels;
+using PriraRix.Client.DesktopApp.ViewModels.Pages;
+
+namespace PriraRix.Client.DesktopApp.Views.Pages;
+
+public partial class DiscoverPageView : UserControl
+{
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.5.0")]
+    internal UserControl? Root;
+
+    public DiscoverPageView()
+    {
+        InitializeComponent();
+    }
+
+    private void OnRowPressed(object? sender, PointerPressedEventArgs e)
+    {
+        // 버튼 클릭이 행 토글과 겹치지 않도록 — 버튼(혹은 그 안의
+        // 클릭)이면 Button 자체 동작에 맡김.
+        if (e.Source is Visual src &&
+            (src is Button || src.FindAncestorOfType<Button>() is not null))
+            return;
+        if (sender is Control { DataContext: DeviceRow row }
+            && DataContext is DiscoverPageViewModel vm)
+        {
+            vm.Toggle(row);
+        }
+    }
+
+    private void OnSelectAllPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (DataContext is DiscoverPageViewModel vm) vm.ToggleAll();
+    }
+
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.5.0")]
+    [ExcludeFromCodeCoverage]
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml)
+        {
+            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+        }
+        var NameScope = global::Avalonia.Controls.NameScopeExtensions.FindNameScope(this);
+        Root = NameScope != null
+            ? global::Avalonia.Controls.NameScopeExtensions.Find<UserControl>(NameScope, "Root")
+            : null;
+    }
+}
