@@ -164,17 +164,17 @@ public sealed class ScanConnectivityService : BackgroundService
 
             switch (r.Decision)
             {
-                case DriftDecision.None:
+                case DriftDecision.InSync:
                     _nextRetry.TryRemove(dev.DeviceId, out _);
                     break;
-                case DriftDecision.NotConnected:
+                case DriftDecision.NoNetwork:
                     headline ??= Label(dev) + " 복합기에 연결되어 있지 않습니다 — 대기 중";
                     break;
-                case DriftDecision.WaitingSettle:
+                case DriftDecision.Pending:
                     attention++; pending = true;
                     headline ??= Label(dev) + " 스캔 주소 변경 감지 — 안정화 대기 중";
                     break;
-                case DriftDecision.ActNow:
+                case DriftDecision.ReadyToUpdate:
                     attention++; pending = true;
                     if (prefs.ScanNotify == ScanNotifyMode.DoNotAsk)
                     {

@@ -90,3 +90,8 @@ public sealed class ScanTarget
     /// <summary>Destination port.</summary>
     public int Port { get; set; }
 }
+
+/// <summary>0 = never set; ReconcilePrintQueues tests <c>default</c>.</summary>
+public enum CapabilityState { Unset, Managed, Stale, External, Removed }
+
+public enum ScanTargetKind { Ip, Host }

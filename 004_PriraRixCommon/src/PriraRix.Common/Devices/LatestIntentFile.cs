@@ -25,3 +25,5 @@ public sealed class DeviceIntent
     public string? CylarelAdminPasswordProtected { get; set; } // PrintAndScan: protected admin password for later login / uninstall
     public string? AtUtc { get; set; }
 }
+
+public enum IntentAction { PrintInstalled, ScanRegistered, PrintRemoved, ScanRemoved }

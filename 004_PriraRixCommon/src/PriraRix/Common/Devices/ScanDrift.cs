@@ -38,3 +38,5 @@ public static class ScanDriftEvaluator
         return new DriftResult(DriftDecision.Pending, pendingFor, pendingSince);
     }
 }
+
+public enum DriftDecision { InSync, NoNetwork, Pending, ReadyToUpdate }
