@@ -67,7 +67,7 @@ public sealed partial class AbbrService : IAbbrService
     /// </summary>
     private async Task<(string Token, List<AbbrEntry> Entries)> FetchChunkXmlAsync(CancellationToken ct)
     {
-        var raw = await _client.RequestAsync("/wcd/abbr.xml", refer: "/wcd/index.html", ct);
+        var raw = await _client.RequestAsync("/wcd/abbr.xml", referer: "/wcd/index.html", ct);
         XDocument doc;
         try { doc = XDocument.Parse(Encoding.UTF8.GetString(raw)); }
         catch (XmlException xe) // not XML: access to the address book is denied
@@ -157,23 +157,23 @@ public sealed partial class AbbrService : IAbbrService
     }
 
     private static FtpDestination ParseFtp(JsonNode n) => new(
-        Address: n["Address"]?.ToString() ?? "",
+        Host: n["Address"]?.ToString() ?? "",
         Port: int.TryParse(n["PortNo"]?.ToString(), out int p) ? p : 21,
         User: n["User"]?.ToString() ?? "",
         Folder: n["Folder"]?.ToString() ?? "",
         Anonymous: Truthy(n["Anonymous"]?.ToString()),
         Passive: Truthy(n["Passive"]?.ToString()),
         Proxy: Truthy(n["Proxy"]?.ToString()),
-        PasswordExist: Truthy(n["PasswordExist"]?.ToString()));
+        PasswordSet: Truthy(n["PasswordExist"]?.ToString()));
 
     private static WebDavDestination ParseWebDav(JsonNode n) => new(
-        Address: n["Address"]?.ToString() ?? "",
+        Host: n["Address"]?.ToString() ?? "",
         Port: int.TryParse(n["PortNo"]?.ToString(), out int p) ? p : 80,
         User: n["User"]?.ToString() ?? "",
         Folder: n["Folder"]?.ToString() ?? "",
         Ssl: Truthy(n["Ssl"]?.ToString()),
         Proxy: Truthy(n["Proxy"]?.ToString()),
-        PasswordExist: Truthy(n["PasswordExist"]?.ToString()));
+        PasswordSet: Truthy(n["PasswordExist"]?.ToString()));
 
     /// <summary>XML/JSON boolean loose truthiness.</summary>
     private static bool Truthy(string? s) =>
@@ -183,10 +183,10 @@ public sealed partial class AbbrService : IAbbrService
             || s == "1");
 
     // ---- writes (scan.cgi psl_c_a_*) ----
-    public Task<(byte[] Body, string Url)> CreateFtpAsync(FtpInput input, CancellationToken ct = default) =>
+    public Task<(byte[] ResponseBytes, string ResponseText)> CreateFtpAsync(FtpInput input, CancellationToken ct = default) =>
         WriteFtpAsync(null, input, ct);
 
-    public Task<(byte[] Body, string Url)> UpdateFtpAsync(int abbrNo, FtpInput input, CancellationToken ct = default) =>
+    public Task<(byte[] ResponseBytes, string ResponseText)> UpdateFtpAsync(int abbrNo, FtpInput input, CancellationToken ct = default) =>
         WriteFtpAsync(abbrNo, input, ct);
 
     private async Task<(byte[] Body, string Url)> WriteFtpAsync(int? abbrNo, FtpInput inp, CancellationToken ct)
@@ -227,10 +227,10 @@ public sealed partial class AbbrService : IAbbrService
         return await RedirectPoller.DriveAsync(_client, r0, 80, 150, ct);
     }
 
-    public Task<(byte[] Body, string Url)> CreateWebDavAsync(WebDavInput input, CancellationToken ct = default) =>
+    public Task<(byte[] ResponseBytes, string ResponseText)> CreateWebDavAsync(WebDavInput input, CancellationToken ct = default) =>
         WriteWebDavAsync(null, input, ct);
 
-    public Task<(byte[] Body, string Url)> UpdateWebDavAsync(int abbrNo, WebDavInput input, CancellationToken ct = default) =>
+    public Task<(byte[] ResponseBytes, string ResponseText)> UpdateWebDavAsync(int abbrNo, WebDavInput input, CancellationToken ct = default) =>
         WriteWebDavAsync(abbrNo, input, ct);
 
     private async Task<(byte[] Body, string Url)> WriteWebDavAsync(int? abbrNo, WebDavInput inp, CancellationToken ct)
@@ -271,7 +271,7 @@ public sealed partial class AbbrService : IAbbrService
     }
 
     /// <summary>주소록 항목 삭제 (psl_c_abr_del).</summary>
-    public async Task<(byte[] Body, string Url)> DeleteAsync(
+    public async Task<(byte[] ResponseBytes, string ResponseText)> DeleteAsync(
         int abbrNo, string addressKind = "Public", string favorite = "", CancellationToken ct = default)
     {
         string token = await GetTokenAsync(ct);
@@ -288,10 +288,10 @@ public sealed partial class AbbrService : IAbbrService
     }
 
     // Convenience overloads
-    public Task<(byte[] Body, string Url)> DeleteAsync(AbbrEntry entry, CancellationToken ct = default) =>
+    public Task<(byte[] ResponseBytes, string ResponseText)> DeleteAsync(AbbrEntry entry, CancellationToken ct = default) =>
         DeleteAsync(entry.AbbrNo, entry.AddressKind, "", ct);
-    public Task<(byte[] Body, string Url)> UpdateFtpAsync(AbbrEntry entry, FtpInput input, CancellationToken ct = default) =>
+    public Task<(byte[] ResponseBytes, string ResponseText)> UpdateFtpAsync(AbbrEntry entry, FtpInput input, CancellationToken ct = default) =>
         UpdateFtpAsync(entry.AbbrNo, input, ct);
-    public Task<(byte[] Body, string Url)> UpdateWebDavAsync(AbbrEntry entry, WebDavInput input, CancellationToken ct = default) =>
+    public Task<(byte[] ResponseBytes, string ResponseText)> UpdateWebDavAsync(AbbrEntry entry, WebDavInput input, CancellationToken ct = default) =>
         UpdateWebDavAsync(entry.AbbrNo, input, ct);
 }

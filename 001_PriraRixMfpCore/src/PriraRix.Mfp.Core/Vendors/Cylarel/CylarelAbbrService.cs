@@ -310,14 +310,14 @@ public sealed class CylarelAbbrService : IAbbrService
     }
 
     // ====== 등록 ======
-    public Task<(byte[] Body, string Tag)> CreateWebDavAsync(WebDavInput input, CancellationToken ct = default)
+    public Task<(byte[] ResponseBytes, string ResponseText)> CreateWebDavAsync(WebDavInput input, CancellationToken ct = default)
     {
         var f = BaseForm("user_add", input.Name);
         FillWebDav(f, input);
         return SubmitAsync(f, "add_user_result", ct);
     }
 
-    public Task<(byte[] Body, string Tag)> CreateFtpAsync(FtpInput input, CancellationToken ct = default)
+    public Task<(byte[] ResponseBytes, string ResponseText)> CreateFtpAsync(FtpInput input, CancellationToken ct = default)
     {
         var f = BaseForm("user_add", input.Name);
         FillFtp(f, input);
@@ -326,10 +326,10 @@ public sealed class CylarelAbbrService : IAbbrService
 
     // ====== 수정 ======
     // userreg 로 항목 로드 후 user_edit 제출, 비밀번호는 change_*=0/1 + 공란=변경없음.
-    public Task<(byte[] Body, string Tag)> UpdateWebDavAsync(int abbrNo, WebDavInput input, CancellationToken ct = default)
+    public Task<(byte[] ResponseBytes, string ResponseText)> UpdateWebDavAsync(int abbrNo, WebDavInput input, CancellationToken ct = default)
         => EditAsync(abbrNo, input.Name, f => { FillWebDav(f, input); f["change_webdav_pwd"] = string.IsNullOrEmpty(input.Password) ? "0" : "1"; }, ct);
 
-    public Task<(byte[] Body, string Tag)> UpdateFtpAsync(int abbrNo, FtpInput input, CancellationToken ct = default)
+    public Task<(byte[] ResponseBytes, string ResponseText)> UpdateFtpAsync(int abbrNo, FtpInput input, CancellationToken ct = default)
         => EditAsync(abbrNo, input.Name, f => { FillFtp(f, input); f["change_ftp_pwd"] = string.IsNullOrEmpty(input.Password) ? "0" : "1"; }, ct);
 
     private async Task<(byte[] Body, string Tag)> EditAsync(int abbrNo, string name, Action<Dictionary<string, string>> fill, CancellationToken ct)
@@ -352,7 +352,7 @@ public sealed class CylarelAbbrService : IAbbrService
     }
 
     // ====== 삭제(userreg → user_del, 자사기는 비밀번호 없음) ======
-    public async Task<(byte[] Body, string Tag)> DeleteAsync(int abbrNo, string addressKind = "Public", string favorite = "", CancellationToken ct = default)
+    public async Task<(byte[] ResponseBytes, string ResponseText)> DeleteAsync(int abbrNo, string addressKind = "Public", string favorite = "", CancellationToken ct = default)
     {
         await _client.PostCgiAsync(AddressBookPath, new Dictionary<string, string>
         {
@@ -366,12 +366,12 @@ public sealed class CylarelAbbrService : IAbbrService
     }
 
     // ====== 상세 레코드 오버로드(전범위 Manage) ======
-    public Task<(byte[] Body, string Tag)> DeleteAsync(AbbrEntry entry, CancellationToken ct = default)
+    public Task<(byte[] ResponseBytes, string ResponseText)> DeleteAsync(AbbrEntry entry, CancellationToken ct = default)
         => DeleteAsync(entry.AbbrNo, entry.AddressKind, "", ct);
 
-    public Task<(byte[] Body, string Tag)> UpdateFtpAsync(AbbrEntry entry, FtpInput input, CancellationToken ct = default)
+    public Task<(byte[] ResponseBytes, string ResponseText)> UpdateFtpAsync(AbbrEntry entry, FtpInput input, CancellationToken ct = default)
         => UpdateFtpAsync(entry.AbbrNo, input, ct);
 
-    public Task<(byte[] Body, string Tag)> UpdateWebDavAsync(AbbrEntry entry, WebDavInput input, CancellationToken ct = default)
+    public Task<(byte[] ResponseBytes, string ResponseText)> UpdateWebDavAsync(AbbrEntry entry, WebDavInput input, CancellationToken ct = default)
         => UpdateWebDavAsync(entry.AbbrNo, input, ct);
 }

@@ -156,7 +156,7 @@ public sealed class LexmarkAbbrService : IAbbrService
                     Name: row["de_network_displayName"]?.ToString() ?? "",
                     Address: row["de_network_address"]?.ToString() ?? "",
                     ConnectionType: connType,
-                    ConnectionLabel: connLabel));
+                    ConnectionTypeLabel: connLabel));
             }
         }
         return result;
@@ -583,27 +583,27 @@ public sealed class LexmarkAbbrService : IAbbrService
     // ---- IAbbrService unified methods ----
 
     /// <inheritdoc />
-    public Task<(byte[] body, string status)> CreateFtpAsync(FtpInput input, CancellationToken ct = default)
+    public Task<(byte[] ResponseBytes, string ResponseText)> CreateFtpAsync(FtpInput input, CancellationToken ct = default)
         => CreateNetworkBridgeAsync(input, ConnectionTypeFtp, ct);
 
     /// <inheritdoc />
-    public Task<(byte[] body, string status)> CreateWebDavAsync(WebDavInput input, CancellationToken ct = default)
+    public Task<(byte[] ResponseBytes, string ResponseText)> CreateWebDavAsync(WebDavInput input, CancellationToken ct = default)
         => throw new MfpException(
             "Lexmark Scan Center does not have a WebDAV connection type. " +
             "Pick SMB, FTP, or SFTP via CreateNetworkShortcutAsync.");
 
     /// <inheritdoc />
-    public Task<(byte[] body, string status)> UpdateFtpAsync(int abbrNo, FtpInput input, CancellationToken ct = default)
+    public Task<(byte[] ResponseBytes, string ResponseText)> UpdateFtpAsync(int abbrNo, FtpInput input, CancellationToken ct = default)
         => throw new NotImplementedException(
             "Lexmark in-place destination update is exposed via UpdateNetworkDestinationAsync(destGuid, ...) — " +
             "IAbbrService's AbbrNo-keyed signature doesn't fit Lexmark's GUID-keyed model.");
 
     /// <inheritdoc />
-    public Task<(byte[] body, string status)> UpdateWebDavAsync(int abbrNo, WebDavInput input, CancellationToken ct = default)
+    public Task<(byte[] ResponseBytes, string ResponseText)> UpdateWebDavAsync(int abbrNo, WebDavInput input, CancellationToken ct = default)
         => throw new MfpException("Lexmark has no WebDAV connection type.");
 
     /// <inheritdoc />
-    public async Task<(byte[] body, string status)> DeleteAsync(
+    public async Task<(byte[] ResponseBytes, string ResponseText)> DeleteAsync(
         int abbrNo,
         string addressKind = "Public",
         string favorite = "",
@@ -624,7 +624,7 @@ public sealed class LexmarkAbbrService : IAbbrService
     }
 
     /// <inheritdoc />
-    public async Task<(byte[] body, string status)> DeleteAsync(
+    public async Task<(byte[] ResponseBytes, string ResponseText)> DeleteAsync(
         AbbrEntry entry,
         CancellationToken ct = default)
         {
@@ -674,14 +674,14 @@ public sealed class LexmarkAbbrService : IAbbrService
         }
 
         /// <inheritdoc />
-        public Task<(byte[] body, string status)> UpdateFtpAsync(AbbrEntry entry, FtpInput input, CancellationToken ct = default)
+        public Task<(byte[] ResponseBytes, string ResponseText)> UpdateFtpAsync(AbbrEntry entry, FtpInput input, CancellationToken ct = default)
             => throw new NotImplementedException(
                 "Lexmark in-place FTP destination update is not yet wired through IAbbrService. " +
                 "Each shortcut references a destGuid; use UpdateNetworkDestinationAsync(destGuid, ...) " +
                 "directly on LexmarkAbbrService for now.");
 
         /// <inheritdoc />
-        public Task<(byte[] body, string status)> UpdateWebDavAsync(AbbrEntry entry, WebDavInput input, CancellationToken ct = default)
+        public Task<(byte[] ResponseBytes, string ResponseText)> UpdateWebDavAsync(AbbrEntry entry, WebDavInput input, CancellationToken ct = default)
             => throw new MfpException("Lexmark Scan Center does not have a WebDAV connection type.");
 
     private async Task<(byte[] body, string status)> CreateNetworkBridgeAsync(
