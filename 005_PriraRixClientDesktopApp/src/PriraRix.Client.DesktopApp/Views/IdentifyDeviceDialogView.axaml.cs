@@ -9,20 +9,10 @@ using PriraRix.Client.DesktopApp.ViewModels;
 
 namespace PriraRix.Client.DesktopApp.Views;
 
-public class IdentifyDeviceDialogView : UserControl
+public partial class IdentifyDeviceDialogView : UserControl
 {
     public IdentifyDeviceDialogView()
     {
         InitializeComponent();
-    }
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.5.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

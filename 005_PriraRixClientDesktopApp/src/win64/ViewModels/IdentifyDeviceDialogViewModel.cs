@@ -163,13 +163,3 @@ public partial class IdentifyDeviceDialogViewModel : ViewModelBase
         await Dispatcher.UIThread.InvokeAsync(() => CurrentBitmap = bmp);
     }
 }
-
-public class CarouselDotItem : ObservableObject
-{
-    private bool _isActive;
-    public bool IsActive
-    {
-        get => _isActive;
-        set => SetProperty(ref _isActive, value);
-    }
-}

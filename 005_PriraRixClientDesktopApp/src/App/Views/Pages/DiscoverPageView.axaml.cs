@@ -310,7 +310,7 @@ public partial class DiscoverPageView : UserControl
                 {
                     new ItemsControl
                     {
-                        [!ItemsControl.ItemsSourceProperty] = new Binding("Wizard.Devices"),
+                        [!ItemsControl.ItemsSourceProperty] = new Binding("Owner.DiscoveredDevices"),
                         ItemTemplate = new FuncDataTemplate<DeviceRow>((_, _) => CreateDeviceRowView())
                     },
                     new Button
@@ -430,10 +430,10 @@ public partial class DiscoverPageView : UserControl
                     ShowPrev = true,
                     ShowReset = true,
                     NextLabel = "다음",
-                    [!WizardFooter.PrevCommandProperty] = new Binding("Wizard.PrevCommand"),
-                    [!WizardFooter.ResetCommandProperty] = new Binding("Wizard.ResetCommand"),
-                    [!WizardFooter.NextCommandProperty] = new Binding("Wizard.NextCommand"),
-                    [!WizardFooter.NextEnabledProperty] = new Binding("Wizard.CanGoNext")
+                    [!WizardFooter.PrevCommandProperty] = new Binding("Owner.PrevCommand"),
+                    [!WizardFooter.ResetCommandProperty] = new Binding("Owner.ResetCommand"),
+                    [!WizardFooter.NextCommandProperty] = new Binding("Owner.NextCommand"),
+                    [!WizardFooter.NextEnabledProperty] = new Binding("Owner.CanGoNext")
                 }
             }
         };

@@ -246,7 +246,7 @@ public partial class ConfigurePageView : UserControl
             ItemsPanel = new FuncTemplate<Panel?>(BuildItemsPanel),
             ItemTemplate = new FuncDataTemplate<DeviceRow>(BuildDeviceRowTemplate),
         };
-        devices.Bind(ItemsControl.ItemsSourceProperty, new Binding("Wizard.Devices"));
+        devices.Bind(ItemsControl.ItemsSourceProperty, new Binding("Owner.SelectedDevices"));
         scroller.Content = devices;
 
         formStep.Children.Add(scroller);
@@ -263,8 +263,8 @@ public partial class ConfigurePageView : UserControl
             NextLabel = "설치 시작",
         };
         Grid.SetRow(footer, 1);
-        footer.Bind(WizardFooter.PrevCommandProperty, new Binding("Wizard.PrevCommand"));
-        footer.Bind(WizardFooter.ResetCommandProperty, new Binding("Wizard.ResetCommand"));
+        footer.Bind(WizardFooter.PrevCommandProperty, new Binding("Owner.PrevCommand"));
+        footer.Bind(WizardFooter.ResetCommandProperty, new Binding("Owner.ResetCommand"));
         footer.Bind(WizardFooter.NextCommandProperty, new Binding("StartInstallCommand"));
         footer.Bind(WizardFooter.NextEnabledProperty, new Binding("CanStartInstall"));
         return footer;
