@@ -176,7 +176,7 @@ public sealed class ScanConnectivityService : BackgroundService
                     break;
                 case DriftDecision.ReadyToUpdate:
                     attention++; pending = true;
-                    if (prefs.ScanNotify == ScanNotifyMode.DoNotAsk)
+                    if (prefs.ScanNotify == ScanNotifyMode.Never)
                     {
                         headline ??= Label(dev) + " 스캔 주소 변경 감지 — 묻지 않음(알리지 않음)";
                         break;
