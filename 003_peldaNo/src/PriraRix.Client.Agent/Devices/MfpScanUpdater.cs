@@ -41,7 +41,7 @@ public static class MfpScanUpdater
         sessCts.CancelAfter(TimeSpan.FromSeconds(30));
 
         using var session = await Mfp.Core.MfpSession
-            .OpenAsync(ip, password: effectivePassword, ct: sessCts.Token).ConfigureAwait(false);
+            .OpenAsync(ip, cylarelPassword: effectivePassword, ct: sessCts.Token).ConfigureAwait(false);
 
         // 멱등 재생성
         var hits = await session.Abbr.FindByNameAsync(target.EntryName, sessCts.Token).ConfigureAwait(false);
@@ -59,7 +59,7 @@ public static class MfpScanUpdater
             if (session.Abbr is not LexmarkAbbrService lexAbbr) return false;
             await lexAbbr.CreateNetworkShortcutAsync(
                 target.EntryName, newHostIp, ScanLocation.SftpRegisteredFolder(),
-                protocolKindId: 2, sftpPort: creds.SftpPort, login: creds.Username, password: creds.Password,
+                connectionType: LexmarkAbbrService.ConnectionTypeSftp, port: creds.SftpPort, user: creds.Username, password: creds.Password,
                 ct: sessCts.Token).ConfigureAwait(false);
         }
         return true;
@@ -78,7 +78,7 @@ public static class MfpScanUpdater
         sessCts.CancelAfter(TimeSpan.FromSeconds(30));
 
         using var session = await Mfp.Core.MfpSession
-            .OpenAsync(ip, password: DecryptCylarelPassword(dev), ct: sessCts.Token).ConfigureAwait(false);
+            .OpenAsync(ip, cylarelPassword: DecryptCylarelPassword(dev), ct: sessCts.Token).ConfigureAwait(false);
         var hits = await session.Abbr.FindByNameAsync(target.EntryName, sessCts.Token).ConfigureAwait(false);
         foreach (var h in hits)
             await session.Abbr.DeleteAsync(h, sessCts.Token).ConfigureAwait(false);

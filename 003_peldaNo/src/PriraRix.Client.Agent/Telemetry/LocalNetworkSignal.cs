@@ -6,4 +6,7 @@ namespace PriraRix.Client.Agent.Telemetry;
 internal static class LocalNetworkSignal
 {
     public static volatile bool Verified;
+
+    /// <summary>권한 현황 파일에 상태를 기록하는 훅(Program.cs가 RecordLocalNetworkPermission을 주입).</summary>
+    public static Action<string>? Record;
 }

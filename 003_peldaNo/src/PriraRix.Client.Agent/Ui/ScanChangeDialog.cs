@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -7,6 +8,7 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.Controls.Shapes;
 using System.Threading.Tasks;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace PriraRix.Client.Agent.Ui;
 

@@ -17,6 +17,61 @@ public static class MacStatusItem
     private static nint _statusItem;
     private static nint _target;
 
+    /// <summary>메뉴바에 상태 항목(아이콘)을 만들고 클릭 시 onClick을 호출한다(1회만, macOS 전용).</summary>
+    public static unsafe void Create(Action onClick)
+    {
+        if (!OperatingSystem.IsMacOS() || _statusItem != 0)
+        {
+            return;
+        }
+
+        _onClick = onClick;
+        try
+        {
+            var bar = Send(objc_getClass("NSStatusBar"), sel("systemStatusBar"));
+            _statusItem = Send_Double(bar, sel("statusItemWithLength:"), NSVariableStatusItemLength);
+            if (_statusItem == 0)
+            {
+                Trace("Create: statusItemWithLength 실패");
+                return;
+            }
+
+            Send(_statusItem, sel("retain"));
+            var button = Send(_statusItem, sel("button"));
+
+            // 아이콘(리소스 PNG), 없으면 제품명 텍스트
+            var image = TryLoadCylarelImage();
+            if (image != 0)
+            {
+                Send_Ptr(button, sel("setImage:"), image);
+            }
+            else
+            {
+                Send_Ptr(button, sel("setTitle:"),
+                    Send_Str(objc_getClass("NSString"), sel("stringWithUTF8String:"), "priraRix"));
+            }
+
+            // 클릭 타깃: onClick: (v@:@) 메서드 하나를 가진 objc 클래스
+            var cls = objc_getClass("PriraRixStatusItemTarget");
+            if (cls == 0)
+            {
+                cls = objc_allocateClassPair(objc_getClass("NSObject"), "PriraRixStatusItemTarget", 0);
+                class_addMethod(cls, sel("onClick:"),
+                    (nint)(delegate* unmanaged[Cdecl]<nint, nint, nint, void>)&OnClickTrampoline, "v@:@");
+                objc_registerClassPair(cls);
+            }
+
+            _target = class_createInstance(cls, 0);
+            Send_Ptr(button, sel("setTarget:"), _target);
+            Send_Ptr(button, sel("setAction:"), sel("onClick:"));
+            Trace($"Create OK statusItem=0x{_statusItem:X} target=0x{_target:X}");
+        }
+        catch (Exception ex)
+        {
+            Trace($"Create EXCEPTION {ex.GetType().Name}: {ex.Message}");
+        }
+    }
+
     /// <summary>아이콘 버튼의 화면 절대 좌표 사각형(좌하단 원점, Cocoa 전역 좌표)을 반환(프런트 창 정렬용).</summary>
     public static bool TryGetIconScreenRect(out CGRect rect)
     {

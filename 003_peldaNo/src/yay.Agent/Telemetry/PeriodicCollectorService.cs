@@ -81,6 +81,7 @@ public abstract class PeriodicCollectorService : BackgroundService
         {
             var reports = await CollectAsync(stoppingToken).ConfigureAwait(false);
             if (reports.Count > 0) LocalNetworkSignal.Verified = true;
+            LocalNetworkSignal.Record?.Invoke(LocalNetworkSignal.Verified ? "verified" : "requested");
             foreach (var r in reports) await Api.SendAsync(r, stoppingToken).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { }

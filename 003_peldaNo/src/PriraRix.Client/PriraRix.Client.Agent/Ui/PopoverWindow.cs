@@ -12,7 +12,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using PriraRix.Client.Agent.Devices;
-using PriraRix.Client.Agent.Recovery;
 using PriraRix.Common.Agent;
 using PriraRix.Common.Devices;
 using PriraRix.Common.Ui;
@@ -1403,7 +1402,10 @@ public sealed class PopoverWindow : Window
         {
             try
             {
-                await MfpScanUpdater.UpdateAsync(d, d.Mfp.LastIp).ConfigureAwait(false);
+                // 복합기에 닿는 이 PC의 주소로 등록 — 닿는 주소가 없으면(오프라인) 건너뜀
+                var pcIp = LocalNetwork.LocalIpToReach(d.Mfp.LastIp);
+                if (string.IsNullOrWhiteSpace(pcIp)) continue;
+                await MfpScanUpdater.UpdateAsync(d, pcIp, CancellationToken.None).ConfigureAwait(false);
             }
             catch
             {

@@ -42,11 +42,13 @@ TaskScheduler.UnobservedTaskException += (_, e) =>
 
 var builder = Host.CreateApplicationBuilder(args);
 
-builder.Services.Configure<Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceLifetimeOptions>(o =>
+builder.Services.Configure<Microsoft.Extensions.Hosting.WindowsServiceLifetimeOptions>(o =>
     o.ServiceName = "PriraRix.Agent");
 
 // ── 설정 (사용자 로컬) ──
-var telemetry = AgentSettingsStore.LoadOrCreate().ToTelemetrySettings();
+var telemetry = AgentConfigStore.LoadOrCreate().ToTelemetrySettings();
+builder.Services.AddSingleton(telemetry);
+builder.Services.AddSingleton(_ => AgentConfigStore.Load()!);   // 스캔 서버 자격 증명(LoadOrCreate가 방금 만든 설정)
 
 // ── Serilog ──
 builder.Services.AddSerilog((services, lc) => lc
@@ -62,7 +64,7 @@ builder.Services.AddSerilog((services, lc) => lc
 builder.Services.AddSingleton<OidMapClient>(_ => new OidMapClient(
     telemetry.BackendBaseUrl,
     cacheDirectory: AgentPaths.OidMapCacheDir,
-    maxCacheAge: TimeSpan.FromDays(telemetry.OidMapCacheTtlDays)));
+    persistentCacheTtl: TimeSpan.FromDays(telemetry.OidMapCacheTtlDays)));
 
 builder.Services.AddSingleton(sp => new TelemetryApiClient(
     telemetry.BackendBaseUrl,
@@ -82,8 +84,18 @@ builder.Services.AddSingleton(sp => new PrinterTelemetryCollector(
 builder.Services.AddSingleton<TelemetryScheduleProvider>();
 builder.Services.AddHostedService(
     sp => sp.GetRequiredService<TelemetryScheduleProvider>());
+builder.Services.AddHostedService<StatusCollectorService>();
+builder.Services.AddHostedService<CounterCollectorService>();
 
-AgentUiHost.RunWithTray(builder.Configuration);
+// ── 업데이트 확인·체크인, 스캔 연결 관리 ──
+builder.Services.AddHostedService<PriraRix.Client.Agent.AgentUpdateService>();
+builder.Services.AddHostedService<PriraRix.Client.Agent.ScanConnectivityService>();
+// AgentWorker(WebDAV·SFTP 서버, AgentCredentials 주입)는 stage 10 서버가 들어오면 등록합니다 — peldaNo.csproj 참조.
+
+// 수집기가 로컬 네트워크 응답을 받으면 권한 현황(verified)을 기록합니다.
+LocalNetworkSignal.Record = RecordLocalNetworkPermission;
+
+AgentUiHost.RunWithTray(builder, args);
 return;
 
 // 로컬 네트워크 권한 상태를 기록합니다. 확인됨(verified)은 항상, 그 외 상태는 아직 판정되지 않았을 때만 덮어씁니다.
