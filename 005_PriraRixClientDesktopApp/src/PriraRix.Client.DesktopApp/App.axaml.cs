@@ -15,7 +15,6 @@ using PriraRix.Common.Printing;
 using PriraRix.Common.Update;
 using PriraRix.Common.Agent;
 using CommunityToolkit.Mvvm.Messaging;
-using PriraRix.Client.DesktopApp.Messages;
 using PriraRix.Client.DesktopApp.ViewModels.Pages;
 
 namespace PriraRix.Client.DesktopApp;
@@ -147,15 +146,23 @@ public class App : Application
         services.AddSingleton<MainWindowViewModel>();
         services.AddTransient<WelcomePageViewModel>();
         services.AddTransient<InstallTypePageViewModel>();
+#if WIZARD_STEP3 // 단계 3–6 뷰모델은 stage 6–8 이 가져온다 (priraRix.csproj 의 WIZARD_STEP* 참고).
         services.AddTransient<DiscoverPageViewModel>();
+#endif
+#if WIZARD_STEP4
         services.AddTransient<ConfigurePageViewModel>();
+#endif
+#if WIZARD_STEP5_6
         services.AddTransient<InstallPageViewModel>();
         services.AddTransient<CompletePageViewModel>();
+#endif
         services.AddSingleton<LegalDocService>();
         services.AddSingleton<GuideService>();
         services.AddSingleton<ModelApiService>();
         services.AddSingleton<DriverApiService>();
+#if WIZARD_STEP5_6
         services.AddSingleton<PrinterInstallService>();
+#endif
         services.AddSingleton<DefaultDriverSyncService>();
         services.AddSingleton(_ => new OidMapClient(AioBackendDefaults.Resolve()));
         services.AddSingleton<IPrinterDiscovery>(_ => PrinterDiscoveryFactory.Create());

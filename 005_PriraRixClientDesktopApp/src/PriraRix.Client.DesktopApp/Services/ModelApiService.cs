@@ -75,7 +75,7 @@ public static class ModelNameResolver
         {
             try
             {
-                var o = await client.GetAsync(candidate, includeMetadata: false, ct);
+                var o = await client.GetAsync(candidate, forceRefresh: false, ct);
                 if (o != null) return o;
             }
             catch { /* try next */ }
