@@ -69,6 +69,7 @@ public class AgentHostTests
             Assert.Contains(typeof(CounterCollectorService), hosted);
             Assert.Contains(typeof(AgentUpdateService), hosted);
             Assert.Contains(typeof(ScanConnectivityService), hosted);
+            Assert.Contains(typeof(AgentWorker), hosted);
             Assert.NotNull(host.Services.GetRequiredService<AgentCredentials>().Password);
         }
     }

@@ -90,7 +90,8 @@ builder.Services.AddHostedService<CounterCollectorService>();
 // ── 업데이트 확인·체크인, 스캔 연결 관리 ──
 builder.Services.AddHostedService<PriraRix.Client.Agent.AgentUpdateService>();
 builder.Services.AddHostedService<PriraRix.Client.Agent.ScanConnectivityService>();
-// AgentWorker(WebDAV·SFTP 서버, AgentCredentials 주입)는 stage 10 서버가 들어오면 등록합니다 — peldaNo.csproj 참조.
+// 스캔 수신 서버(WebDAV·SFTP)
+builder.Services.AddHostedService<PriraRix.Client.Agent.AgentWorker>();
 
 // 수집기가 로컬 네트워크 응답을 받으면 권한 현황(verified)을 기록합니다.
 LocalNetworkSignal.Record = RecordLocalNetworkPermission;
