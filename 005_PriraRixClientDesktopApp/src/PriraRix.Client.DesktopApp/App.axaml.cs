@@ -35,6 +35,7 @@ public class App : Application
         Services = services.BuildServiceProvider();
 
         Behaviors.KoreanImeFixBehavior.InstallGlobalHandler();
+        Behaviors.BlockedCharactersBehavior.EnsureInstalled();
 
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
@@ -149,9 +150,7 @@ public class App : Application
 #if WIZARD_STEP3 // 단계 3–6 뷰모델은 stage 6–8 이 가져온다 (priraRix.csproj 의 WIZARD_STEP* 참고).
         services.AddTransient<DiscoverPageViewModel>();
 #endif
-#if WIZARD_STEP4
         services.AddTransient<ConfigurePageViewModel>();
-#endif
 #if WIZARD_STEP5_6
         services.AddTransient<InstallPageViewModel>();
         services.AddTransient<CompletePageViewModel>();

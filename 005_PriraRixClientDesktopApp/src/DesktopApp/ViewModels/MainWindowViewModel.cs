@@ -176,9 +176,7 @@ public partial class MainWindowViewModel : ViewModelBase
 #if WIZARD_STEP3 // 단계 3–6 뷰모델은 stage 6–8 이 가져온다 (priraRix.csproj 의 WIZARD_STEP* 참고).
             [3] = WireUp(_services.GetRequiredService<DiscoverPageViewModel>()),
 #endif
-#if WIZARD_STEP4
             [4] = WireUp(_services.GetRequiredService<ConfigurePageViewModel>()),
-#endif
 #if WIZARD_STEP5_6
             [5] = WireUp(_services.GetRequiredService<InstallPageViewModel>()),
             [6] = WireUp(_services.GetRequiredService<CompletePageViewModel>()),

@@ -100,7 +100,7 @@ public partial class ConfigurePageView : UserControl
                 new Setter(TemplatedControl.FontWeightProperty, FontWeight.Light),
                 new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
                 new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(2)),
-                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<RadioButton>(BuildPillTemplate)),
+                new Setter(TemplatedControl.TemplateProperty, ContentBorderTemplate),
             }
         });
 
@@ -243,8 +243,8 @@ public partial class ConfigurePageView : UserControl
         var devices = new ItemsControl
         {
             Padding = new Thickness(0, 0, 16, 0),
-            ItemsPanel = new FuncTemplate<Panel?>(BuildItemsPanel),
-            ItemTemplate = new FuncDataTemplate<DeviceRow>(BuildDeviceRowTemplate),
+            ItemsPanel = ItemsStackPanelTemplate,
+            ItemTemplate = new FuncDataTemplate<DeviceRow>((_, _) => (Control)XamlClosure_5.Build_3(App.Services)),
         };
         devices.Bind(ItemsControl.ItemsSourceProperty, new Binding("Owner.SelectedDevices"));
         scroller.Content = devices;

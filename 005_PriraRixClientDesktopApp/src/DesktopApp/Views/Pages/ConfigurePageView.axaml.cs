@@ -8,7 +8,7 @@ namespace PriraRix.Client.DesktopApp.Views.Pages
     {
         public ConfigurePageView()
         {
-            InitializeComponent();
+            BuildContent();
         }
     }
 }

@@ -17,8 +17,6 @@ using PriraRix.Client.DesktopApp.Behaviors;
 using PriraRix.Client.DesktopApp.Services;
 using PriraRix.Client.DesktopApp.ViewModels;
 using PriraRix.Client.DesktopApp.ViewModels.Pages;
-using PriraRix.Common.Logs;
-using ConfigD = PriraRix.Client.DesktopApp.Services.Configure;
 using static Avalonia.Controls.Shapes.Rectangle;
 using Microsoft.Extensions.DependencyInjection;
 using PriraRix.Snmp;
@@ -92,19 +90,19 @@ public partial class ConfigurePageView : UserControl
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+            title.Bind(TextBlock.TextProperty, new Binding("Model"));
             BindResource(title, TextBlock.ForegroundProperty, "BrushGray10");
             titleRow.Children.Add(title);
 
-            titleRow.Children.Add(BuildColorBadge("컬러", "IsColor", "BrushBrand2"));
-            titleRow.Children.Add(BuildColorBadge("흑백", "IsMono", "BrushGray10"));
+            titleRow.Children.Add(BuildColorBadge("컬러", "IsColorYes", "BrushBrand2"));
+            titleRow.Children.Add(BuildColorBadge("흑백", "IsColorNo", "BrushGray10"));
 
             var subtitle = new TextBlock
             {
                 FontSize = 14,
                 FontWeight = FontWeight.Light
             };
-            subtitle.Bind(TextBlock.TextProperty, new Binding("IpAddress"));
+            subtitle.Bind(TextBlock.TextProperty, new Binding("Ip"));
             BindResource(subtitle, TextBlock.ForegroundProperty, "BrushGray8");
             info.Children.Add(subtitle);
 
@@ -168,8 +166,8 @@ public partial class ConfigurePageView : UserControl
             BindResource(scannerLid, Shape.FillProperty, "BrushBlack2");
             canvas.Children.Add(scannerLid);
 
-            AddToner(canvas, "IsColor", 0xFF00DC84, 0xFF6F36FF);
-            AddToner(canvas, "IsMono", 0xFFBCBCBC, 0xFF343434);
+            AddToner(canvas, "IsColorYes", 0xFF00DC84, 0xFF6F36FF);
+            AddToner(canvas, "IsColorNo", 0xFFBCBCBC, 0xFF343434);
 
             return canvas;
         }
@@ -235,6 +233,7 @@ public partial class ConfigurePageView : UserControl
             Grid.SetColumn(nameBox, 1);
             nameBox.Bind(TextBox.TextProperty, new Binding("PrinterName") { Mode = BindingMode.TwoWay });
             nameBox.Classes.Add("plainField");
+            nameBox.Classes.Add("printerNameInput");
             nameBox.BindClass("error", new Binding("PrinterNameError") { Converter = StringConverters.IsNotNullOrEmpty }, null);
             nameGrid.Children.Add(nameBox);
 
@@ -261,15 +260,15 @@ public partial class ConfigurePageView : UserControl
             nameBlock.Children.Add(nameError);
 
             var extraNames = new ItemsControl { Margin = new Thickness(120, 0, 0, 0) };
-            extraNames.Bind(ItemsControl.ItemsSourceProperty, new Binding("ExtraQueueNames"));
-            extraNames.Bind(Visual.IsVisibleProperty, new Binding("HasExtraQueueNames"));
+            extraNames.Bind(ItemsControl.ItemsSourceProperty, new Binding("ExtraPrinterNames"));
+            extraNames.Bind(Visual.IsVisibleProperty, new Binding("HasExtraPrinterNames"));
             extraNames.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_4(serviceProvider));
             extraNames.ItemTemplate = new FuncDataTemplate<ExtraQueueName>((item, scope) => (Control)Build_5(serviceProvider));
             section.Children.Add(extraNames);
 
             var addButton = new Button { Margin = new Thickness(120, 0, 0, 0) };
             addButton.Classes.Add("addPrinterName");
-            addButton.Bind(Button.CommandProperty, new Binding("AddExtraQueueNameCommand"));
+            addButton.Bind(Button.CommandProperty, new Binding("AddPrinterNameCommand"));
 
             var addContent = new StackPanel
             {
@@ -310,7 +309,7 @@ public partial class ConfigurePageView : UserControl
             section.Bind(Visual.IsVisibleProperty, RootBinding("ShowScanSettings"));
 
             var scanBlock = new StackPanel { Spacing = 8 };
-            scanBlock.Bind(Visual.IsVisibleProperty, new Binding("IsScanSupported"));
+            scanBlock.Bind(Visual.IsVisibleProperty, new Binding("ScanSupported"));
             section.Children.Add(scanBlock);
 
             var scanGrid = BuildFieldGrid();
@@ -325,10 +324,10 @@ public partial class ConfigurePageView : UserControl
             };
             Grid.SetRow(scanBox, 0);
             Grid.SetColumn(scanBox, 1);
-            scanBox.Bind(TextBox.TextProperty, new Binding("ScanAddressBookName") { Mode = BindingMode.TwoWay });
+            scanBox.Bind(TextBox.TextProperty, new Binding("ScanName") { Mode = BindingMode.TwoWay });
             scanBox.Bind(InputElement.IsEnabledProperty, new Binding("IsOnline"));
             scanBox.Classes.Add("plainField");
-            scanBox.BindClass("error", new Binding("IsScanAddressBookNameMissing"), null);
+            scanBox.BindClass("error", new Binding("ScanNameMissing"), null);
             scanGrid.Children.Add(scanBox);
 
             scanGrid.Children.Add(BuildUnderline(3));
@@ -336,13 +335,13 @@ public partial class ConfigurePageView : UserControl
             var missingHint = BuildMessage(TextBlock.TextProperty, "BrushDangerDark");
             missingHint.Text = "복합기에 표시될 주소록 이름을 입력해 주세요. (예:홍길동)";
             missingHint.TextWrapping = TextWrapping.Wrap;
-            missingHint.Bind(Visual.IsVisibleProperty, new Binding("IsScanAddressBookNameMissing"));
+            missingHint.Bind(Visual.IsVisibleProperty, new Binding("ScanNameMissing"));
             scanBlock.Children.Add(missingHint);
 
             var scanError = BuildMessage(TextBlock.TextProperty, "BrushDangerDark");
-            scanError.Bind(TextBlock.TextProperty, new Binding("ScanAddressBookNameError"));
+            scanError.Bind(TextBlock.TextProperty, new Binding("ScanNameError"));
             scanError.TextWrapping = TextWrapping.Wrap;
-            scanError.Bind(Visual.IsVisibleProperty, new Binding("ScanAddressBookNameError") { Converter = StringConverters.IsNotNullOrEmpty });
+            scanError.Bind(Visual.IsVisibleProperty, new Binding("ScanNameError") { Converter = StringConverters.IsNotNullOrEmpty });
             scanBlock.Children.Add(scanError);
 
             var offlineNotice = BuildMessage(TextBlock.TextProperty, "BrushBlack2");
@@ -415,7 +414,7 @@ public partial class ConfigurePageView : UserControl
 
         private static Binding RootBinding(string propertyName)
         {
-            return new Binding("DataContext." + propertyName) { ElementName = "Root" };
+            return new Binding("DataContext." + propertyName) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ConfigurePageView) } };
         }
 
         private static void BindResource(StyledElement element, AvaloniaProperty property, string key)

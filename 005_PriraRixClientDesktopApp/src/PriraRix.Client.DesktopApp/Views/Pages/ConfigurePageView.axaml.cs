@@ -18,8 +18,8 @@ namespace PriraRix.Client.DesktopApp.Views.Pages
         private static Control BuildContentBorder(TemplatedControl owner, INameScope scope)
         {
             var border = new Border();
-            border[!Border.BackgroundProperty] = new DynamicResourceExtension("BrushWhite");
-            border[!Border.BorderBrushProperty] = new DynamicResourceExtension("BrushGray5");
+            border.Bind(Border.BackgroundProperty, border.GetResourceObservable("BrushWhite"), BindingPriority.Template);
+            border.Bind(Border.BorderBrushProperty, border.GetResourceObservable("BrushGray5"), BindingPriority.Template);
             border.SetValue(Border.BorderThicknessProperty, new Thickness(1, 1, 1, 1), BindingPriority.Template);
             border.SetValue(Border.CornerRadiusProperty, new CornerRadius(2, 2, 2, 2), BindingPriority.Template);
             border[!Decorator.PaddingProperty] = new TemplateBinding(TemplatedControl.PaddingProperty);
@@ -27,7 +27,7 @@ namespace PriraRix.Client.DesktopApp.Views.Pages
             var presenter = new ContentPresenter();
             border.Child = presenter;
             presenter[!ContentPresenter.ContentProperty] = new TemplateBinding(ContentControl.ContentProperty);
-            presenter[!ContentPresenter.ForegroundProperty] = new DynamicResourceExtension("BrushGray7");
+            presenter.Bind(ContentPresenter.ForegroundProperty, presenter.GetResourceObservable("BrushGray7"), BindingPriority.Template);
             presenter.SetValue(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center, BindingPriority.Template);
             presenter.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
 

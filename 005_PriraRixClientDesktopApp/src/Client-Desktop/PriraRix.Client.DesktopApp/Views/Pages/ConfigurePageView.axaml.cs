@@ -43,10 +43,11 @@ public partial class ConfigurePageView : UserControl
             grid.Children.Add(nameBox);
             Grid.SetRow(nameBox, 0);
             Grid.SetColumn(nameBox, 0);
-            nameBox.Bind(TextBox.TextProperty, new Binding("PrinterName", BindingMode.TwoWay));
+            nameBox.Bind(TextBox.TextProperty, new Binding("Name") { Mode = BindingMode.TwoWay });
             nameBox.Classes.Add("plainField");
+            nameBox.Classes.Add("printerNameInput");
             nameBox.BindClass("error",
-                new Binding("PrinterNameError") { Converter = StringConverters.IsNotNullOrEmpty },
+                new Binding("NameError") { Converter = StringConverters.IsNotNullOrEmpty },
                 null);
 
             var removeButton = new Button
@@ -64,7 +65,7 @@ public partial class ConfigurePageView : UserControl
             var icon = new Canvas { Width = 14, Height = 14 };
             removeButton.Content = icon;
 
-            var minus = new Path
+            var minus = new Avalonia.Controls.Shapes.Path
             {
                 Data = Geometry.Parse("M12.0003 6.50005V7.49995L1.99995 7.49995L1.99995 6.50005H12.0003Z")
             };
@@ -82,9 +83,9 @@ public partial class ConfigurePageView : UserControl
             Grid.SetRow(defaultOption, 0);
             Grid.SetColumn(defaultOption, 2);
             defaultOption.Classes.Add("pill");
-            defaultOption.Bind(ToggleButton.IsCheckedProperty, new Binding("IsDefault", BindingMode.TwoWay));
+            defaultOption.Bind(ToggleButton.IsCheckedProperty, new Binding("IsDefaultPrinter") { Mode = BindingMode.TwoWay });
             defaultOption.Bind(Visual.IsVisibleProperty,
-                new Binding("DataContext.ShowDefaultPrinterOption") { ElementName = "Root" });
+                new Binding("DataContext.ShowDefaultPrinterOption") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ConfigurePageView) } });
 
             var separator = new Border
             {
@@ -104,10 +105,10 @@ public partial class ConfigurePageView : UserControl
                 TextWrapping = TextWrapping.Wrap
             };
             root.Children.Add(errorText);
-            errorText.Bind(TextBlock.TextProperty, new Binding("PrinterNameError"));
+            errorText.Bind(TextBlock.TextProperty, new Binding("NameError"));
             errorText.Bind(TextBlock.ForegroundProperty, errorText.GetResourceObservable("BrushDangerDark"));
             errorText.Bind(Visual.IsVisibleProperty,
-                new Binding("PrinterNameError") { Converter = StringConverters.IsNotNullOrEmpty });
+                new Binding("NameError") { Converter = StringConverters.IsNotNullOrEmpty });
 
             return root;
         }
