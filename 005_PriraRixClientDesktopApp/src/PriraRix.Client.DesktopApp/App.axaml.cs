@@ -152,17 +152,13 @@ public class App : Application
 #if WIZARD_STEP4
         services.AddTransient<ConfigurePageViewModel>();
 #endif
-#if WIZARD_STEP5_6
         services.AddTransient<InstallPageViewModel>();
         services.AddTransient<CompletePageViewModel>();
-#endif
         services.AddSingleton<LegalDocService>();
         services.AddSingleton<GuideService>();
         services.AddSingleton<ModelApiService>();
         services.AddSingleton<DriverApiService>();
-#if WIZARD_STEP5_6
         services.AddSingleton<PrinterInstallService>();
-#endif
         services.AddSingleton<DefaultDriverSyncService>();
         services.AddSingleton(_ => new OidMapClient(AioBackendDefaults.Resolve()));
         services.AddSingleton<IPrinterDiscovery>(_ => PrinterDiscoveryFactory.Create());

@@ -36,6 +36,9 @@ public partial class MainWindowViewModel : ViewModelBase
 
     // 네트워크 스캔으로 발견된 장치 목록.
     public ObservableCollection<DeviceRow> DiscoveredDevices { get; } = new();
+
+    // 5단계(설치)에서 남은 실패 건수 — 완료 페이지 문구에 쓴다.
+    public int InstallFailureCount { get; set; }
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanGoNext), nameof(CanGoPrev), nameof(StepLabel))]
     private int _currentStep = 1;   // 1-based
@@ -179,10 +182,8 @@ public partial class MainWindowViewModel : ViewModelBase
 #if WIZARD_STEP4
             [4] = WireUp(_services.GetRequiredService<ConfigurePageViewModel>()),
 #endif
-#if WIZARD_STEP5_6
             [5] = WireUp(_services.GetRequiredService<InstallPageViewModel>()),
             [6] = WireUp(_services.GetRequiredService<CompletePageViewModel>()),
-#endif
         };
     }
 
