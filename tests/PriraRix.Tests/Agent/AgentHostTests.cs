@@ -1,9 +1,13 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
+using Renci.SshNet;
 using PriraRix.Client.Agent;
 using PriraRix.Client.Agent.Telemetry;
 using PriraRix.Client.Agent.Ui;
@@ -94,5 +98,64 @@ public class AgentHostTests
         await (Task)check.Invoke(service, [CancellationToken.None])!;
 
         Assert.Equal("99.2.0", AgentRuntimeStatus.AvailableUpdate?.LatestVersion);
+    }
+
+    [Fact]
+    public async Task WorkerStartsBothServersOnTheConfiguredPortsAndRestartsThemIntoTheNewFolder()
+    {
+        static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); var p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
+        var file = Path.Combine(AgentPaths.ConfigDirectory, "agent-config.json");
+        AgentConfigStore.LoadOrCreate();
+        var saved = File.ReadAllText(file);
+        var cfg = JsonNode.Parse(saved)!;
+        cfg["sftpPort"] = FreePort();
+        cfg["webDavSslPort"] = FreePort();
+        cfg["folder"] = "scanA";
+        File.WriteAllText(file, cfg.ToJsonString());
+        var creds = AgentConfigStore.Load()!;
+        var downloads = Path.Combine(TestHome.Root, "Downloads");
+
+        AgentRuntimeStatus.WebDavRunning = AgentRuntimeStatus.SftpRunning = false;
+        var worker = new AgentWorker(creds, NullLogger<AgentWorker>.Instance, NullLoggerFactory.Instance);
+        using var http = new HttpClient(new HttpClientHandler
+        {
+            ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator,
+        })
+        {
+            BaseAddress = new Uri($"https://127.0.0.1:{creds.WebDavSslPort}"),
+            DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Basic",
+                Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($"{creds.Username}:{creds.Password}"))) },
+        };
+        try
+        {
+            await worker.StartAsync(CancellationToken.None);
+            for (var i = 0; i < 100 && !(AgentRuntimeStatus.WebDavRunning && AgentRuntimeStatus.SftpRunning); i++) await Task.Delay(100);
+
+            // WebDAV 로 받은 파일이 SFTP 의 등록 폴더(/scanA)에 보인다 — 두 서버가 같은 스캔 폴더
+            Assert.Equal(HttpStatusCode.Created, (await http.PutAsync("/a.pdf", new StringContent("a"))).StatusCode);
+            using (var sftp = new SftpClient("127.0.0.1", creds.SftpPort, creds.Username, creds.Password))
+            {
+                sftp.Connect();
+                Assert.Equal("a", sftp.ReadAllText("/scanA/a.pdf"));
+            }
+
+            // 설정 저장 후 UI 훅으로 재시작 → 새 폴더로 받는다
+            cfg["folder"] = "scanB";
+            File.WriteAllText(file, cfg.ToJsonString());
+            await AgentRuntimeStatus.RestartServers!();
+            Assert.True(AgentRuntimeStatus.WebDavRunning && AgentRuntimeStatus.SftpRunning);
+            Assert.Equal(HttpStatusCode.Created, (await http.PutAsync("/b.pdf", new StringContent("b"))).StatusCode);
+            Assert.True(File.Exists(Path.Combine(downloads, "scanB", "b.pdf")));
+
+            await worker.StopAsync(CancellationToken.None);
+            Assert.False(AgentRuntimeStatus.WebDavRunning || AgentRuntimeStatus.SftpRunning);
+            Assert.ThrowsAny<SocketException>(() => new TcpClient("127.0.0.1", creds.SftpPort));
+            Assert.ThrowsAny<SocketException>(() => new TcpClient("127.0.0.1", creds.WebDavSslPort));
+        }
+        finally
+        {
+            worker.Dispose();
+            File.WriteAllText(file, saved);
+        }
     }
 }
