@@ -19,6 +19,7 @@ using PriraRix.Client.DesktopApp.Views;
 using PriraRix.Client.DesktopApp.Views.Pages;
 using PriraRix.Common.Agent;
 using PriraRix.Common.Devices;
+using PriraRix.Common.Printing;
 using PriraRix.Mfp.Core;
 using PriraRix.Mfp.Core.Vendors.Lexmark;
 using PriraRix.Snmp.Models;
@@ -109,11 +110,15 @@ public class InstallTests(StandInPrinters printers) : IClassFixture<StandInPrint
     /// <summary>Page 5 for these devices and install type, entered; the admin notice (when shown) is confirmed.</summary>
     private static async Task<(MainWindowViewModel, InstallPageViewModel)> InstallAsync(InstallType type, params DeviceRow[] devices)
     {
-        _ = WizardHost.BaseUrl;
+        // 다른 시험이 설정의 backendBaseUrl 을 바꿔 두었을 수 있다: 이 시험의 백엔드로 되돌리고 그 주소로 서비스를 만든다.
+        var file = Path.Combine(AgentPaths.ConfigDirectory, "agent-config.json");
+        var config = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
+        config["backendBaseUrl"] = WizardHost.BaseUrl;
+        File.WriteAllText(file, config.ToJsonString());
         var owner = new MainWindowViewModel(App.Services) { InstallType = type };
         foreach (var d in devices) owner.SelectedDevices.Add(d);
-        var page = App.Services.GetRequiredService<InstallPageViewModel>();
-        page.Owner = owner;
+        var installer = new PrinterInstallService(new DriverApiService(), App.Services.GetRequiredService<IPrinterDiscovery>());
+        var page = new InstallPageViewModel(installer) { Owner = owner };
         await page.OnEnterAsync();
         if (type != InstallType.Scan)
             Assert.IsType<AdminPrivilegeDialogViewModel>(owner.ModalContent).ConfirmCommand.Execute(null);
