@@ -146,9 +146,7 @@ public class App : Application
         services.AddSingleton<MainWindowViewModel>();
         services.AddTransient<WelcomePageViewModel>();
         services.AddTransient<InstallTypePageViewModel>();
-#if WIZARD_STEP3 // 단계 3–6 뷰모델은 stage 6–8 이 가져온다 (priraRix.csproj 의 WIZARD_STEP* 참고).
         services.AddTransient<DiscoverPageViewModel>();
-#endif
 #if WIZARD_STEP4
         services.AddTransient<ConfigurePageViewModel>();
 #endif

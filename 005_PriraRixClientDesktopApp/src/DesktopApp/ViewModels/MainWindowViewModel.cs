@@ -173,9 +173,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             [1] = WireUp(_services.GetRequiredService<WelcomePageViewModel>()),
             [2] = WireUp(_services.GetRequiredService<InstallTypePageViewModel>()),
-#if WIZARD_STEP3 // 단계 3–6 뷰모델은 stage 6–8 이 가져온다 (priraRix.csproj 의 WIZARD_STEP* 참고).
             [3] = WireUp(_services.GetRequiredService<DiscoverPageViewModel>()),
-#endif
 #if WIZARD_STEP4
             [4] = WireUp(_services.GetRequiredService<ConfigurePageViewModel>()),
 #endif

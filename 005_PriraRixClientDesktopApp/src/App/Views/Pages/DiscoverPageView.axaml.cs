@@ -120,7 +120,7 @@ public partial class DiscoverPageView : UserControl
             {
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("StatusText"),
+                    [!TextBlock.TextProperty] = new Binding("ScanResultText"),
                     FontSize = 14,
                     FontWeight = FontWeight.Light,
                     [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("BrushBlack2"),
@@ -199,8 +199,8 @@ public partial class DiscoverPageView : UserControl
         var emptyManual = new Button
         {
             Classes = { "empty-manual" },
-            [!Button.CommandProperty] = new Binding("AddManualCommand"),
-            [!Visual.IsVisibleProperty] = new Binding("IsEmpty"),
+            [!Button.CommandProperty] = new Binding("AddManualIpCommand"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowEmptyState"),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             Content = new StackPanel
@@ -303,7 +303,7 @@ public partial class DiscoverPageView : UserControl
 
         var deviceList = new ScrollViewer
         {
-            [!Visual.IsVisibleProperty] = new Binding("HasDevices"),
+            [!Visual.IsVisibleProperty] = new Binding("HasDiscoveredDevices"),
             Content = new StackPanel
             {
                 Children =
@@ -311,13 +311,13 @@ public partial class DiscoverPageView : UserControl
                     new ItemsControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("Owner.DiscoveredDevices"),
-                        ItemTemplate = new FuncDataTemplate<DeviceRow>((_, _) => CreateDeviceRowView())
+                        ItemTemplate = new FuncDataTemplate<DeviceRow>((item, scope) => BuildDeviceRow(item, scope))
                     },
                     new Button
                     {
                         Classes = { "manual-row" },
-                        [!Button.CommandProperty] = new Binding("AddManualCommand"),
-                        [!Visual.IsVisibleProperty] = new Binding("HasDevices"),
+                        [!Button.CommandProperty] = new Binding("AddManualIpCommand"),
+                        [!Visual.IsVisibleProperty] = new Binding("ShowManualRow"),
                         Content = new Grid
                         {
                             ColumnDefinitions = new ColumnDefinitions("Auto,*"),
@@ -385,7 +385,7 @@ public partial class DiscoverPageView : UserControl
                         new TextBlock
                         {
                             [Grid.RowProperty] = 0,
-                            [!TextBlock.TextProperty] = new Binding("Title"),
+                            [!TextBlock.TextProperty] = new Binding("ScanTitle"),
                             FontSize = 34,
                             FontWeight = FontWeight.Medium,
                             [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("BrushBlack2")
@@ -393,7 +393,7 @@ public partial class DiscoverPageView : UserControl
                         new TextBlock
                         {
                             [Grid.RowProperty] = 1,
-                            [!TextBlock.TextProperty] = new Binding("Subtitle"),
+                            [!TextBlock.TextProperty] = new Binding("ScanSub"),
                             FontSize = 16,
                             FontWeight = FontWeight.Light,
                             [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("BrushGray9"),

@@ -11,9 +11,6 @@ namespace PriraRix.Client.DesktopApp.Views.Pages;
 
 public partial class DiscoverPageView : UserControl
 {
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.5.0")]
-    internal UserControl? Root;
-
     public DiscoverPageView()
     {
         InitializeComponent();
@@ -36,19 +33,5 @@ public partial class DiscoverPageView : UserControl
     private void OnSelectAllPressed(object? sender, PointerPressedEventArgs e)
     {
         if (DataContext is DiscoverPageViewModel vm) vm.ToggleAll();
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.5.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-        var NameScope = global::Avalonia.Controls.NameScopeExtensions.FindNameScope(this);
-        Root = NameScope != null
-            ? global::Avalonia.Controls.NameScopeExtensions.Find<UserControl>(NameScope, "Root")
-            : null;
     }
 }

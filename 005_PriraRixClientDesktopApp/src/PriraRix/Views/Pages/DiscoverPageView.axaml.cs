@@ -11,6 +11,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using PriraRix.Client.DesktopApp.ViewModels.Pages;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace PriraRix.Client.DesktopApp.Views.Pages;
 
@@ -73,9 +74,9 @@ public partial class DiscoverPageView : UserControl
         Grid.SetColumn(icon, 1);
         grid.Children.Add(icon);
 
-        icon.Children.Add(CreateIcon("avares://priraRix/Assets/Images/Page3/MFP_Color.png", "IsColor"));
-        icon.Children.Add(CreateIcon("avares://priraRix/Assets/Images/Page3/MFP_Black.png", "IsMono"));
-        icon.Children.Add(CreateIcon("avares://priraRix/Assets/Images/Page3/MFP_Unknwon.png", "!IsColorKnown"));
+        icon.Children.Add(CreateIcon("avares://priraRix/Assets/Images/Page3/MFP_Color.png", "IsColorYes"));
+        icon.Children.Add(CreateIcon("avares://priraRix/Assets/Images/Page3/MFP_Black.png", "IsColorNo"));
+        icon.Children.Add(CreateIcon("avares://priraRix/Assets/Images/Page3/MFP_Unknwon.png", "!HasColorInfo"));
 
         // Name, badges and address
         var info = new StackPanel
@@ -101,7 +102,7 @@ public partial class DiscoverPageView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Model"));
         BindResource(name, TextBlock.ForegroundProperty, "BrushGray10");
         titleLine.Children.Add(name);
 
@@ -120,7 +121,7 @@ public partial class DiscoverPageView : UserControl
                 Foreground = Brushes.White
             }
         };
-        colorBadge.Bind(Visual.IsVisibleProperty, new Binding("IsColor"));
+        colorBadge.Bind(Visual.IsVisibleProperty, new Binding("IsColorYes"));
         BindResource(colorBadge, Border.BackgroundProperty, "BrushBrand2");
         titleLine.Children.Add(colorBadge);
 
@@ -141,12 +142,12 @@ public partial class DiscoverPageView : UserControl
             Height = 16,
             Child = monoText
         };
-        monoBadge.Bind(Visual.IsVisibleProperty, new Binding("IsMono"));
+        monoBadge.Bind(Visual.IsVisibleProperty, new Binding("IsColorNo"));
         BindResource(monoBadge, Border.BackgroundProperty, "BrushGray10");
         titleLine.Children.Add(monoBadge);
 
         var address = new TextBlock { FontSize = 14 };
-        address.Bind(TextBlock.TextProperty, new Binding("IpAddress"));
+        address.Bind(TextBlock.TextProperty, new Binding("Ip"));
         address.Classes.Add("mono");
         BindResource(address, TextBlock.ForegroundProperty, "BrushGray7");
         info.Children.Add(address);
@@ -156,11 +157,10 @@ public partial class DiscoverPageView : UserControl
         Grid.SetColumn(detailButton, 3);
         detailButton.Classes.Add("device-pill");
         detailButton.Classes.Add("outline");
-        detailButton.Bind(Visual.IsVisibleProperty, new Binding("CanShowDetail"));
-        detailButton.Bind(Button.CommandProperty, new Binding("DataContext.ShowDetailCommand")
+        detailButton.Bind(Visual.IsVisibleProperty, new Binding("ShowIdentifyButton"));
+        detailButton.Bind(Button.CommandProperty, new Binding("DataContext.IdentifyDeviceCommand")
         {
-            ElementName = "Root",
-            NameScope = new WeakReference<INameScope?>(Avalonia.Controls.NameScope.GetNameScope(this))
+            Source = this
         });
         detailButton.Bind(Button.CommandParameterProperty, new Binding());
         grid.Children.Add(detailButton);
@@ -183,7 +183,7 @@ public partial class DiscoverPageView : UserControl
         };
         Grid.SetColumn(unsupported, 3);
         BindResource(unsupported, Border.BackgroundProperty, "BrushOfflineBg");
-        unsupported.Bind(Visual.IsVisibleProperty, new Binding("IsScanUnsupported"));
+        unsupported.Bind(Visual.IsVisibleProperty, new Binding("IsNotScanSupported"));
         unsupported.Classes.Add("device-pill-chrome");
         grid.Children.Add(unsupported);
 
@@ -218,8 +218,8 @@ public partial class DiscoverPageView : UserControl
         var deleteButton = new Button { Content = new TextBlock { Text = "삭제" } };
         deleteButton.Classes.Add("device-pill");
         deleteButton.Classes.Add("outline");
-        deleteButton.Bind(Visual.IsVisibleProperty, new Binding("CanDelete"));
-        deleteButton.Bind(Button.CommandProperty, new Binding("DataContext.DeleteDeviceCommand")
+        deleteButton.Bind(Visual.IsVisibleProperty, new Binding("IsManualEntry"));
+        deleteButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveDeviceCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
         });

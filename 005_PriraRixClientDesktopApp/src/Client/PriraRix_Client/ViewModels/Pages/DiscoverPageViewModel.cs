@@ -200,7 +200,7 @@ public partial class DiscoverPageViewModel : PageViewModelBase
     private async Task RunStreamingDiscoveryAsync(CancellationToken ct)
     {
         var oidMapClient      = App.Services.GetRequiredService<OidMapClient>();
-        var discovery         = new SnmpDiscovery(timeout: TimeSpan.FromSeconds(3), log: msg => Console.WriteLine("[snmp] " + msg));
+        var discovery         = new SnmpDiscovery { ListenTimeout = TimeSpan.FromSeconds(3), OnDebug = msg => Console.WriteLine("[snmp] " + msg), BroadcastAddresses = GetAllSubnetBroadcasts() };
 
         var collected   = new ConcurrentBag<DeviceRow>();
         var enrichTasks = new ConcurrentBag<Task>();
@@ -211,7 +211,7 @@ public partial class DiscoverPageViewModel : PageViewModelBase
         {
             await Task.WhenAll(
                 RunBroadcastLoopAsync(discovery, oidMapClient, knownIps, collected, enrichTasks, ct),
-                new Func<Task>(async () => { await Task.Delay(6000, ct); discovery.Stop(); }).Invoke()
+                new Func<Task>(async () => { await Task.Delay(6000, ct); }).Invoke()
             );
         }
         catch (OperationCanceledException) { }
@@ -234,7 +234,7 @@ public partial class DiscoverPageViewModel : PageViewModelBase
             var displayName = ToFriendlyModelName(r.OidMap) ?? r.Model;
             if (string.IsNullOrWhiteSpace(displayName)) continue;
             r.Model = displayName;
-            r.Name  = displayName;
+            r.PrinterName = displayName;
             finalRows.Add(r);
         }
 
@@ -487,7 +487,7 @@ public partial class DiscoverPageViewModel : PageViewModelBase
                 try
                 {
                     // hrDeviceDescr 로 장비 설명 조회.
-                    using var snmp = new SnmpClient(ipStr, 161, SnmpVersion.Snmp2c, "public",
+                    using var snmp = new SnmpClient(ipStr, 161, SnmpVersion.V2c, "public",
                         timeout: TimeSpan.FromMilliseconds(300), retries: 0);
                     using var probeCts = CancellationTokenSource.CreateLinkedTokenSource(cancel);
                     probeCts.CancelAfter(TimeSpan.FromMilliseconds(400));
