@@ -119,9 +119,19 @@ public class InstallTests(StandInPrinters printers) : IClassFixture<StandInPrint
         foreach (var d in devices) owner.SelectedDevices.Add(d);
         var installer = new PrinterInstallService(new DriverApiService(), App.Services.GetRequiredService<IPrinterDiscovery>());
         var page = new InstallPageViewModel(installer) { Owner = owner };
-        await page.OnEnterAsync();
+
+        // 4단계처럼 대화상자(중복 확인)의 결과로 들어온다: 그 대화상자는 결과를 넘긴 뒤에 스스로 닫는다.
+        var ask = new DuplicateScanNameDialogViewModel("PC-Scan", "-") { Owner = owner };
+        owner.ShowModal(ask);
+        async Task EnterAsync() { if (await ask.Result) await page.OnEnterAsync(); }
+        var entered = EnterAsync();
+        ask.YesCommand.Execute(null);
+        await entered;
         if (type != InstallType.Scan)
+        {
+            for (var i = 0; i < 100 && owner.ModalContent is null; i++) await Task.Delay(20);
             Assert.IsType<AdminPrivilegeDialogViewModel>(owner.ModalContent).ConfirmCommand.Execute(null);
+        }
         for (var i = 0; i < 1200 && page.IsRunning; i++) await Task.Delay(50);
         Assert.False(page.IsRunning);
         return (owner, page);

@@ -26,7 +26,7 @@ public class DriverApiService
             Timeout = TimeSpan.FromMinutes(10) // 드라이버 ZIP 이 클 수 있어 넉넉하게
         });
         CacheDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "PriraRix", "drivers");
         Directory.CreateDirectory(CacheDir);
     }
