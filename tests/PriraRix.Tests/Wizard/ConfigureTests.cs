@@ -153,7 +153,7 @@ public class ConfigureTests(StandInPrinters printers) : IClassFixture<StandInPri
             await s.Abbr.CreateWebDavAsync(new WebDavInput("중복이름", "10.0.0.5", 8443, "/scans", "u", "p", Ssl: true));
         var km = Row(printers.Km);
         km.ScanName = "중복이름";
-        var (vm, page) = await OpenStep4(InstallType.Scan, km);
+        var (vm, page) = await OpenStep4(InstallType.Both, km);
 
         var run = page.StartInstallCommand.ExecuteAsync(null);
         await Until(() => vm.ModalContent is DuplicateScanNameDialogViewModel);
@@ -167,7 +167,9 @@ public class ConfigureTests(StandInPrinters printers) : IClassFixture<StandInPri
         await Until(() => vm.ModalContent is DuplicateScanNameDialogViewModel);
         ((DuplicateScanNameDialogViewModel)vm.ModalContent!).YesCommand.Execute(null);
         await run;
+        // 5단계가 연 첫 안내(관리자 권한)는 중복 대화상자가 닫히면서 같이 닫히지 않는다.
         Assert.Equal(5, vm.CurrentStep);
+        Assert.IsType<AdminPrivilegeDialogViewModel>(vm.ModalContent);
 
         // 주소록을 읽지 못하면 "중복 없음" 으로 넘어가지 않는다.
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -186,7 +188,7 @@ public class ConfigureTests(StandInPrinters printers) : IClassFixture<StandInPri
     {
         var cy = Row(printers.Cylarel, "Cylarel A920WE");
         cy.ScanName = "새이름";
-        var (vm, page) = await OpenStep4(InstallType.Scan, cy);
+        var (vm, page) = await OpenStep4(InstallType.Both, cy);
 
         var run = page.StartInstallCommand.ExecuteAsync(null);
         await Until(() => vm.ModalContent is CylarelPasswordDialogViewModel);

@@ -19,7 +19,7 @@ public partial class DuplicateScanNameDialogViewModel : ViewModelBase
         ScanName = scanName;
         DeviceLabel = deviceLabel;
         DuplicateCount = duplicateCount;
-        _tcs = new TaskCompletionSource<bool>();
+        _tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously); // 결과를 받은 쪽이 연 모달을 CloseModal 이 닫지 않도록
     }
 
     public MainWindowViewModel Owner { get; set; }
