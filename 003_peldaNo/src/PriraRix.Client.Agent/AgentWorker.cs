@@ -203,6 +203,7 @@ namespace PriraRix.Client.Agent
                 Client.Agent.Ui.AgentRuntimeStatus.WebDavPort = _creds.WebDavSslPort;
                 Client.Agent.Ui.AgentRuntimeStatus.SftpRunning = sftpOk;
                 Client.Agent.Ui.AgentRuntimeStatus.SftpPort = _creds.SftpPort;
+                Client.Agent.Ui.AgentRuntimeStatus.ScanRoot = ScanLocation.CurrentTarget(); // 팝오버의 스캔 저장 위치 표시
                 // 둘 다 떠야 "기동 중" — 한쪽이라도 실패하면 다음 트리거(UI 설정 저장 등)가
                 // 실패한 쪽만 다시 기동을 시도한다.
                 _serversRunning = davOk && sftpOk;

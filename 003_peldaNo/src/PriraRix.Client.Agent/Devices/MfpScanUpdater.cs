@@ -43,6 +43,9 @@ public static class MfpScanUpdater
         using var session = await Mfp.Core.MfpSession
             .OpenAsync(ip, cylarelPassword: effectivePassword, ct: sessCts.Token).ConfigureAwait(false);
 
+        // SFTP 바로가기는 Lexmark만 만들 수 있다 — 다른 기종은 지우기 전에 거절해 기존 항목을 남긴다
+        if (!string.Equals(target.Proto, "webdav", StringComparison.OrdinalIgnoreCase) && session.Abbr is not LexmarkAbbrService) return false;
+
         // 멱등 재생성
         var hits = await session.Abbr.FindByNameAsync(target.EntryName, sessCts.Token).ConfigureAwait(false);
         foreach (var hit in hits)
@@ -51,7 +54,7 @@ public static class MfpScanUpdater
         if (string.Equals(target.Proto, "webdav", StringComparison.OrdinalIgnoreCase))
         {
             var input = new WebDavInput(target.EntryName, newHostIp, creds.WebDavSslPort, "/",
-                creds.Username, creds.Password);
+                creds.Username, creds.Password, Ssl: true); // 에이전트 WebDAV는 TLS 전용 포트
             await session.Abbr.CreateWebDavAsync(input, sessCts.Token).ConfigureAwait(false);
         }
         else
