@@ -26,7 +26,7 @@ public sealed class App : Application
     private static readonly IBrush SecondaryActionHover = new SolidColorBrush(Color.Parse("#F5F5F5"));
 
     /// <summary>UI 공통 글꼴(임베디드 Freesentation).</summary>
-    public static readonly FontFamily FontUI = new("avares://peldaNo/Assets/Fonts#Freesentation");
+    public static readonly FontFamily FontUI = new("avares://peldaNo/Assets/Fonts#Freesentation, $Default"); // 글꼴 파일이 없으면 시스템 글꼴
     public static readonly FontFamily FontMono = FontUI;
 
     /// <summary>트레이 GUI를 시작합니다(명시적 종료 전까지 유지).</summary>
