@@ -45,20 +45,22 @@ public class ScanConnectivityTests(StandInPrinters printers) : IClassFixture<Sta
         return hit is null ? null : await s.Abbr.GetAsync(hit.AbbrNo);
     }
 
-    /// <summary>What the wizard does for a WebDAV scan entry: the entry on the printer, then the intent the agent ingests.</summary>
+    /// <summary>A WebDAV scan entry as the wizard registers it, and the device record the agent makes of its intent
+    /// (saved directly: ingesting the shared inbox would take other tests' intents).</summary>
     private static async Task<ManagedDevice> RegisterAsync(string mfp, string name, string? password = null, string? stored = null)
     {
         var c = Creds();
         using (var s = await MfpSession.OpenAsync(mfp, cylarelPassword: password))
             await s.Abbr.CreateWebDavAsync(new WebDavInput(name, OldPc, c.WebDavSslPort, "/", c.Username, c.Password, Ssl: true));
-        ManagedDeviceStore.WriteIntent(new DeviceIntent
-        {
-            Model = name, MfpIp = mfp, Action = IntentAction.ScanRegistered, RegisteredLaptopIp = OldPc,
-            ScanTarget = new ScanTarget { Kind = ScanTargetKind.Ip, Value = OldPc, EntryName = name, Proto = "webdav", Port = c.WebDavSslPort },
-            CylarelAdminPasswordProtected = stored is null ? null : SecretProtector.CreateDefault().Protect(stored),
-        });
-        ManagedDeviceStore.IngestInbox();
-        return ManagedDeviceStore.ScanIpManaged().Single(d => d.Mfp.LastIp == mfp);
+        var dev = Target(mfp, name, "webdav");
+        dev.DeviceId = "prov-" + mfp;
+        dev.Identity.Model = name;
+        dev.Scan.State = CapabilityState.Managed;
+        dev.Scan.ManagedByUs = true;
+        dev.Scan.RegisteredLaptopIp = OldPc;
+        dev.Scan.CylarelAdminPasswordProtected = stored is null ? null : SecretProtector.CreateDefault().Protect(stored);
+        ManagedDeviceStore.Save(dev);
+        return ManagedDeviceStore.ScanIpManaged().Single(d => d.DeviceId == dev.DeviceId);
     }
 
     private static void Click(Window w, string text) =>
@@ -213,8 +215,8 @@ public class ScanConnectivityTests(StandInPrinters printers) : IClassFixture<Sta
         static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); var p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
         var file = Path.Combine(AgentPaths.ConfigDirectory, "agent-config.json");
         AgentConfigStore.LoadOrCreate();
-        var saved = File.ReadAllText(file);
-        var cfg = JsonNode.Parse(saved)!;
+        var cfg = JsonNode.Parse(File.ReadAllText(file))!;
+        var saved = new[] { "sftpPort", "webDavSslPort", "folder" }.ToDictionary(k => k, k => cfg[k]?.DeepClone());
         cfg["sftpPort"] = FreePort();
         cfg["webDavSslPort"] = FreePort();
         File.WriteAllText(file, cfg.ToJsonString());
@@ -253,7 +255,9 @@ public class ScanConnectivityTests(StandInPrinters printers) : IClassFixture<Sta
         {
             await worker.StopAsync(CancellationToken.None);
             worker.Dispose();
-            File.WriteAllText(file, saved);
+            var now = JsonNode.Parse(File.ReadAllText(file))!; // only what this test changed: other classes set backendBaseUrl meanwhile
+            foreach (var (k, v) in saved) now[k] = v;
+            File.WriteAllText(file, now.ToJsonString());
         }
         return true;
     }, CancellationToken.None);
