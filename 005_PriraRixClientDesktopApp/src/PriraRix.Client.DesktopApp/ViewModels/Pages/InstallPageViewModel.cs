@@ -82,8 +82,6 @@ public partial class InstallPageViewModel : PageViewModelBase
         if (TaskFor(PhaseDriver) is { } driverTask)
         {
             // 드라이버 설치 전 관리자(시스템) 권한 안내 — 확인을 누르면 진행한다.
-            // 앞 단계의 대화상자(중복 확인 등)는 결과를 넘긴 다음에 스스로 닫으므로, 그 뒤에 띄운다.
-            await Task.Yield();
             var notice = new AdminPrivilegeDialogViewModel { Owner = Owner };
             Owner.ShowModal(notice);
             await notice.Result;
