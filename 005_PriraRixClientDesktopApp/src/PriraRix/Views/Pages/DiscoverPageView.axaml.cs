@@ -146,6 +146,12 @@ public partial class DiscoverPageView : UserControl
         BindResource(monoBadge, Border.BackgroundProperty, "BrushGray10");
         titleLine.Children.Add(monoBadge);
 
+        // Already installed on this PC (IsInstalled from the installed-printer list)
+        var installedText = new TextBlock { Text = "설치됨", FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
+        installedText.Bind(Visual.IsVisibleProperty, new Binding("IsInstalled"));
+        BindResource(installedText, TextBlock.ForegroundProperty, "BrushGray7");
+        titleLine.Children.Add(installedText);
+
         var address = new TextBlock { FontSize = 14 };
         address.Bind(TextBlock.TextProperty, new Binding("Ip"));
         address.Classes.Add("mono");
