@@ -183,9 +183,15 @@ public class InstallTests(StandInPrinters printers) : IClassFixture<StandInPrint
         var file = Path.Combine(TestHome.Root, "page.txt");
         File.WriteAllText(file, "priraRix test page");
         PrivateCups.Run("lp", "-d", "Office_3F", file);
-        for (var i = 0; i < 600 && !(Directory.Exists(spool) && Directory.GetFiles(spool).Any(f => new FileInfo(f).Length > 0)); i++)
-            await Task.Delay(50);
-        Assert.StartsWith("%!PS", File.ReadAllText(Assert.Single(Directory.GetFiles(spool))));
+        string? job = null;
+        for (var i = 0; i < 600 && string.IsNullOrEmpty(job); i++)
+        {
+            try { job = Directory.Exists(spool) ? Directory.GetFiles(spool).Select(File.ReadAllText).FirstOrDefault() : null; }
+            catch (IOException) { /* the raw port still holds the job file */ }
+            if (string.IsNullOrEmpty(job)) await Task.Delay(50);
+        }
+        Assert.Single(Directory.GetFiles(spool));
+        Assert.StartsWith("%!PS", job);
         stop.Cancel();
         return true;
     }, CancellationToken.None);
