@@ -59,6 +59,32 @@ public sealed class MfpClient : IDisposable
     }
 
     /// <summary>
+    /// The same HTTP stack for the other vendors' clients (Lexmark, Cylarel): own cookies, no automatic
+    /// redirects, any certificate unless <paramref name="verifySsl"/>, this UA and Accept-Language.
+    /// </summary>
+    internal static HttpClient CreateHttp(Uri baseUri, TimeSpan? timeout, string userAgent, bool verifySsl)
+    {
+        var handler = new HttpClientHandler
+        {
+            CookieContainer = new CookieContainer(),
+            UseCookies = true,
+            AllowAutoRedirect = false,
+        };
+        if (baseUri.Scheme == "https")
+        {
+            MfpSslContext.Apply(handler, verifySsl);
+        }
+        var http = new HttpClient(handler)
+        {
+            BaseAddress = baseUri,
+            Timeout = timeout ?? TimeSpan.FromSeconds(8),
+        };
+        http.DefaultRequestHeaders.UserAgent.ParseAdd(userAgent);
+        http.DefaultRequestHeaders.AcceptLanguage.ParseAdd("ko,en-US;q=0.7,en;q=0.3");
+        return http;
+    }
+
+    /// <summary>
     /// Establish an MFP session. After <c>/wcd/index.html</c> returns we check
     /// for the <c>ID</c> cookie; if it's missing, we fire a Public login
     /// (<c>POST /wcd/ulogin.cgi</c> with func=PSL_LP0_TOP, Mode=User,

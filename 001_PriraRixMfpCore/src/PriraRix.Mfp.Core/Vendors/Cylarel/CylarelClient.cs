@@ -15,7 +15,6 @@ public sealed class CylarelClient : IDisposable
     public const string SystemInfoPath = "/cgi-bin/system_info.cgi";
     private const string LoginReferer = "/eng/login.html";
 
-    private readonly CookieContainer _cookies = new();
     private readonly Uri _baseUri;
     private readonly HttpClient _http;
 
@@ -32,23 +31,7 @@ public sealed class CylarelClient : IDisposable
     {
         Scheme = scheme;
         _baseUri = new Uri($"{scheme}://{host}");
-        var handler = new HttpClientHandler
-        {
-            CookieContainer = _cookies,
-            UseCookies = true,
-            AllowAutoRedirect = false,
-        };
-        if (scheme == "https")
-        {
-            MfpSslContext.Apply(handler, verifySsl);
-        }
-        _http = new HttpClient(handler)
-        {
-            BaseAddress = _baseUri,
-            Timeout = timeout ?? TimeSpan.FromSeconds(8),
-        };
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd(userAgent);
-        _http.DefaultRequestHeaders.AcceptLanguage.ParseAdd("ko,en-US;q=0.7,en;q=0.3");
+        _http = MfpClient.CreateHttp(_baseUri, timeout, userAgent, verifySsl);
     }
 
     /// <summary>

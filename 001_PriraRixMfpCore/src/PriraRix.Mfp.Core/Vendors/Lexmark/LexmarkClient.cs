@@ -12,7 +12,6 @@ namespace PriraRix.Mfp.Core.Vendors.Lexmark;
 /// </summary>
 public sealed class LexmarkClient : IDisposable
 {
-    private readonly CookieContainer _cookies = new();
     private readonly Uri _baseUri;
     private readonly HttpClient _http;
 
@@ -29,23 +28,7 @@ public sealed class LexmarkClient : IDisposable
     {
         Scheme = scheme;
         _baseUri = new Uri($"{scheme}://{host}");
-        var handler = new HttpClientHandler
-        {
-            CookieContainer = _cookies,
-            UseCookies = true,
-            AllowAutoRedirect = false,
-        };
-        if (scheme == "https")
-        {
-            MfpSslContext.Apply(handler, verifySsl);
-        }
-        _http = new HttpClient(handler)
-        {
-            BaseAddress = _baseUri,
-            Timeout = timeout ?? TimeSpan.FromSeconds(8),
-        };
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd(userAgent);
-        _http.DefaultRequestHeaders.AcceptLanguage.ParseAdd("ko,en-US;q=0.7,en;q=0.3");
+        _http = MfpClient.CreateHttp(_baseUri, timeout, userAgent, verifySsl);
     }
 
     /// <summary>
