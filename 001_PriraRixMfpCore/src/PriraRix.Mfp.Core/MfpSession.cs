@@ -126,7 +126,8 @@ public sealed class MfpSession : IDisposable
         string host, string scheme, TimeSpan? timeout, CancellationToken ct)
     {
         var km = new MfpClient(host, scheme, timeout);
-        await km.BootstrapAsync(ct);
+        try { await km.BootstrapAsync(ct); }
+        catch { km.Dispose(); throw; }
         return new MfpSession(Vendor.KonicaMinolta, host, scheme, new AbbrService(km), km, km: km);
     }
 
@@ -134,7 +135,8 @@ public sealed class MfpSession : IDisposable
         string host, string scheme, TimeSpan? timeout, CancellationToken ct)
     {
         var lex = new LexmarkClient(host, scheme, timeout);
-        await lex.BootstrapAsync(ct);
+        try { await lex.BootstrapAsync(ct); }
+        catch { lex.Dispose(); throw; }
         return new MfpSession(Vendor.Lexmark, host, scheme, new LexmarkAbbrService(lex), lex, lex: lex);
     }
 
@@ -142,7 +144,8 @@ public sealed class MfpSession : IDisposable
         string host, string scheme, string? password, TimeSpan? timeout, CancellationToken ct)
     {
         var cylarel = new CylarelClient(host, scheme, timeout);
-        await cylarel.BootstrapAsync(password, ct);
+        try { await cylarel.BootstrapAsync(password, ct); }
+        catch { cylarel.Dispose(); throw; }
         return new MfpSession(Vendor.Cylarel, host, scheme, new CylarelAbbrService(cylarel), cylarel, cylarel: cylarel);
     }
 

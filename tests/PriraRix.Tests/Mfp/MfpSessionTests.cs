@@ -125,6 +125,21 @@ public class MfpSessionTests(StandInPrinters printers) : IClassFixture<StandInPr
     }
 
     [Fact]
+    public async Task CylarelListKeepsNamesWithParenthesesAndRefusedDeleteThrows()
+    {
+        using var s = await MfpSession.OpenAsync(printers.Cylarel, "", null, StandInPrinters.CylarelPassword);
+        await s.Abbr.CreateWebDavAsync(new WebDavInput("p-(1)", "10.0.0.5", 8443, "/scans", "u", "p", Ssl: true));
+        await s.Abbr.CreateWebDavAsync(new WebDavInput("p-2", "10.0.0.6", 8443, "/scans", "u", "p", Ssl: true));
+        var listed = (await s.Abbr.ListAllAsync()).Where(e => e.Name.StartsWith("p-")).Select(e => (e.Name, e.Other));
+        Assert.Equal(new[] { ("p-(1)", "https://10.0.0.5"), ("p-2", "https://10.0.0.6") }, listed);
+        var hit = Assert.Single(await s.Abbr.FindByNameAsync("p-(1)"));
+
+        await s.Abbr.DeleteAsync(hit);
+        await Assert.ThrowsAsync<MfpException>(() => s.Abbr.DeleteAsync(hit));
+        await s.Abbr.DeleteAsync(Assert.Single(await s.Abbr.FindByNameAsync("p-2")));
+    }
+
+    [Fact]
     public async Task LexmarkFtpShortcutIsCreatedFoundUpdatedAndDeletedWithItsDestination()
     {
         using var s = await MfpSession.OpenAsync(printers.Lexmark);
@@ -136,6 +151,9 @@ public class MfpSessionTests(StandInPrinters printers) : IClassFixture<StandInPr
         var dest = Assert.Single(await lex.ListNetworkDestinationsAsync(), d => d.Name == "x-ftp");
         Assert.Equal(("Ftp", @"\\10.0.0.5\in"), (dest.Kind, dest.Address));
         await lex.UpdateNetworkDestinationAsync(dest.Guid, host: "10.0.0.9");
+        await lex.UpdateNetworkDestinationAsync(dest.Guid, password: "p2");
+        Assert.Contains("{\"name\":\"de_network_username\",\"value\":\"u\"}",
+            (await lex.LoadNetworkDestinationForEditAsync(dest.Guid)).ToJsonString());
         await lex.UpdateShortcutAsync(hit.VendorGuid, shortcutNumber: 42);
         Assert.Equal(@"\\10.0.0.9\in", (await lex.ListNetworkDestinationsAsync()).Single(d => d.Guid == dest.Guid).Address);
         Assert.Equal(hit.VendorGuid, (await s.Abbr.GetAsync(42)).VendorGuid);

@@ -60,9 +60,9 @@ public sealed class CylarelAbbrService : IAbbrService
                 if (!string.IsNullOrEmpty(detail.Name))
                     all[i] = all[i] with { Name = detail.Name };
             }
-            catch
+            catch (MfpException)
             {
-                /* 이름 보강 실패는 번호만 유지 */
+                /* 이름 보강 실패는 번호만 유지 (취소·통신 오류는 그대로 던진다) */
             }
         }
 
@@ -187,7 +187,8 @@ public sealed class CylarelAbbrService : IAbbrService
     private static (int Total, List<AbbrEntry> Entries) ParseList(string body)
     {
         var cols = new Dictionary<string, List<string>>();
-        foreach (Match cm in Regex.Matches(body, @"var\s+(col_\d+)\s*=\s*new Array\(([^)]*)\)"))
+        // 문자열 리터럴 안의 ')' 는 배열의 끝이 아니다
+        foreach (Match cm in Regex.Matches(body, @"var\s+(col_\d+)\s*=\s*new Array\(((?:'(?:[^'\\]|\\.)*'|[^)'])*)\)"))
             cols[cm.Groups[1].Value] = ParseJsStringArray(cm.Groups[2].Value);
 
         List<string> Col(string name) => cols.TryGetValue(name, out var v) ? v : new List<string>();
@@ -299,7 +300,7 @@ public sealed class CylarelAbbrService : IAbbrService
         f["tb_ftp_pwd"] = inp.Password;
     }
 
-    /// <summary>add/edit 제출 — 결과는 HTML JS 응답(add_user_result / edit_user_result).</summary>
+    /// <summary>add/edit/del 제출 — 결과는 HTML JS 응답(add_user_result / edit_user_result / del_user_result).</summary>
     private async Task<(byte[], string)> SubmitAsync(Dictionary<string, string> form, string resultFunc, CancellationToken ct)
     {
         string body = await _client.PostCgiAsync(AddressBookPath, form, Referer, ct);
@@ -358,11 +359,10 @@ public sealed class CylarelAbbrService : IAbbrService
         {
             ["type"] = "userreg", ["regnono"] = abbrNo.ToString(), // 선택 항목 로드
         }, Referer, ct);
-        string body = await _client.PostCgiAsync(AddressBookPath, new Dictionary<string, string>
+        return await SubmitAsync(new Dictionary<string, string>
         {
             ["type"] = "user_del", ["val_select"] = abbrNo.ToString(),
-        }, Referer, ct);
-        return (Encoding.UTF8.GetBytes(body), "ok");
+        }, "del_user_result", ct);
     }
 
     // ====== 상세 레코드 오버로드(전범위 Manage) ======

@@ -407,7 +407,9 @@ public sealed class LexmarkAbbrService : IAbbrService
         };
         var body = await _client.PostFormAsync(
             ConfigPath + "?action=destination&de_network=edit", payload, ct);
-        var parsed = JsonNode.Parse(Encoding.UTF8.GetString(body));
+        JsonNode? parsed;
+        try { parsed = JsonNode.Parse(Encoding.UTF8.GetString(body)); }
+        catch (JsonException) { parsed = null; }
         if (parsed is not JsonObject obj)
             throw new MfpException("non-JSON edit-form response");
         return obj;
@@ -527,9 +529,11 @@ public sealed class LexmarkAbbrService : IAbbrService
 
         if (user != null || password != null)
         {
-            // Lexmark refuses authoption=3 with empty username — keep them consistent
-            patch["de_network_username"] = user ?? "";
-            patch["de_network_password"] = password ?? "";
+            // Lexmark refuses authoption=3 with empty username — keep them consistent;
+            // an omitted user or password keeps the one the destination has
+            user ??= WalkOriginalValues(loaded["settings"]!)["de_network_username"]?.ToString() ?? "";
+            patch["de_network_username"] = user;
+            if (password != null) patch["de_network_password"] = password;
             patch["de_network_authoption"] = string.IsNullOrEmpty(user) ? "0" : "3";
         }
 
@@ -564,8 +568,15 @@ public sealed class LexmarkAbbrService : IAbbrService
             ConfigPath + "?action=destination&de_network=delete",
             new Dictionary<string, string> { ["wfguids"] = "[\"" + guid + "\"]" },
             ct);
-        return JsonNode.Parse(Encoding.UTF8.GetString(body)) as JsonObject
-               ?? new JsonObject { ["_raw"] = Encoding.UTF8.GetString(body) };
+        try
+        {
+            return JsonNode.Parse(Encoding.UTF8.GetString(body)) as JsonObject
+                   ?? new JsonObject { ["_raw"] = Encoding.UTF8.GetString(body) };
+        }
+        catch (JsonException)
+        {
+            return new JsonObject { ["_raw"] = Encoding.UTF8.GetString(body) };
+        }
     }
 
     /// <summary>Remove a shortcut by wfguid.</summary>
@@ -576,8 +587,15 @@ public sealed class LexmarkAbbrService : IAbbrService
             ConfigPath + "?action=profile&delete=yes",
             new Dictionary<string, string> { ["wfguids"] = "[\"" + guid + "\"]" },
             ct);
-        return JsonNode.Parse(Encoding.UTF8.GetString(body)) as JsonObject
-               ?? new JsonObject { ["_raw"] = Encoding.UTF8.GetString(body) };
+        try
+        {
+            return JsonNode.Parse(Encoding.UTF8.GetString(body)) as JsonObject
+                   ?? new JsonObject { ["_raw"] = Encoding.UTF8.GetString(body) };
+        }
+        catch (JsonException)
+        {
+            return new JsonObject { ["_raw"] = Encoding.UTF8.GetString(body) };
+        }
     }
 
     // ---- IAbbrService unified methods ----
