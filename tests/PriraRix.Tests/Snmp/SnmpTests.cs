@@ -93,6 +93,21 @@ public sealed class SnmpTests : IDisposable
             { Port = ((IPEndPoint)silent.Client.LocalEndPoint!).Port }.GetCounterInfoAsync("127.0.0.1"));
     }
 
+    [Fact]
+    public async Task OidMapFallsBackToTheStaleDiskCopyWhenTheServiceTimesOut()
+    {
+        var cache = Directory.CreateTempSubdirectory().FullName;
+        using (var http = ServeOidMaps(out var baseUrl))
+        using (var fresh = new OidMapClient(baseUrl, cacheDirectory: cache))
+            await fresh.GetAsync("Cylarel A920WE");
+
+        using var mute = new TcpListener(IPAddress.Loopback, 0);                 // accepts, never answers
+        mute.Start();
+        using var offline = new OidMapClient($"http://127.0.0.1:{((IPEndPoint)mute.LocalEndpoint).Port}",
+            TimeSpan.FromMilliseconds(300), cache, persistentCacheTtl: TimeSpan.Zero);
+        Assert.Equal("Cylarel A920WE", (await offline.GetAsync("Cylarel A920WE")).ModelName);
+    }
+
     [Theory]
     [InlineData("1.3.6.1.4.1.64880.2.1.1.0:+:1.3.6.1.4.1.64880.2.2.1.0", "48215")]
     [InlineData("1.3.6.1.4.1.64880.2.1.1.0:-:1.3.6.1.4.1.64880.2.1.2.0", "9106")]

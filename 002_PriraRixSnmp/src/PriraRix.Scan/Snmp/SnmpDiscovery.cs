@@ -96,6 +96,7 @@ public sealed class SnmpDiscovery
                     {
                         OnDebug?.Invoke($"  → send to {targetEp} failed: {se.SocketErrorCode} — {se.Message}");
                     }
+                    catch (ObjectDisposedException) { return; } // the caller stopped listening
                 }
             }
         }, ct);
@@ -125,7 +126,7 @@ public sealed class SnmpDiscovery
                 break;
             }
 
-            if (!seen.Add(recv.RemoteEndPoint.Address)) continue;
+            if (seen.Contains(recv.RemoteEndPoint.Address)) continue;
 
             string? sysName;
             try
@@ -149,6 +150,7 @@ public sealed class SnmpDiscovery
             }
             catch { continue; }
 
+            seen.Add(recv.RemoteEndPoint.Address);
             yield return new DiscoveredHost(
                 recv.RemoteEndPoint.Address,
                 sysName,

@@ -113,15 +113,16 @@ public sealed class OidMapClient : IDisposable
         var clean = modelName.Trim().TrimEnd('\0');
         var path  = "api/oid/maps?modelName=" + Uri.EscapeDataString(clean);
 
-        // An unreachable service or a non-success response falls back to the
-        // disk copy even if stale: for OID resolution a structurally-correct
+        // An unreachable or timed-out service or a non-success response falls back
+        // to the disk copy even if stale: for OID resolution a structurally-correct
         // stale map beats a hard failure.
         ApiEnvelope<OidMap>? env;
         try
         {
             env = await _http.GetFromJsonAsync<ApiEnvelope<OidMap>>(path, ct);
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException ||
+                                   ex is TaskCanceledException && !ct.IsCancellationRequested)
         {
             if (TryReadDisk(modelName, out var stale, out _))
             {
