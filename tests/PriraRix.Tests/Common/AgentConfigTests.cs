@@ -5,7 +5,12 @@ using PriraRix.Common.Security;
 
 namespace PriraRix.Tests.Common;
 
-// One class: these share ~/.prirarix/agent-config.json and secret.key under the test HOME.
+// One class: these share ~/.prirarix/agent-config.json and secret.key under the test HOME; it runs alone,
+// since one case leaves the config unreadable for a moment.
+[CollectionDefinition("config", DisableParallelization = true)]
+public class ConfigCollection;
+
+[Collection("config")]
 public class AgentConfigTests
 {
     [Fact]
@@ -25,6 +30,16 @@ public class AgentConfigTests
         Assert.Equal(creds, AgentConfigStore.Load());
         Assert.Equal(created.AgentId, AgentConfigStore.LoadTelemetrySettings().AgentId);
         Assert.Equal(created.BackendBaseUrl, AioBackendDefaults.Resolve());
+
+        // A config that can't be read (half-written, broken by hand) is not replaced by a new one.
+        var file = Path.Combine(AgentPaths.ConfigDirectory, "agent-config.json");
+        File.WriteAllText(file, onDisk[..^5]);
+        try
+        {
+            Assert.Throws<IOException>(() => AgentConfigStore.LoadOrCreate());
+            Assert.Equal(onDisk[..^5], File.ReadAllText(file));
+        }
+        finally { File.WriteAllText(file, onDisk); }
     }
 
     [Fact]

@@ -17,13 +17,13 @@ public static class WindowsDriverPathHelper
         return false;
     }
 
-    /// <summary>경로 구성요소(폴더/파일명) 하나가 ASCII만이면 그대로, 아니면 sN 형태로 치환.</summary>
-    public static string MapRelativePathToAscii(string relativePath)
+    /// <summary>경로 구성요소(폴더/파일명) 하나가 ASCII만이면 그대로, 아니면 sN 형태로 치환.
+    /// 한 트리를 옮길 때는 같은 <paramref name="rename"/> 를 넘겨야 서로 다른 이름이 같은 sN 이 되지 않는다.</summary>
+    public static string MapRelativePathToAscii(string relativePath, Dictionary<string, string>? rename = null)
     {
         if (string.IsNullOrEmpty(relativePath)) return relativePath;
 
-        var rename = new Dictionary<string, string>();
-        var counter = 0;
+        rename ??= new Dictionary<string, string>();
 
         var segments = relativePath.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         for (int i = 0; i < segments.Length; i++)
@@ -37,7 +37,7 @@ public static class WindowsDriverPathHelper
             }
             if (!rename.TryGetValue(seg, out var mapped))
             {
-                mapped = $"s{counter++}";
+                mapped = $"s{rename.Count}";
                 rename[seg] = mapped;
             }
             segments[i] = mapped;
@@ -67,6 +67,7 @@ public static class WindowsDriverPathHelper
 
         var originalRel = Path.GetRelativePath(workDir, infPath);
         string? mirroredInf = null;
+        var rename = new Dictionary<string, string>();
 
         foreach (var src in Directory.EnumerateFiles(workDir, "*", SearchOption.AllDirectories))
         {
@@ -74,7 +75,7 @@ public static class WindowsDriverPathHelper
                 continue;
 
             var rel = Path.GetRelativePath(workDir, src);
-            var mappedRel = MapRelativePathToAscii(rel);
+            var mappedRel = MapRelativePathToAscii(rel, rename);
             var dstPath = Path.Combine(pkgDir, mappedRel);
             var dstDir = Path.GetDirectoryName(dstPath);
             if (!string.IsNullOrEmpty(dstDir)) Directory.CreateDirectory(dstDir);

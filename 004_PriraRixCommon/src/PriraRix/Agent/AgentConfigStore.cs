@@ -43,11 +43,15 @@ public static class AgentConfigStore
     }
 
     /// <summary>Reads the config, creating (and saving) whatever it still lacks.</summary>
+    /// <exception cref="IOException">The config file exists but can't be read.</exception>
     public static AgentConfig LoadOrCreate()
     {
         lock (Gate)
         {
-            var c = Read() ?? new AgentConfig();
+            // A config that exists but can't be read now (locked, half-written, broken) is never replaced.
+            var c = Read() ?? (File.Exists(ConfigFile)
+                ? throw new IOException("the agent config can't be read: " + ConfigFile)
+                : new AgentConfig());
             var changed = false;
             if (string.IsNullOrEmpty(c.AgentId)) { c.AgentId = Guid.NewGuid().ToString("D"); changed = true; }
             if (string.IsNullOrEmpty(c.Username)) { c.Username = "scan-" + RandomNumberGenerator.GetHexString(8, lowercase: true); changed = true; }

@@ -86,6 +86,10 @@ public static class ManagedDeviceStore
                 }
                 File.Delete(f);  // consumed (or unreadable/garbage); drop it so it cannot loop
             }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // file I/O failed: the intent stays in the inbox for the next run
+            }
             catch
             {
                 try { File.Delete(f); } catch { }  // corrupt intent files are discarded, not retried
