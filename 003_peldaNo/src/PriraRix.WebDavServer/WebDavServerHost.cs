@@ -192,7 +192,9 @@ public sealed class WebDavServerHost
         if (dest.Length == 0) return StatusCodes.Status400BadRequest;
         var destPath = Uri.UnescapeDataString(Uri.TryCreate(dest, UriKind.Absolute, out var uri) && !uri.IsFile ? uri.AbsolutePath : dest);
         var target = Resolve(destPath).Full;
-        if (target is null || target == _root || target == source || target.StartsWith(source + Path.DirectorySeparatorChar))
+        // 대상이 원본 자신·그 안쪽·그 상위 폴더면 거부 — 상위 폴더를 덮어쓰면 원본까지 지워진다
+        if (target is null || target == _root || target == source || target.StartsWith(source + Path.DirectorySeparatorChar)
+            || source.StartsWith(target + Path.DirectorySeparatorChar))
             return StatusCodes.Status403Forbidden;
         if (!Exists(source)) return StatusCodes.Status404NotFound;
         if (!Directory.Exists(Path.GetDirectoryName(target))) return StatusCodes.Status409Conflict;

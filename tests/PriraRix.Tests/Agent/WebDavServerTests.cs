@@ -97,4 +97,14 @@ public sealed class WebDavServerTests : IAsyncLifetime
         Assert.Equal(new[] { "b.pdf", "c.pdf" }, Directory.GetFiles(Path.Combine(Root, "sub")).Select(Path.GetFileName).Order());
         Assert.False(File.Exists(Path.Combine(Root, "a.pdf")));
     }
+
+    [Fact]
+    public async Task Move_or_copy_onto_an_ancestor_of_the_source_keeps_the_source()
+    {
+        Assert.Equal(HttpStatusCode.Created, (await Send("MKCOL", "/sub")).StatusCode);
+        await Send("PUT", "/sub/a.pdf", new StringContent("a"));
+        Assert.Equal(HttpStatusCode.Forbidden, (await Send("COPY", "/sub/a.pdf", destination: "/sub")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Send("MOVE", "/sub/a.pdf", destination: "/sub")).StatusCode);
+        Assert.Equal("a", File.ReadAllText(Path.Combine(Root, "sub", "a.pdf")));
+    }
 }
