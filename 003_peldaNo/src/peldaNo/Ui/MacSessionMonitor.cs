@@ -43,7 +43,7 @@ public static class MacSessionMonitor
             dict = CGSessionCopyCurrentDictionary();
             if (dict == IntPtr.Zero)
                 return true;
-            key = CFStringCreateWithCString(IntPtr.Zero, "kCGSessionOnConsoleKey", kCFStringEncodingUTF8);
+            key = CFStringCreateWithCString(IntPtr.Zero, "kCGSSessionOnConsoleKey", kCFStringEncodingUTF8); // kCGSessionOnConsoleKey 매크로의 실제 값
             var value = CFDictionaryGetValue(dict, key);
             if (value == IntPtr.Zero)
                 return true; // 원격/헤드리스: 콘솔 키 없음 → 활성으로 간주
