@@ -95,7 +95,16 @@ public static class MacStatusItem
                 return false;
             }
 
-            rect = Send_Rect(window, sel("frame"));
+            // x86_64에서는 16바이트를 넘는 구조체 반환을 objc_msgSend_stret으로 받는다(arm64는 objc_msgSend).
+            if (RuntimeInformation.ProcessArchitecture == Architecture.X64)
+            {
+                Send_Rect_Stret(out rect, window, sel("frame"));
+            }
+            else
+            {
+                rect = Send_Rect(window, sel("frame"));
+            }
+
             return rect.Width > 0;
         }
         catch
@@ -140,6 +149,9 @@ public static class MacStatusItem
 
     [DllImport(LibObjC, EntryPoint = "objc_msgSend")]
     private static extern CGRect Send_Rect(nint r, nint op);
+
+    [DllImport(LibObjC, EntryPoint = "objc_msgSend_stret")]
+    private static extern void Send_Rect_Stret(out CGRect rect, nint r, nint op);
 
     [DllImport(LibObjC, EntryPoint = "objc_msgSend")]
     private static extern nint Send_BytesLen(nint r, nint op, nint bytes, nuint len);
