@@ -85,7 +85,7 @@ public abstract class PeriodicCollectorService : BackgroundService
             foreach (var r in reports) await Api.SendAsync(r, stoppingToken).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { }
-        catch (Exception) { }
+        catch (Exception ex) { Logger.LogWarning(ex, "{Label} 보고 실패", Label); }
     }
 
     /// <summary>취소되면 false — 호출부가 루프를 바로 종료하도록.</summary>
