@@ -31,14 +31,15 @@ public static class DiagnosticsService
         return new ServiceCheck(name, ok, ok ? $"포트 {port} 수신 정상" : $"포트 {port} 응답 없음");
     }
 
-    public static Task<List<PrinterDevice>> EnumeratePrintersAsync()
+    /// <summary>설치된 복합기 목록. 목록 조회 자체가 실패하면 null.</summary>
+    public static Task<List<PrinterDevice>?> EnumeratePrintersAsync()
     {
         if (OperatingSystem.IsMacOS() || OperatingSystem.IsWindows() || OperatingSystem.IsLinux())
             return EnumeratePrintersFromDiscoveryAsync();
-        return Task.FromResult(new List<PrinterDevice>());
+        return Task.FromResult<List<PrinterDevice>?>(new List<PrinterDevice>());
     }
 
-    private static async Task<List<PrinterDevice>> EnumeratePrintersFromDiscoveryAsync()
+    private static async Task<List<PrinterDevice>?> EnumeratePrintersFromDiscoveryAsync()
     {
         var list = new List<PrinterDevice>();
         try
@@ -55,7 +56,7 @@ public static class DiagnosticsService
                 list.Add(new PrinterDevice(p.DisplayLabel, p.Ip, scheme, port));
             }
         }
-        catch { }
+        catch { return null; }
         return list;
     }
 
@@ -261,11 +262,12 @@ public sealed class DiagnosticsWindow : Window
         var printers = await DiagnosticsService.EnumeratePrintersAsync();
         printerList.Children.Remove(loadingRow);
 
-        if (printers.Count == 0)
+        if (printers is null || printers.Count == 0)
         {
             printerList.Children.Add(new TextBlock
             {
-                Text = "설치된 복합기가 없습니다.", Foreground = Gray7Txt,
+                Text = printers is null ? "복합기 목록을 불러오지 못했습니다." : "설치된 복합기가 없습니다.",
+                Foreground = printers is null ? BadClr : Gray7Txt,
                 FontSize = 14, FontWeight = FontWeight.Light
             });
         }
