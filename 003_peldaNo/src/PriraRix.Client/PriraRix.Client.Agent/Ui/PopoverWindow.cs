@@ -1383,9 +1383,13 @@ public sealed class PopoverWindow : Window
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // picker could not open/close cleanly — ignore
+            // picker, location change or server restart failed — show it instead of the 'applying' text
+            if (_scanPathText is not null)
+            {
+                _scanPathText.Text = CurrentScanPath() + "\n변경 실패: " + ex.Message;
+            }
         }
         finally
         {
