@@ -206,4 +206,16 @@ public class WizardTests
         Assert.False(File.Exists(DefaultDriverPaths.ForManufacturer("LXK")));
         Assert.False(File.Exists(DefaultDriverPaths.ForManufacturer("LXK") + ".tmp"));
     }
+
+    [Fact]
+    public async Task DriverSyncFailsFatallyWhenTheListFailsAndNothingIsCached()
+    {
+        _ = WizardHost.BaseUrl;
+        WizardHost.Routes.TryRemove("/api/public/default-drivers", out _);
+        if (Directory.Exists(DefaultDriverPaths.CacheDir))
+            foreach (var zip in Directory.GetFiles(DefaultDriverPaths.CacheDir, "*.zip")) File.Delete(zip);
+
+        await Assert.ThrowsAsync<DefaultDriverSyncService.DriverSyncFatalException>(
+            () => new DefaultDriverSyncService().SyncAsync());
+    }
 }

@@ -65,7 +65,9 @@ public sealed class DefaultDriverSyncService
         }
         catch
         {
-            // 목록 조회 실패는 이번 동기화를 건너뜀
+            // 목록 조회 실패는 이번 동기화를 건너뜀 — 받아 둔 드라이버가 하나도 없으면 치명 실패.
+            if (!Directory.Exists(DefaultDriverPaths.CacheDir) || !Directory.EnumerateFiles(DefaultDriverPaths.CacheDir, "*.zip").Any())
+                throw new DriverSyncFatalException("기본 드라이버 목록을 받지 못했습니다.\n인터넷 연결을 확인한 뒤 다시 시도해 주세요.");
         }
 
         if (fatalMissing.Count > 0)
