@@ -77,6 +77,20 @@ public class DiscoverTests
     }, CancellationToken.None);
 
     [Fact]
+    public void ADeviceRowTellsItsViewWhenItComesOnline()
+    {
+        var row = new DeviceRow("10.0.0.9", "cylarel Printer", "10.0.0.9", "A", false, DeviceStatus.Offline);
+        var changed = new List<string?>();
+        row.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        row.Status = DeviceStatus.Online;
+
+        Assert.True(row.IsOnline && !row.IsOffline);
+        Assert.Contains(nameof(DeviceRow.IsOnline), changed);
+        Assert.Contains(nameof(DeviceRow.IsOffline), changed);
+    }
+
+    [Fact]
     public Task IpDialogRejectsABadAddressAndAddsAnUnansweringOneAsOffline() => Session.Dispatch(async () =>
     {
         var page = NewPage();

@@ -200,6 +200,8 @@ public partial class DeviceRow : ObservableObject
     private bool _isManualEntry;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsOnline))]
+    [NotifyPropertyChangedFor(nameof(IsOffline))]
     [NotifyPropertyChangedFor(nameof(ScanNameMissing))]
     [NotifyPropertyChangedFor(nameof(IsNotScanSupported))]
     [NotifyPropertyChangedFor(nameof(ShowIdentifyButton))]
