@@ -228,6 +228,26 @@ public class InstallTests(StandInPrinters printers) : IClassFixture<StandInPrint
     }, CancellationToken.None);
 
     [Fact]
+    public void ScanDestinationUsesNoBuiltInAccountWhenTheAgentHasNone()
+    {
+        _ = WizardHost.BaseUrl;
+        var file = Path.Combine(AgentPaths.ConfigDirectory, "agent-config.json");
+        var saved = File.ReadAllText(file);
+        try
+        {
+            var config = JsonNode.Parse(saved)!.AsObject();
+            config.Remove("username");
+            File.WriteAllText(file, config.ToJsonString());
+
+            Assert.Throws<InvalidOperationException>(() => ScanDestinationDefaults.Resolve());
+        }
+        finally
+        {
+            File.WriteAllText(file, saved);
+        }
+    }
+
+    [Fact]
     public Task AStoppedPrinterFailsIsListedAsksBeforeLeavingAndRetrySucceedsOnceItIsBack() => Session.Dispatch(async () =>
     {
         var port = FreePort();

@@ -30,8 +30,8 @@ public static class ScanDestinationDefaults
             credentials = null;
         }
 
-        string user = Environment.GetEnvironmentVariable("SCAN_USER") ?? credentials?.Username ?? "dev";
-        string password = Environment.GetEnvironmentVariable("SCAN_PASSWORD") ?? credentials?.Password ?? "dev1234!";
+        string user = Environment.GetEnvironmentVariable("SCAN_USER") ?? credentials?.Username ?? throw NoCredentials();
+        string password = Environment.GetEnvironmentVariable("SCAN_PASSWORD") ?? credentials?.Password ?? throw NoCredentials();
         string folder = Environment.GetEnvironmentVariable("SCAN_FOLDER") ?? "/";
         int webDavSslPort = int.TryParse(Environment.GetEnvironmentVariable("SCAN_WEBDAV_SSL_PORT"), out int webDavSslPortOverride)
             ? webDavSslPortOverride
@@ -48,6 +48,10 @@ public static class ScanDestinationDefaults
 
         return new ScanDestinationSettings(host, user, password, folder, webDavSslPort, sftpPort, sftpFolder);
     }
+
+    // 에이전트 스캔 계정(AgentConfigStore.LoadOrCreate 가 만든 것)을 읽지 못하면 등록하지 않는다.
+    private static InvalidOperationException NoCredentials() =>
+        new("에이전트 스캔 계정을 읽을 수 없습니다. 프로그램을 다시 실행해 주세요.");
 
     private static string? NormalizeFolder(string? folder)
     {
