@@ -87,8 +87,9 @@ public partial class DiscoverPageViewModel : PageViewModelBase
         catch { /* 조회 실패는 무시 */ }
 
         _cts = new CancellationTokenSource();
-        await RunStreamingDiscoveryAsync(_cts.Token);
-        if (_cts is { IsCancellationRequested: false })
+        var ct = _cts.Token;
+        await RunStreamingDiscoveryAsync(ct);
+        if (!ct.IsCancellationRequested)
         {
             await FinalizeSelectionAsync();
             _hasScanned = true;
