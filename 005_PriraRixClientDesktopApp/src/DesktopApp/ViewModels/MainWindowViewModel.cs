@@ -96,7 +96,10 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         // 현재 페이지 정리
         if (CurrentPage is IPageViewModel current)
+        {
             await current.OnLeaveAsync();
+            CurrentPage = null; // NavigateAsync 가 같은 페이지를 한 번 더 정리하지 않도록
+        }
 
         // 모든 페이지 state 리셋: 새로 생성하여 초기 상태로
         _pages = BuildPages();
