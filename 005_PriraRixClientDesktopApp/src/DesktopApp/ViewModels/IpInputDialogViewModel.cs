@@ -341,7 +341,7 @@ public partial class IpInputDialogViewModel : ViewModelBase
     {
         if (!_onConfirm(CheckingIp, null, null, false, type))
         {
-            ErrorMessage = "이미 추가된 IP 입니다.";
+            ErrorMessage = GetRejectMessage?.Invoke() ?? "이미 추가된 IP 입니다.";
             ViewState = IpInputView.Input;
             return;
         }
@@ -355,7 +355,7 @@ public partial class IpInputDialogViewModel : ViewModelBase
     {
         if (!_onConfirm(CheckingIp, null, null, false, "GENERIC"))
         {
-            ErrorMessage = "이미 추가된 IP 입니다.";
+            ErrorMessage = GetRejectMessage?.Invoke() ?? "이미 추가된 IP 입니다.";
             ViewState = IpInputView.Input;
             return;
         }
@@ -451,7 +451,7 @@ public partial class IpInputDialogViewModel : ViewModelBase
         catch { }
         if (!_onConfirm(CheckingIp, m.Label, oidMap, false, m.TypeCode))
         {
-            ErrorMessage = "이미 추가된 IP 입니다.";
+            ErrorMessage = GetRejectMessage?.Invoke() ?? "이미 추가된 IP 입니다.";
             ViewState = IpInputView.Input;
             return;
         }
