@@ -277,7 +277,7 @@ public sealed class MfpClient : IDisposable
         {
             // Distinguish HTML refusal page from raw garbage
             if (raw.TrimStart().StartsWith('<'))
-                throw new MfpException("HTML page instead of JSON from " + path, ex);
+                throw new MfpException(HtmlInsteadOfJson + " from " + path, ex);
             throw new MfpException("non-JSON response from " + path + ": " + raw[..Math.Min(raw.Length, 200)], ex);
         }
 

@@ -66,7 +66,7 @@ public sealed class MfpSession : IDisposable
 
         // Fast-fail when the probe got no HTTP response at all — the host is
         // unreachable on the network layer.
-        string stripped = VendorProbe.SplitHost(host).Item1;
+        string stripped = VendorProbe.SplitHost(host).Host;
         if (vendor == Vendor.Unknown && !detected.AnyResponse)
         {
             string message = $"no response from the MFP on http or https at '{host}'";
@@ -103,7 +103,7 @@ public sealed class MfpSession : IDisposable
         string? cylarelPassword = null,
         CancellationToken ct = default)
     {
-        string stripped = VendorProbe.SplitHost(host).Item1;
+        string stripped = VendorProbe.SplitHost(host).Host;
         return vendor switch
         {
             Vendor.KonicaMinolta => OpenKmAsync(stripped, scheme, timeout, ct),

@@ -57,7 +57,7 @@ public sealed partial class AbbrService : IAbbrService
     /// The abbr CGI requests carry h_token; it is taken from a one-entry list page.
     /// </summary>
     public async Task<string> GetTokenAsync(CancellationToken ct = default) =>
-        (await FetchChunkAsync(start: 1, length: 1, ct)).Item1;
+        (await FetchChunkAsync(start: 1, length: 1, ct)).Token;
 
     /// <summary>
     /// Read the whole book from abbr.xml, transcoding each Abbr element into the

@@ -71,7 +71,6 @@ public static class VendorProbe
         TimeSpan? timeout = null, CancellationToken ct = default)
     {
         var (stripped, inScheme) = SplitHost(host);
-        var trimmed = stripped; // host without scheme
         var schemes = !string.IsNullOrEmpty(inScheme)  ? new[] { inScheme }
                     : !string.IsNullOrEmpty(scheme)   ? new[] { scheme }
                     :                                    new[] { "http", "https" };
@@ -81,7 +80,7 @@ public static class VendorProbe
         foreach (var s in schemes)
         {
             last = s;
-            var v = await ProbeOneAsync(trimmed, s, timeout, trace, ct);
+            var v = await ProbeOneAsync(stripped, s, timeout, trace, ct);
             if (v != Vendor.Unknown)
                 return new ProbeResult(v, s, true, null);
         }

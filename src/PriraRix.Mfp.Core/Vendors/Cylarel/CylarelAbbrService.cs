@@ -84,7 +84,7 @@ public sealed class CylarelAbbrService : IAbbrService
             ["sb_search"] = "name",
             ["tb_search_word"] = needle,
         }, Referer, ct);
-        return ParseList(body).Item2
+        return ParseList(body).Entries
             .Where(e => string.Equals(e.Name?.Trim(), needle, StringComparison.Ordinal))
             .ToList();
     }
@@ -98,7 +98,7 @@ public sealed class CylarelAbbrService : IAbbrService
             ["val_select"] = abbrNo.ToString(),
         }, Referer, ct);
 
-        // print_value(...) 引数는 문자열 리터럴 내부의 ','·')'를 이스케이프하므로 리터럴 인식 파서로 분리
+        // print_value(...) 인수는 문자열 리터럴 내부의 ','·')'를 이스케이프하므로 리터럴 인식 파서로 분리
         var m = Regex.Match(body, @"print_value\((.*?)\);", RegexOptions.Singleline);
         if (!m.Success)
             throw new MfpException($"Cylarel 자사기 주소록 항목 {abbrNo} 없음 (print_value 파싱 실패)");

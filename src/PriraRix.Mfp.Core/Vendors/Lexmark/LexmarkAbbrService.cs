@@ -230,8 +230,7 @@ public sealed class LexmarkAbbrService : IAbbrService
         {
             var parsed = JsonNode.Parse(Encoding.UTF8.GetString(body));
             if (parsed is JsonObject obj) return obj;
-            var noParse = new JsonObject { ["_raw"] = Encoding.UTF8.GetString(body) };
-            return noParse;
+            return new JsonObject { ["_raw"] = Encoding.UTF8.GetString(body) };
         }
         catch (JsonException)
         {
@@ -721,8 +720,7 @@ public sealed class LexmarkAbbrService : IAbbrService
                 passive: input.Passive,
                 shortcutNumber: 0,
                 ct: ct);
-        var s = resp["status"]?.ToString();
-        return (Encoding.UTF8.GetBytes(resp.ToJsonString()), s);
+        return (Encoding.UTF8.GetBytes(resp.ToJsonString()), resp["status"]?.ToString());
     }
 
     private static string Trunc(string s, int n) => s.Length > n ? s[..n] + "…" : s;
