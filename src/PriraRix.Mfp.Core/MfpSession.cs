@@ -62,7 +62,7 @@ public sealed class MfpSession : IDisposable
         // Auto-detect vendor. Throws if no vendor matches.
         VendorProbe.ProbeResult detected = await VendorProbe.DetectDetailedAsync(host, scheme, timeout, ct);
         Vendor vendor = detected.Vendor;
-        string scheme2 = detected.Scheme;
+        string detectedScheme = detected.Scheme;
 
         // Fast-fail when the probe got no HTTP response at all — the host is
         // unreachable on the network layer.
@@ -78,11 +78,11 @@ public sealed class MfpSession : IDisposable
         switch (vendor)
         {
             case Vendor.KonicaMinolta:
-                return await OpenKmAsync(stripped, scheme2, timeout, ct);
+                return await OpenKmAsync(stripped, detectedScheme, timeout, ct);
             case Vendor.Lexmark:
-                return await OpenLexmarkAsync(stripped, scheme2, timeout, ct);
+                return await OpenLexmarkAsync(stripped, detectedScheme, timeout, ct);
             case Vendor.Cylarel:
-                return await OpenCylarelAsync(stripped, scheme2, cylarelPassword, timeout, ct);
+                return await OpenCylarelAsync(stripped, detectedScheme, cylarelPassword, timeout, ct);
             default:
                 throw new MfpException(
                     $"could not identify vendor at '{host}'; the host did not respond " +

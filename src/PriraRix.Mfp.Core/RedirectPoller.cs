@@ -43,12 +43,12 @@ public static class RedirectPoller
             if (string.IsNullOrEmpty(redirect))
             {
                 // Device may also signal a path under <Redirect>
-                string redirect2 = (doc.Descendants("Redirect").FirstOrDefault()?.Value ?? "").Trim();
-                if (!string.IsNullOrEmpty(redirect2)
-                    && redirect2 != "progress"
-                    && redirect2 != "waitmsg")
+                string plainRedirect = (doc.Descendants("Redirect").FirstOrDefault()?.Value ?? "").Trim();
+                if (!string.IsNullOrEmpty(plainRedirect)
+                    && plainRedirect != "progress"
+                    && plainRedirect != "waitmsg")
                 {
-                    return (body, redirect2);
+                    return (body, plainRedirect);
                 }
                 return (body, null);
             }

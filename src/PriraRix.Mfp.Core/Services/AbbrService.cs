@@ -223,8 +223,8 @@ public sealed partial class AbbrService : IAbbrService
         if (inp.WellUse) fields["C_WEL"] = "on";
         if (!create) fields["T_NUM"] = abbrNo!.Value.ToString();
 
-        var r0 = await _client.PostFormAsync(WritePath, fields, ct);
-        return await RedirectPoller.DriveAsync(_client, r0, 80, 150, ct);
+        var firstBody = await _client.PostFormAsync(WritePath, fields, ct);
+        return await RedirectPoller.DriveAsync(_client, firstBody, 80, 150, ct);
     }
 
     public Task<(byte[] ResponseBytes, string ResponseText)> CreateWebDavAsync(WebDavInput input, CancellationToken ct = default) =>
@@ -266,8 +266,8 @@ public sealed partial class AbbrService : IAbbrService
         if (inp.WellUse) fields["C_WEL"] = "on";
         if (!create) fields["T_NUM"] = abbrNo!.Value.ToString();
 
-        var r0 = await _client.PostFormAsync(WritePath, fields, ct);
-        return await RedirectPoller.DriveAsync(_client, r0, 80, 150, ct);
+        var firstBody = await _client.PostFormAsync(WritePath, fields, ct);
+        return await RedirectPoller.DriveAsync(_client, firstBody, 80, 150, ct);
     }
 
     /// <summary>주소록 항목 삭제 (psl_c_abr_del).</summary>
@@ -283,8 +283,8 @@ public sealed partial class AbbrService : IAbbrService
             ["C_ABR_H_AKI"] = addressKind,
             ["C_ABR_H_FAV"] = favorite,
         };
-        var r0 = await _client.PostFormAsync(WritePath, fields, ct);
-        return await RedirectPoller.DriveAsync(_client, r0, 80, 150, ct);
+        var firstBody = await _client.PostFormAsync(WritePath, fields, ct);
+        return await RedirectPoller.DriveAsync(_client, firstBody, 80, 150, ct);
     }
 
     // Convenience overloads

@@ -102,8 +102,8 @@ public sealed class CylarelAbbrService : IAbbrService
         var m = Regex.Match(body, @"print_value\((.*?)\);", RegexOptions.Singleline);
         if (!m.Success)
             throw new MfpException($"Cylarel 자사기 주소록 항목 {abbrNo} 없음 (print_value 파싱 실패)");
-        var a = ParsePrintValueArgs(m.Groups[1].Value);
-        string Col(int i) => i < a.Count ? a[i] : "";
+        var args = ParsePrintValueArgs(m.Groups[1].Value);
+        string Col(int i) => i < args.Count ? args[i] : "";
 
         string regName = Col(0);
         string smbServer = Col(17);
@@ -112,34 +112,34 @@ public sealed class CylarelAbbrService : IAbbrService
 
         FtpDestination? ftp = null;
         WebDavDestination? webdav = null;
-        string procType, proc = "";
+        string sendMode, address = "";
         if (!string.IsNullOrEmpty(webdavServer))
         {
             var (host, ssl) = SplitScheme(webdavServer);
             webdav = new WebDavDestination(host, ParsePort(Col(29), ssl ? 443 : 80), Col(30),
                 Col(28), ssl, false, !string.IsNullOrEmpty(Col(31)));
-            procType = "WebDav";
+            sendMode = "WebDav";
         }
         else if (!string.IsNullOrEmpty(ftpServer))
         {
             var (host, _) = SplitScheme(ftpServer);
             ftp = new FtpDestination(host, ParsePort(Col(24), 21), Col(25), Col(23), false,
                 Col(32) == "1", false, !string.IsNullOrEmpty(Col(26)));
-            procType = "Ftp";
+            sendMode = "Ftp";
         }
         else if (!string.IsNullOrEmpty(smbServer))
         {
-            procType = "Smb"; proc = @"\\" + smbServer + @"\" + Col(19);
+            sendMode = "Smb"; address = @"\\" + smbServer + @"\" + Col(19);
         }
         else
         {
-            procType = "";
+            sendMode = "";
         }
 
         return new AbbrEntry(
-            AbbrNo: abbrNo, Name: regName, TypeRaw: "Public", ProcType: procType,
-            Ftp: ftp, WebDav: webdav, Address: proc,
-            FctProcRaw: "Other", FctIsOfficial: false, FctOfficialEmail: "", EditTypeRaw: "Other");
+            AbbrNo: abbrNo, Name: regName, AddressKind: "Public", SendMode: sendMode,
+            Ftp: ftp, WebDav: webdav, Address: address,
+            SearchKey: "Other", WellUse: false, Furigana: "", Language: "Other");
     }
 
     /// <summary>'https://host' 또는 'http://host' → (host, ssl).</summary>
@@ -221,9 +221,9 @@ public sealed class CylarelAbbrService : IAbbrService
             else { type = ""; repr = ""; }
 
             entries.Add(new AbbrEntry(
-                AbbrNo: no, Name: At(names, i), TypeRaw: "Public", ProcType: type,
+                AbbrNo: no, Name: At(names, i), AddressKind: "Public", SendMode: type,
                 Ftp: null, WebDav: null, Address: repr,
-                FctProcRaw: "Other", FctIsOfficial: false, FctOfficialEmail: "", EditTypeRaw: "Other"));
+                SearchKey: "Other", WellUse: false, Furigana: "", Language: "Other"));
         }
 
         return (total, entries);

@@ -74,9 +74,9 @@ public sealed class CylarelClient : IDisposable
             "/eng/main_frame.html", ct);
         var m = Regex.Match(body, @"print_value\((.*?)\);", RegexOptions.Singleline);
         if (!m.Success) throw new MfpException("자사기 system_info 응답에 print_value 가 없습니다.");
-        var a = Regex.Matches(m.Groups[1].Value, @"'((?:[^'\\]|\\.)*)'")
+        var args = Regex.Matches(m.Groups[1].Value, @"'((?:[^'\\]|\\.)*)'")
             .Select(x => Regex.Replace(x.Groups[1].Value, @"\\(.)", "$1")).ToList();
-        string Col(int i) => i < a.Count ? a[i] : "";
+        string Col(int i) => i < args.Count ? args[i] : "";
         return new AuthInfo(Col(0), Col(1), Col(2), Col(3), Col(4) == "1", Col(5), Col(6));
     }
 

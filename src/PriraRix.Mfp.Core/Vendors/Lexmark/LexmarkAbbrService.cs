@@ -97,14 +97,14 @@ public sealed class LexmarkAbbrService : IAbbrService
             AbbrNo: abbrNo,
             Name: name,
             AddressKind: "Public",
-            FtpRegisterNo: "LexmarkShortcut",
+            SendMode: "LexmarkShortcut",
             Ftp: null,
             WebDav: null,
             Destination: destination,
-            IndexWord: "Other",
-            IsServerAuth: false,
-            Favorite: "",
-            AddressBookAttribute: "Other",
+            SearchKey: "Other",
+            WellUse: false,
+            Furigana: "",
+            Language: "Other",
             VendorGuid: wfguid);
     }
 
