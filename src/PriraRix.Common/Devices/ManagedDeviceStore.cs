@@ -98,29 +98,29 @@ public static class ManagedDeviceStore
         return applied;
     }
 
-    private static void Apply(DeviceIntent it)
+    private static void Apply(DeviceIntent intent)
     {
-        var d = FindOrCreate(it);
-        if (!string.IsNullOrWhiteSpace(it.Serial)) d.Identity.Serial = it.Serial;
-        if (!string.IsNullOrWhiteSpace(it.Model)) d.Identity.Model = it.Model;
-        if (!string.IsNullOrWhiteSpace(it.Manufacturer)) d.Identity.Manufacturer = it.Manufacturer;
-        if (!string.IsNullOrWhiteSpace(it.Mac)) d.Identity.Mac = it.Mac;
-        if (!string.IsNullOrWhiteSpace(it.MfpIp)) { d.Mfp.LastIp = it.MfpIp; d.Mfp.LastSeenUtc = NowUtc(); }
+        var d = FindOrCreate(intent);
+        if (!string.IsNullOrWhiteSpace(intent.Serial)) d.Identity.Serial = intent.Serial;
+        if (!string.IsNullOrWhiteSpace(intent.Model)) d.Identity.Model = intent.Model;
+        if (!string.IsNullOrWhiteSpace(intent.Manufacturer)) d.Identity.Manufacturer = intent.Manufacturer;
+        if (!string.IsNullOrWhiteSpace(intent.Mac)) d.Identity.Mac = intent.Mac;
+        if (!string.IsNullOrWhiteSpace(intent.MfpIp)) { d.Mfp.LastIp = intent.MfpIp; d.Mfp.LastSeenUtc = NowUtc(); }
 
-        switch (it.Action)
+        switch (intent.Action)
         {
             case IntentAction.PrintInstalled:
                 d.Print.State = CapabilityState.Managed;
                 d.Print.ManagedByUs = true;
-                d.Print.Queues = (it.Queues ?? new()).Where(q => !string.IsNullOrWhiteSpace(q)).Select(q => new PrintQueue { Name = q, CreatedByUs = true }).ToList();
+                d.Print.Queues = (intent.Queues ?? new()).Where(q => !string.IsNullOrWhiteSpace(q)).Select(q => new PrintQueue { Name = q, CreatedByUs = true }).ToList();
                 d.Print.UpdatedAtUtc = NowUtc();
                 break;
             case IntentAction.ScanRegistered:
                 d.Scan.State = CapabilityState.Managed;
                 d.Scan.ManagedByUs = true;
-                d.Scan.Target = it.ScanTarget;
-                d.Scan.RegisteredLaptopIp = it.RegisteredLaptopIp;
-                d.Scan.CylarelAdminPasswordProtected = it.CylarelAdminPasswordProtected;
+                d.Scan.Target = intent.ScanTarget;
+                d.Scan.RegisteredLaptopIp = intent.RegisteredLaptopIp;
+                d.Scan.CylarelAdminPasswordProtected = intent.CylarelAdminPasswordProtected;
                 d.Scan.UpdatedAtUtc = NowUtc();
                 break;
             case IntentAction.PrintRemoved:
@@ -140,40 +140,40 @@ public static class ManagedDeviceStore
         Save(d);
     }
 
-    private static ManagedDevice FindOrCreate(DeviceIntent it)
+    private static ManagedDevice FindOrCreate(DeviceIntent intent)
     {
         var list = LoadAll();
-        if (!string.IsNullOrWhiteSpace(it.Serial))
+        if (!string.IsNullOrWhiteSpace(intent.Serial))
         {
-            var bySerial = list.FirstOrDefault(d => d.Identity.Serial == it.Serial);
+            var bySerial = list.FirstOrDefault(d => d.Identity.Serial == intent.Serial);
             if (bySerial != null) return bySerial;
             // The same MFP may have first been seen without EEPROM serial during provisioning.
             // Merge that image-neutral record into its serial identity instead of forking drift watches.
             var byIp = list.FirstOrDefault(d => string.IsNullOrEmpty(d.Identity.Serial)
-                && !string.IsNullOrEmpty(it.MfpIp) && d.Mfp.LastIp == it.MfpIp);
+                && !string.IsNullOrEmpty(intent.MfpIp) && d.Mfp.LastIp == intent.MfpIp);
             if (byIp != null)
             {
                 var oldId = byIp.DeviceId;
-                byIp.Identity.Serial = it.Serial;
-                byIp.DeviceId = it.Serial;
+                byIp.Identity.Serial = intent.Serial;
+                byIp.DeviceId = intent.Serial;
                 Save(byIp);
                 if (!IdEquals(oldId, byIp.DeviceId)) DeleteFile(oldId);
                 return byIp;
             }
-            return NewDevice(it, it.Serial);
+            return NewDevice(intent, intent.Serial);
         }
         var match = list.FirstOrDefault(d => string.IsNullOrEmpty(d.Identity.Serial)
-            && !string.IsNullOrEmpty(it.MfpIp) && d.Mfp.LastIp == it.MfpIp);
+            && !string.IsNullOrEmpty(intent.MfpIp) && d.Mfp.LastIp == intent.MfpIp);
         if (match != null) return match;
-        var idSuffix = it.MfpIp ?? it.Model ?? Guid.NewGuid().ToString("N")[..8];
-        return NewDevice(it, "prov-" + idSuffix);
+        var idSuffix = intent.MfpIp ?? intent.Model ?? Guid.NewGuid().ToString("N")[..8];
+        return NewDevice(intent, "prov-" + idSuffix);
     }
 
-    private static ManagedDevice NewDevice(DeviceIntent it, string id) => new()
+    private static ManagedDevice NewDevice(DeviceIntent intent, string id) => new()
     {
         DeviceId = id,
-        Identity = { Serial = it.Serial, Model = it.Model, Manufacturer = it.Manufacturer, Mac = it.Mac },
-        Mfp = { LastIp = it.MfpIp, LastSeenUtc = NowUtc() },
+        Identity = { Serial = intent.Serial, Model = intent.Model, Manufacturer = intent.Manufacturer, Mac = intent.Mac },
+        Mfp = { LastIp = intent.MfpIp, LastSeenUtc = NowUtc() },
         CreatedAtUtc = NowUtc()
     };
 

@@ -13,27 +13,27 @@ public readonly record struct DriftResult(DriftDecision Decision, string? Pendin
 
 public static class ScanDriftEvaluator
 {
-    public static DriftResult Evaluate(DriftInput i)
+    public static DriftResult Evaluate(DriftInput input)
     {
-        if (!string.IsNullOrWhiteSpace(i.CandidateIp)
-            && string.Equals(i.RegisteredIp, i.CandidateIp, StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrWhiteSpace(input.CandidateIp)
+            && string.Equals(input.RegisteredIp, input.CandidateIp, StringComparison.OrdinalIgnoreCase))
             return new DriftResult(DriftDecision.InSync, null, null);
-        if (string.IsNullOrWhiteSpace(i.CandidateIp))
-            return new DriftResult(DriftDecision.NoNetwork, i.PendingForIp, i.PendingSince);
+        if (string.IsNullOrWhiteSpace(input.CandidateIp))
+            return new DriftResult(DriftDecision.NoNetwork, input.PendingForIp, input.PendingSince);
 
         // Pending tracking: a fresh case for a new candidate IP starts the settle clock at Now;
         // repeat ticks for the same IP carry the existing clock across runs.
-        var pendingFor = i.PendingForIp;
-        var pendingSince = i.PendingSince;
-        if (!string.Equals(pendingFor, i.CandidateIp, StringComparison.OrdinalIgnoreCase) || pendingSince is null)
+        var pendingFor = input.PendingForIp;
+        var pendingSince = input.PendingSince;
+        if (!string.Equals(pendingFor, input.CandidateIp, StringComparison.OrdinalIgnoreCase) || pendingSince is null)
         {
-            pendingFor = i.CandidateIp;
-            pendingSince = i.Now;
+            pendingFor = input.CandidateIp;
+            pendingSince = input.Now;
         }
 
-        if (!i.MfpReachable)
+        if (!input.MfpReachable)
             return new DriftResult(DriftDecision.Pending, pendingFor, pendingSince);
-        if (i.Now - pendingSince.Value >= i.Settle)
+        if (input.Now - pendingSince.Value >= input.Settle)
             return new DriftResult(DriftDecision.ReadyToUpdate, pendingFor, pendingSince);
         return new DriftResult(DriftDecision.Pending, pendingFor, pendingSince);
     }

@@ -6,23 +6,22 @@ namespace PriraRix.Common.Http;
 
 /// <summary>
 /// Builds the HTTP User-Agent the PriraRix desktop client sends to
-/// the admin server: "PriraRix/{li-version} ({os}; {arch})".
+/// the admin server: "PriraRix/{version} ({os}; {arch})".
 /// </summary>
 public static class CylarelUserAgent
 {
     private static string Build()
     {
         var asm = Assembly.GetEntryAssembly() ?? typeof(CylarelUserAgent).Assembly;
-        var informational = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
+        var version = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                                 ?.InformationalVersion
             ?? asm.GetName().Version?.ToString()
             ?? "0.0.0";
 
         // Drop build metadata after '+' and keep the token free of spaces.
-        var li = informational;
-        int plus = li.IndexOf('+');
-        if (plus >= 0) li = li[..plus];
-        li = li.Replace(' ', '_');
+        int plus = version.IndexOf('+');
+        if (plus >= 0) version = version[..plus];
+        version = version.Replace(' ', '_');
 
         string os = OperatingSystem.IsWindows() ? "WINDOWS"
                   : OperatingSystem.IsMacOS() ? "MACOS"
@@ -31,7 +30,7 @@ public static class CylarelUserAgent
             ? "arm64"
             : "x64";
 
-        return $"PriraRix/{li} ({os}; {arch})";
+        return $"PriraRix/{version} ({os}; {arch})";
     }
 
     /// <summary>The User-Agent value built for this process.</summary>
