@@ -1,6 +1,3 @@
-using System.Text.Json.Serialization;
-using System.Collections.Generic;
-
 namespace PriraRix.Common.Devices;
 
 /// <summary>
