@@ -15,11 +15,11 @@ public sealed class DeviceIntent
     public string? Manufacturer { get; set; }
     public string? Mac { get; set; }
     public string? MfpIp { get; set; }                    // from connectivity probe (optional column)
-    public IntentAction Action { get; set; }              // PrintOnly | PrintAndScan
-    public List<string>? Queues { get; set; }             // queue names the wizard saw / will ensure (PrintAndScan)
-    public ScanTarget? ScanTarget { get; set; }           // PrintAndScan only
-    public string? RegisteredLaptopIp { get; set; }       // PrintAndScan: laptop LAN IP at wizard time
-    public string? CylarelAdminPasswordProtected { get; set; } // PrintAndScan: protected admin password for later login / uninstall
+    public IntentAction Action { get; set; }              // PrintInstalled | ScanRegistered | PrintRemoved | ScanRemoved
+    public List<string>? Queues { get; set; }             // queue names the wizard saw / will ensure (PrintInstalled)
+    public ScanTarget? ScanTarget { get; set; }           // ScanRegistered only
+    public string? RegisteredLaptopIp { get; set; }       // ScanRegistered: laptop LAN IP at wizard time
+    public string? CylarelAdminPasswordProtected { get; set; } // ScanRegistered: protected admin password for later login / uninstall
     public string? AtUtc { get; set; }
 }
 

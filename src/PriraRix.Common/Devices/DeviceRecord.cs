@@ -1,8 +1,8 @@
 namespace PriraRix.Common.Devices;
 
 /// <summary>
-/// Per-device dynamic state. Persisted as devices/&lt;DeviceId&gt;/record.json.
-/// Newer fields have defaults so old record.json files still deserialize.
+/// Per-device dynamic state. Persisted as managed/&lt;DeviceId&gt;.json under ~/.prirarix.
+/// Newer fields have defaults so old record files still deserialize.
 /// </summary>
 public sealed class ManagedDevice
 {
@@ -74,15 +74,15 @@ public sealed class ScanCapability
 public sealed class ScanTarget
 {
     public ScanTargetKind Kind { get; set; }
-    /// <summary>SMTP host, FTP host, or numeric IPv4.</summary>
+    /// <summary>Scan server host (this PC): numeric IPv4 or host name.</summary>
     public string Value { get; set; } = "";
     /// <summary>
     /// Entry name of the registration in the device's address book, used for
-    /// lookup/delete. Distinct from <see cref="Value" /> (the SMTP/FTP server
+    /// lookup/delete. Distinct from <see cref="Value" /> (the scan server
     /// host). Null on records written before this field existed.
     /// </summary>
     public string? EntryName { get; set; }
-    /// <summary>"SMTP", "FTP", or null when not applicable.</summary>
+    /// <summary>"webdav", "sftp", or null when not applicable.</summary>
     public string? Proto { get; set; }
     /// <summary>Destination port.</summary>
     public int Port { get; set; }

@@ -148,7 +148,7 @@ public static class ManagedDeviceStore
             var bySerial = list.FirstOrDefault(d => d.Identity.Serial == intent.Serial);
             if (bySerial != null) return bySerial;
             // The same MFP may have first been seen without EEPROM serial during provisioning.
-            // Merge that image-neutral record into its serial identity instead of forking drift watches.
+            // Merge that serial-less record into its serial identity instead of forking drift watches.
             var byIp = list.FirstOrDefault(d => string.IsNullOrEmpty(d.Identity.Serial)
                 && !string.IsNullOrEmpty(intent.MfpIp) && d.Mfp.LastIp == intent.MfpIp);
             if (byIp != null)
