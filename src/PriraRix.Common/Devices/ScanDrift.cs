@@ -4,7 +4,7 @@ namespace PriraRix.Common.Devices;
 // unit-testable without a stub UI window, stub MFP, or stub registry: caller feeds the current
 // candidate IP (null when the laptop has no usable network), MFP reachability, and the IP that is
 // already pending and when it first went pending (to carry the settle clock across runs); the
-// caller performs any rewrite, grace state, or StaleNotified write the returned decision calls for.
+// caller performs any rewrite, grace state, or stale mark the returned decision calls for.
 // This class must stay dependency-free (no MFP, UI, or registry calls).
 public readonly record struct DriftInput(string RegisteredIp, string? CandidateIp, bool MfpReachable,
     string? PendingForIp, DateTimeOffset? PendingSince, DateTimeOffset Now, TimeSpan Settle);

@@ -9,7 +9,7 @@ namespace PriraRix.Common.Printing;
 /// (PRINTER_ENUM_NETWORKONLY is documented by MSDN as valid only at Level=4
 /// and would return ERROR_INVALID_LEVEL here, so it is omitted).
 ///
-/// Caching: 1 s window. Wizard step transitions call ListAsync + FindAsync
+/// Caching: 1 s window. Wizard step transitions call ListAsync + FindByIpAsync
 /// + (post-install) ListAsync in quick succession; caching avoids triple
 /// charging the syscall. 1 s is short enough that install-then-verify still
 /// sees the new queue.
