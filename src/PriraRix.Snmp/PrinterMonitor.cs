@@ -113,10 +113,10 @@ public sealed class PrinterMonitor
         var snmp = new SnmpClient(ip, Port);
         try
         {
-            var descr = await snmp.GetAsync(SnmpDiscovery.SysNameOid, ct).ConfigureAwait(false);
+            var descr = await snmp.GetAsync(SnmpDiscovery.HrDeviceDescrOid, ct).ConfigureAwait(false);
             var model = SysNameNormalizer.Normalize(descr?.Value.AsString());
             if (model.Length == 0)
-                throw new SnmpProtocolException($"{ip}: no answer to hrDeviceDescr ({SnmpDiscovery.SysNameOid})");
+                throw new SnmpProtocolException($"{ip}: no answer to hrDeviceDescr ({SnmpDiscovery.HrDeviceDescrOid})");
 
             var map = await _oidMaps.GetAsync(model, ct: ct).ConfigureAwait(false);
             var oids = (map.Dimension == 1 ? map.Oid1D : map.Oid2D) ?? map.Oid2D ?? map.Oid1D

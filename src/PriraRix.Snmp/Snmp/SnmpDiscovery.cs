@@ -9,7 +9,7 @@ namespace PriraRix.Snmp.Snmp;
 
 /// <summary>
 /// Asyncronous SNMP broadcast discovery: sends a GetRequest for
-/// <see cref="SysNameOid"/> to a broadcast address on UDP/161 and streams
+/// <see cref="HrDeviceDescrOid"/> to a broadcast address on UDP/161 and streams
 /// responses via IAsyncEnumerable as they arrive.
 /// </summary>
 public sealed class SnmpDiscovery
@@ -18,7 +18,7 @@ public sealed class SnmpDiscovery
     /// passed to <see cref="DiscoverAsync"/> is used (default 255.255.255.255).</summary>
     public IReadOnlyList<IPAddress>? BroadcastAddresses { get; init; }
 
-    public const string SysNameOid = "1.3.6.1.2.1.25.3.2.1.3.1";
+    public const string HrDeviceDescrOid = "1.3.6.1.2.1.25.3.2.1.3.1";
 
     public SnmpVersion Version { get; init; }
     public string Community { get; init; } = "public";
@@ -54,7 +54,7 @@ public sealed class SnmpDiscovery
 
         var req = new GetRequestMessage(
             Messenger.NextRequestId, ver, comm,
-            new List<Variable> { new(new ObjectIdentifier(SysNameOid)) });
+            new List<Variable> { new(new ObjectIdentifier(HrDeviceDescrOid)) });
         var payload = req.ToBytes();
 
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
@@ -142,9 +142,9 @@ public sealed class SnmpDiscovery
                         OnDebug($"resp {recv.RemoteEndPoint.Address}: {v.Id} = '{v.Data}' [{v.Data?.GetType().Name}]");
                 }
 
-                var wanted = pdu.Variables.FirstOrDefault(v => v.Id.ToString() == SysNameOid);
+                var wanted = pdu.Variables.FirstOrDefault(v => v.Id.ToString() == HrDeviceDescrOid);
                 if (wanted == null && OnDebug != null)
-                    OnDebug($"resp {recv.RemoteEndPoint.Address}: ⚠️ 요청 OID ({SysNameOid}) 가 응답에 없음 — 첫 VarBind fallback");
+                    OnDebug($"resp {recv.RemoteEndPoint.Address}: ⚠️ 요청 OID ({HrDeviceDescrOid}) 가 응답에 없음 — 첫 VarBind fallback");
                 wanted ??= pdu.Variables.FirstOrDefault();
                 sysName = wanted?.Data?.ToString() ?? "";
             }

@@ -13,7 +13,7 @@ namespace PriraRix.Tests.Snmp;
 // All traffic stays on 127.0.0.1: the stand-in printer's SNMP agent runs in-process on a free port.
 public sealed class SnmpTests : IDisposable
 {
-    private const string Descr = SnmpDiscovery.SysNameOid;
+    private const string Descr = SnmpDiscovery.HrDeviceDescrOid;
     private static readonly string Repo = FindRepo();
     private readonly CancellationTokenSource _cts = new();
     private readonly List<SnmpAgent> _agents = new();
