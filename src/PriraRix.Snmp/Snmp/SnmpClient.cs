@@ -44,7 +44,7 @@ public sealed class SnmpClient : IDisposable
         Retries = Math.Max(0, retries);
 
         _endpoint = new IPEndPoint(IPAddress.Parse(targetIp), port);
-        _version = (int)version == 0 ? VersionCode.V1 : VersionCode.V2;
+        _version = version == SnmpVersion.V1 ? VersionCode.V1 : VersionCode.V2;
         _community = new OctetString(community);
     }
 
@@ -137,11 +137,11 @@ public sealed class SnmpClient : IDisposable
             {
                 return null; // Retries exhausted
             }
-            catch (global::Lextm.SharpSnmpLib.Messaging.TimeoutException) when (attempt < Retries)
+            catch (Lextm.SharpSnmpLib.Messaging.TimeoutException) when (attempt < Retries)
             {
                 // retry
             }
-            catch (global::Lextm.SharpSnmpLib.Messaging.TimeoutException)
+            catch (Lextm.SharpSnmpLib.Messaging.TimeoutException)
             {
                 return null; // Retries exhausted
             }
@@ -149,7 +149,7 @@ public sealed class SnmpClient : IDisposable
             {
                 throw new SnmpProtocolException($"SNMP network error to {TargetIp}:{Port}: {ex.Message}", ex);
             }
-            catch (global::Lextm.SharpSnmpLib.OperationException ex)
+            catch (OperationException ex)
             {
                 throw new SnmpProtocolException($"SNMP operation failed to {TargetIp}:{Port}: {ex.Message}", ex);
             }

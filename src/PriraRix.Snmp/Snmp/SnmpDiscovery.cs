@@ -8,7 +8,7 @@ using Lextm.SharpSnmpLib.Security;
 namespace PriraRix.Snmp.Snmp;
 
 /// <summary>
-/// Asyncronous SNMP broadcast discovery: sends a GetRequest for
+/// Asynchronous SNMP broadcast discovery: sends a GetRequest for
 /// <see cref="HrDeviceDescrOid"/> to a broadcast address on UDP/161 and streams
 /// responses via IAsyncEnumerable as they arrive.
 /// </summary>
