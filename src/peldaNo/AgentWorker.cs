@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using PriraRix.Client.Agent.Internal;
 using PriraRix.Client.Agent.Telemetry;
+using PriraRix.Client.Agent.Ui;
 using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.Hosting;
@@ -43,15 +44,15 @@ namespace PriraRix.Client.Agent
             _ = Task.Run(() => ProbePermissions(triggerPrompts: false), stoppingToken);
 
             // UI → 리스너 재기동 훅(설정 저장 후 새 폴더/포트 즉시 반영)
-            Client.Agent.Ui.AgentRuntimeStatus.RestartServers = RestartServersAsync;
+            AgentRuntimeStatus.RestartServers = RestartServersAsync;
             // 리스너 수동 일시중지/재개(트레이·설정창 버튼)
-            Client.Agent.Ui.AgentRuntimeStatus.PauseServers = StopServersAsync;
-            Client.Agent.Ui.AgentRuntimeStatus.ResumeServers = StartServersAsync;
+            AgentRuntimeStatus.PauseServers = StopServersAsync;
+            AgentRuntimeStatus.ResumeServers = StartServersAsync;
             // 보안 설정 창 "권한 다시 확인하기" 버튼 → 권한 현황 재확인
-            Client.Agent.Ui.AgentRuntimeStatus.RecheckPermissions = () => ProbePermissions(triggerPrompts: false);
+            AgentRuntimeStatus.RecheckPermissions = () => ProbePermissions(triggerPrompts: false);
 
             // 비활성 세션이면 리스너를 시작하지 않는다(다른 사용자가 사용 중→서버 보류).
-            if (Client.Agent.Ui.AgentRuntimeStatus.ShouldServe?.Invoke() ?? true)
+            if (AgentRuntimeStatus.ShouldServe?.Invoke() ?? true)
                 await StartServersAsync().ConfigureAwait(false);
             else
                 _logger.LogInformation("비활성 세션 — 다른 사용자가 사용 중이라 서버를 보류합니다(활성화되면 시작).");
@@ -199,11 +200,11 @@ namespace PriraRix.Client.Agent
                 var davOk = await webdavTask;
                 var sftpOk = await sftpTask;
 
-                Client.Agent.Ui.AgentRuntimeStatus.WebDavRunning = davOk;
-                Client.Agent.Ui.AgentRuntimeStatus.WebDavPort = _creds.WebDavSslPort;
-                Client.Agent.Ui.AgentRuntimeStatus.SftpRunning = sftpOk;
-                Client.Agent.Ui.AgentRuntimeStatus.SftpPort = _creds.SftpPort;
-                Client.Agent.Ui.AgentRuntimeStatus.ScanRoot = ScanLocation.CurrentTarget(); // 팝오버의 스캔 저장 위치 표시
+                AgentRuntimeStatus.WebDavRunning = davOk;
+                AgentRuntimeStatus.WebDavPort = _creds.WebDavSslPort;
+                AgentRuntimeStatus.SftpRunning = sftpOk;
+                AgentRuntimeStatus.SftpPort = _creds.SftpPort;
+                AgentRuntimeStatus.ScanRoot = ScanLocation.CurrentTarget(); // 팝오버의 스캔 저장 위치 표시
                 // 둘 다 떠야 "기동 중" — 한쪽이라도 실패하면 다음 트리거(UI 설정 저장 등)가
                 // 실패한 쪽만 다시 기동을 시도한다.
                 _serversRunning = davOk && sftpOk;
@@ -245,8 +246,8 @@ namespace PriraRix.Client.Agent
             {
                 if (_sftp is null && _webdav is null) { _serversRunning = false; return; }
 
-                Client.Agent.Ui.AgentRuntimeStatus.SftpRunning = false;
-                Client.Agent.Ui.AgentRuntimeStatus.WebDavRunning = false;
+                AgentRuntimeStatus.SftpRunning = false;
+                AgentRuntimeStatus.WebDavRunning = false;
 
                 try { _sftp?.Stop(); }
                 catch (Exception ex) { _logger.LogWarning(ex, "SFTP 중지 실패"); }
