@@ -264,7 +264,7 @@ public sealed class ScanConnectivityService : BackgroundService
             }
             return false;
         }
-        catch (PriraRix.Mfp.Core.MfpException ax) when (ax.IsAuthFailure)
+        catch (PriraRix.Mfp.Core.MfpException ex) when (ex.IsAuthFailure)
         {
             _log?.LogInformation("자사기 관리자 로그인 실패(비밀번호 변경 추정) — 재입력 요청: {Device}", dev.DeviceId);
             return await TryUpdateWithPasswordPromptAsync(dev, newIp, ct).ConfigureAwait(false);
@@ -293,7 +293,7 @@ public sealed class ScanConnectivityService : BackgroundService
             _log?.LogInformation("자사기 새 비밀번호로 스캔 IP 변경 성공 + 저장: {Device} → {Ip}", dev.DeviceId, newIp);
             return true;
         }
-        catch (PriraRix.Mfp.Core.MfpException ax) when (ax.IsAuthFailure)
+        catch (PriraRix.Mfp.Core.MfpException ex) when (ex.IsAuthFailure)
         {
             SetSummary(Label(dev) + " 비밀번호가 올바르지 않습니다");
             return false;

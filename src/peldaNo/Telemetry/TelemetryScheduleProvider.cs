@@ -141,8 +141,8 @@ public sealed class TelemetryScheduleProvider : BackgroundService
 
     private static TimeSpan Offset(long seconds, TimeSpan period)
     {
-        var period0 = (long)period.TotalSeconds;
-        return TimeSpan.FromSeconds(((seconds % period0) + period0) % period0);
+        var periodSeconds = (long)period.TotalSeconds;
+        return TimeSpan.FromSeconds(((seconds % periodSeconds) + periodSeconds) % periodSeconds);
     }
 
     private static TimeSpan Clamp(TimeSpan v, TimeSpan min, TimeSpan max) =>

@@ -232,14 +232,14 @@ public sealed class DiagnosticsWindow : Window
         if (_rerun is not null) _rerun.IsEnabled = false;
 
         // ── 서비스 행 ──
-        var (sFtpRow, sftpSet) = RowLive("SFTP");
-        var (dRow, davSet) = RowLive("WebDAV SSL");
+        var (sftpRow, sftpSet) = RowLive("SFTP");
+        var (davRow, davSet) = RowLive("WebDAV SSL");
         _servicesHost.Child = StatusCard("현재 PC 서비스",
-            new StackPanel { Spacing = 8, Children = { sFtpRow, dRow } });
-        var ftpT = DiagnosticsService.CheckSftpAsync();
-        var davT = DiagnosticsService.CheckWebDavAsync();
-        ftpT.ContinueWith(t => sftpSet(t.Result.Ok, t.Result.Detail), TaskScheduler.FromCurrentSynchronizationContext());
-        davT.ContinueWith(t => davSet(t.Result.Ok, t.Result.Detail), TaskScheduler.FromCurrentSynchronizationContext());
+            new StackPanel { Spacing = 8, Children = { sftpRow, davRow } });
+        var sftpTask = DiagnosticsService.CheckSftpAsync();
+        var davTask = DiagnosticsService.CheckWebDavAsync();
+        sftpTask.ContinueWith(t => sftpSet(t.Result.Ok, t.Result.Detail), TaskScheduler.FromCurrentSynchronizationContext());
+        davTask.ContinueWith(t => davSet(t.Result.Ok, t.Result.Detail), TaskScheduler.FromCurrentSynchronizationContext());
 
         // ── 복합기 스크롤 영역 ──
         var printerList = new StackPanel { Spacing = 0 };

@@ -94,26 +94,26 @@ public sealed class PopoverWindow : Window
             HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 0, 8, 0),
         };
-        var stackChildren = new StackPanel
+        var diagCards = new StackPanel
         {
             Spacing = 8,
             Margin = new Thickness(0, 44, 0, 0),
         };
-        stackChildren.Children.Add(DiagCard(
+        diagCards.Children.Add(DiagCard(
             ScanIcon(),
             "스캔 연결 상태 확인",
             _scanAttentionHost,
             OpenScanConnections));
-        stackChildren.Children.Add(DiagCard(WarnIcon(), "장애 진단", null, OpenDiagnostics));
+        diagCards.Children.Add(DiagCard(WarnIcon(), "장애 진단", null, OpenDiagnostics));
 
         var stack = new Grid
         {
             RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,Auto,Auto,Auto"),
         };
 
-        var spacingHeader = Header();
-        Grid.SetRow(spacingHeader, 0);
-        stack.Children.Add(spacingHeader);
+        var header = Header();
+        Grid.SetRow(header, 0);
+        stack.Children.Add(header);
 
         Grid.SetRow(_updateHost, 1);
         stack.Children.Add(_updateHost);
@@ -122,8 +122,8 @@ public sealed class PopoverWindow : Window
         Grid.SetRow(_scanLocationSection, 2);
         stack.Children.Add(_scanLocationSection);
 
-        Grid.SetRow(stackChildren, 3);
-        stack.Children.Add(stackChildren);
+        Grid.SetRow(diagCards, 3);
+        stack.Children.Add(diagCards);
 
         // Divider → 업데이트 확인 row → 프린터 및 스캔 설치, spaced 24 / 32 / 24.
         var divider = FullDivider();
@@ -524,7 +524,7 @@ public sealed class PopoverWindow : Window
     // trailing control at the right edge.
     Control DiagCard(Control icon, string title, Control? trailing, Action onClick)
     {
-        var title14 = new TextBlock
+        var titleText = new TextBlock
         {
             Text = title,
             FontSize = 16,
@@ -536,9 +536,9 @@ public sealed class PopoverWindow : Window
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
         Grid.SetColumn(icon, 0);
-        Grid.SetColumn(title14, 1);
+        Grid.SetColumn(titleText, 1);
         grid.Children.Add(icon);
-        grid.Children.Add(title14);
+        grid.Children.Add(titleText);
 
         if (trailing is not null)
         {
@@ -1399,10 +1399,10 @@ public sealed class PopoverWindow : Window
 
     static async Task ReregisterSftpDestinationsAsync()
     {
-        var ips = ManagedDeviceStore.ScanIpManaged()
+        var sftpDevices = ManagedDeviceStore.ScanIpManaged()
             .Where(d => string.Equals(d.Scan.Target?.Proto, "sftp", StringComparison.OrdinalIgnoreCase))
             .ToList();
-        foreach (var d in ips)
+        foreach (var d in sftpDevices)
         {
             try
             {
