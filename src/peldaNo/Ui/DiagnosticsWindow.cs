@@ -459,7 +459,7 @@ public sealed class DiagnosticsWindow : Window
         {
             Content = new TextBlock
                 { Text = text, FontSize = 16, FontWeight = FontWeight.Medium,
-                  Foreground = primary ? (IBrush)Brushes.White : Gray7Txt },
+                  Foreground = primary ? Brushes.White : Gray7Txt },
             Height = 35,
             Padding = new Thickness(20, 0),
             CornerRadius = new CornerRadius(4),

@@ -1330,8 +1330,7 @@ public sealed class PopoverWindow : Window
         _suppressHide = true;
         try
         {
-            var picker = StorageProvider;
-            var folders = await picker.OpenFolderPickerAsync(new FolderPickerOpenOptions
+            var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
             {
                 Title = "스캔 저장 위치 선택",
                 AllowMultiple = false,
