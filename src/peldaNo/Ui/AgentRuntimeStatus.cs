@@ -4,8 +4,8 @@ using PriraRix.Common.Update;
 namespace PriraRix.Client.Agent.Ui;
 
 /// <summary>
-/// 데몬(백그라운드)의 실시간 상태를 GUI에 제공. 데몬 프로세스에서 Main이 값을 채우고
-/// GUI와 메모리를 공유하는 --tray 모드에서 팝오버가 읽습니다(--headless / 콘솔 데몬에서는 미설정).
+/// 데몬(백그라운드)의 실시간 상태를 GUI에 제공. 같은 프로세스의 AgentWorker·ScanConnectivityService가 값을 채우고
+/// 트레이 UI(Windows/macOS)의 팝오버와 창이 읽습니다(트레이가 없는 Linux에서는 읽는 쪽이 없음).
 /// </summary>
 public static class AgentRuntimeStatus
 {
@@ -15,15 +15,15 @@ public static class AgentRuntimeStatus
     public static volatile bool WebDavRunning;
     /// <summary>SFTP tcp 포트(SFTP 클라이언트용).</summary>
     public static int SftpPort;
-    /// <summary>WebDAV http 포트.</summary>
+    /// <summary>WebDAV SSL 포트.</summary>
     public static int WebDavPort;
     /// <summary>셋업 등으로 장치에서 받은 설정을 반영하려 서버를 내렸다 올림.</summary>
     public static Func<Task>? RestartServers;
-    /// <summary>이 호스트가 저장소/스캔 서버 역할인지(ServingPolicy.ShouldServe 주입). 모니터는 false.</summary>
+    /// <summary>이 호스트가 지금 스캔 서버를 띄울지(MacSessionMonitor.IsActiveConsoleSession 주입). 비활성 세션은 false.</summary>
     public static Func<bool>? ShouldServe;
-    /// <summary>다른 PC의 소유권 주장(Takeover)으로 이 PC가 저장소에서 비켜날 때 서버 중지.</summary>
+    /// <summary>세션이 비활성이 될 때(macOS 사용자 전환) 서버 중지.</summary>
     public static Func<Task>? PauseServers;
-    /// <summary>다른 PC가 나간 뒤 자동으로 이 PC가 저장소 자리로 돌아와 다시 시작.</summary>
+    /// <summary>세션이 다시 활성이 될 때 서버 재시작.</summary>
     public static Func<Task>? ResumeServers;
 
     /// <summary>새 버전 확인 결과(null=미확인/최신). 트레이 팝오버 하단이 이것으로 업데이트 표시를 만든다.</summary>
@@ -31,15 +31,15 @@ public static class AgentRuntimeStatus
     /// <summary>AvailableUpdate가 바뀌었을 때(데몬의 재체크 결과) GUI에 다시 그리라고 알림; UI가 주입.</summary>
     public static Action? UpdateStateChanged;
 
-    /// <summary>스캔(공용 FTP) 폴더 접근 상태(0=정상, 1=조치 필요).</summary>
+    /// <summary>스캔 연결에 조치가 필요한 복합기 수(0=정상).</summary>
     public static volatile int ScanNeedsAttention;
-    /// <summary>폴더/접근 상태가 바뀌었을 때 GUI에 다시 그리라고 알림(팝오버 Subscribe가 주입).</summary>
+    /// <summary>스캔 연결 상태가 바뀌었을 때 GUI에 다시 그리라고 알림(팝오버 Subscribe가 주입).</summary>
     public static Action? ScanStateChanged;
-    /// <summary>"다시 확인"(팝오버): 폴더 상태를 다시 읽음.</summary>
+    /// <summary>"다시 확인"(스캔 연결 창): 스캔 연결 상태를 바로 다시 판정.</summary>
     public static Action? RequestScanReeval;
-    /// <summary>지정 경로로 스캔 폴더 변경 요청.</summary>
+    /// <summary>지정 장치(DeviceId)의 스캔 주소를 지금 변경 요청.</summary>
     public static Func<string, Task>? RequestScanChangeNow;
-    /// <summary>스캔 폴더 사용 끄기 요청.</summary>
+    /// <summary>지정 장치(DeviceId)의 스캔 연결 끄기 요청.</summary>
     public static Func<string, Task>? RequestScanDisableNow;
     /// <summary>팝오버 열릴 때 권한 상태를 GUI 프로세스에서 직접 다시 확인(데몬 캐시 stale 회피, 빠름).</summary>
     public static Func<AgentPermissionStatus>? RecheckPermissions;
