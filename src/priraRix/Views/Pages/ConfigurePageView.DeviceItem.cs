@@ -26,9 +26,9 @@ namespace PriraRix.Client.DesktopApp.Views.Pages;
 
 public partial class ConfigurePageView : UserControl
 {
-    private partial class XamlClosure_5
+    private partial class ItemTemplates
     {
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static Control BuildDeviceItem(IServiceProvider serviceProvider)
         {
             var root = new StackPanel { Spacing = 0 };
             Grid.SetIsSharedSizeScope(root, true);
@@ -262,8 +262,8 @@ public partial class ConfigurePageView : UserControl
             var extraNames = new ItemsControl { Margin = new Thickness(120, 0, 0, 0) };
             extraNames.Bind(ItemsControl.ItemsSourceProperty, new Binding("ExtraPrinterNames"));
             extraNames.Bind(Visual.IsVisibleProperty, new Binding("HasExtraPrinterNames"));
-            extraNames.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_4(serviceProvider));
-            extraNames.ItemTemplate = new FuncDataTemplate<ExtraQueueName>((item, scope) => (Control)Build_5(serviceProvider));
+            extraNames.ItemsPanel = new FuncTemplate<Panel>(() => BuildExtraNamesPanel(serviceProvider));
+            extraNames.ItemTemplate = new FuncDataTemplate<ExtraQueueName>((item, scope) => BuildExtraNameItem(serviceProvider));
             section.Children.Add(extraNames);
 
             var addButton = new Button { Margin = new Thickness(120, 0, 0, 0) };

@@ -15,16 +15,16 @@ namespace PriraRix.Client.DesktopApp.Views.Pages;
 
 public partial class ConfigurePageView : UserControl
 {
-    private partial class XamlClosure_5
+    private partial class ItemTemplates
     {
-        public static object Build_4(IServiceProvider c)
+        public static Panel BuildExtraNamesPanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
             panel.SetValue(StackPanel.SpacingProperty, 12d, BindingPriority.Template);
             return panel;
         }
 
-        public static object Build_5(IServiceProvider c)
+        public static Control BuildExtraNameItem(IServiceProvider serviceProvider)
         {
             var root = new StackPanel { Spacing = 8 };
 

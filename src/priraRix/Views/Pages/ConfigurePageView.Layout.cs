@@ -244,7 +244,7 @@ public partial class ConfigurePageView : UserControl
         {
             Padding = new Thickness(0, 0, 16, 0),
             ItemsPanel = ItemsStackPanelTemplate,
-            ItemTemplate = new FuncDataTemplate<DeviceRow>((_, _) => (Control)XamlClosure_5.Build_3(App.Services)),
+            ItemTemplate = new FuncDataTemplate<DeviceRow>((_, _) => ItemTemplates.BuildDeviceItem(App.Services)),
         };
         devices.Bind(ItemsControl.ItemsSourceProperty, new Binding("Owner.SelectedDevices"));
         scroller.Content = devices;

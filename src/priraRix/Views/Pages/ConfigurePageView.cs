@@ -4,7 +4,7 @@ using Avalonia.Interactivity;
 
 namespace PriraRix.Client.DesktopApp.Views.Pages
 {
-        public partial class ConfigurePageView : UserControl
+    public partial class ConfigurePageView : UserControl
     {
         public ConfigurePageView()
         {
