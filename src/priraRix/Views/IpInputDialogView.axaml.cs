@@ -1,7 +1,5 @@
 using Avalonia.Controls;
-using Avalonia.Input;
 using Avalonia.Interactivity;
-using PriraRix.Client.DesktopApp.ViewModels;
 
 namespace PriraRix.Client.DesktopApp.Views;
 

@@ -1,6 +1,5 @@
 using System;
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 
 namespace PriraRix.Client.DesktopApp.Views;

@@ -1,6 +1,4 @@
-#pragma warning disable 0105
 using System;
-using System.IO;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
@@ -12,15 +10,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Avalonia.Threading;
-using PriraRix.Client.DesktopApp.Behaviors;
-using PriraRix.Client.DesktopApp.Services;
 using PriraRix.Client.DesktopApp.ViewModels;
-using PriraRix.Client.DesktopApp.ViewModels.Pages;
-using static Avalonia.Controls.Shapes.Rectangle;
-using Microsoft.Extensions.DependencyInjection;
-using PriraRix.Snmp;
-#pragma warning restore 0105
 
 namespace PriraRix.Client.DesktopApp.Views.Pages;
 

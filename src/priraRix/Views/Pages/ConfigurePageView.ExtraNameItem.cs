@@ -5,11 +5,8 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
-using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using PriraRix.Client.DesktopApp.ViewModels.Pages;
 
 namespace PriraRix.Client.DesktopApp.Views.Pages;
 

@@ -1,6 +1,4 @@
 using Avalonia.Controls;
-using PriraRix.Client.DesktopApp.ViewModels.Pages;
-using Avalonia.Interactivity;
 
 namespace PriraRix.Client.DesktopApp.Views.Pages
 {

@@ -1,5 +1,4 @@
 using System;
-using CommunityToolkit.Mvvm.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
@@ -10,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using PriraRix.Client.DesktopApp.ViewModels.Pages;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace PriraRix.Client.DesktopApp.Views.Pages;
