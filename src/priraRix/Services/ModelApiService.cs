@@ -27,12 +27,12 @@ public class ModelApiService
     }
 
     public async Task<System.Collections.Generic.List<ModelSearchItem>>
-        SearchAsync(string q, int limit = 20, CancellationToken ct = default)
+        SearchAsync(string query, int limit = 20, CancellationToken ct = default)
     {
-        if (string.IsNullOrWhiteSpace(q)) return new();
+        if (string.IsNullOrWhiteSpace(query)) return new();
         try
         {
-            var path = $"/api/public/models/search?q={System.Uri.EscapeDataString(q.Trim())}&limit={limit}";
+            var path = $"/api/public/models/search?q={System.Uri.EscapeDataString(query.Trim())}&limit={limit}";
             var resp = await _http.GetFromJsonAsync<StdEnvelope<System.Collections.Generic.List<ModelSearchItem>>>(path, ct).ConfigureAwait(false);
             return resp?.Content ?? new();
         }
@@ -75,8 +75,8 @@ public static class ModelNameResolver
         {
             try
             {
-                var o = await client.GetAsync(candidate, forceRefresh: false, ct);
-                if (o != null) return o;
+                var oidMap = await client.GetAsync(candidate, forceRefresh: false, ct);
+                if (oidMap != null) return oidMap;
             }
             catch { /* try next */ }
         }

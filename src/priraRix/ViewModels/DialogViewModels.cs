@@ -276,9 +276,9 @@ public static class MfpSessionOpener
     private static readonly TimeSpan AttemptTimeout = TimeSpan.FromSeconds(30);
 
     public static async Task<MfpSession> OpenAsync(
-        DeviceRow d, MainWindowViewModel owner, CancellationToken ct)
+        DeviceRow device, MainWindowViewModel owner, CancellationToken ct)
     {
-        var pw = d.CylarelAdminPassword;
+        var password = device.CylarelAdminPassword;
         var wakeTries = 0;
         while (true)
         {
@@ -286,9 +286,9 @@ public static class MfpSessionOpener
             attemptCts.CancelAfter(AttemptTimeout);
             try
             {
-                var session = await MfpSession.OpenAsync(d.Ip, "", null, pw, attemptCts.Token)
+                var session = await MfpSession.OpenAsync(device.Ip, "", null, password, attemptCts.Token)
                     .ConfigureAwait(false);
-                d.CylarelAdminPassword = pw; // remember only a credential the MFP accepted
+                device.CylarelAdminPassword = password; // remember only a credential the MFP accepted
                 return session;
             }
             catch (MfpException ex) when (ex.IsAuthFailure)
@@ -298,7 +298,7 @@ public static class MfpSessionOpener
                     var dialog = new CylarelPasswordDialogViewModel
                     {
                         Owner = owner,
-                        DeviceLabel = d.Model + " · " + d.Ip,
+                        DeviceLabel = device.Model + " · " + device.Ip,
                         IsRetry = true,
                     };
                     owner.ShowModal(dialog);
@@ -309,7 +309,7 @@ public static class MfpSessionOpener
                     throw; // user cancelled
                 }
 
-                pw = entered;
+                password = entered;
                 wakeTries = 0; // new password → fresh wake budget
             }
             catch (Exception ex) when (IsWakeRetryable(ex, ct) && wakeTries < MaxWakeRetries)
@@ -338,12 +338,12 @@ public static class MfpSessionOpener
             return true;
         }
 
-        return ex is MfpException proxyStyle
-            && !proxyStyle.IsAppAccessDenied
-            && !proxyStyle.IsAuthFailure
-            && (proxyStyle.Message.Contains("network error", StringComparison.OrdinalIgnoreCase)
-                || proxyStyle.Message.Contains("HTTP 50", StringComparison.Ordinal)
-                || proxyStyle.Message.Contains("timed out", StringComparison.OrdinalIgnoreCase));
+        return ex is MfpException mfp
+            && !mfp.IsAppAccessDenied
+            && !mfp.IsAuthFailure
+            && (mfp.Message.Contains("network error", StringComparison.OrdinalIgnoreCase)
+                || mfp.Message.Contains("HTTP 50", StringComparison.Ordinal)
+                || mfp.Message.Contains("timed out", StringComparison.OrdinalIgnoreCase));
     }
 
     // 0.6s, 1.2s, 2.4s, 3s

@@ -86,14 +86,14 @@ public partial class IdentifyDeviceDialogViewModel : ViewModelBase
 
         try
         {
-            var g = await _guideService.ResolveAsync("find-printer-ip", Manufacturer, DeviceModelName);
-            if (g?.Steps == null || g.Steps.Count == 0)
+            var guide = await _guideService.ResolveAsync("find-printer-ip", Manufacturer, DeviceModelName);
+            if (guide?.Steps == null || guide.Steps.Count == 0)
             {
                 GuideError = "가이드가 아직 등록되어 있지 않습니다.";
                 return;
             }
 
-            _steps = g.Steps;
+            _steps = guide.Steps;
             CarouselTotal = _steps.Count;
             UpdateCurrent();
         }

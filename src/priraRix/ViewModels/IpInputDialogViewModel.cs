@@ -444,12 +444,12 @@ public partial class IpInputDialogViewModel : ViewModelBase
         await LoadGuideAsync("find-printer-ip", null, selected.ModelName);
     }
 
-    private async Task ConfirmOfflineWithModel(ModelSearchItem m)
+    private async Task ConfirmOfflineWithModel(ModelSearchItem model)
     {
         PriraRix.Snmp.Models.OidMap? oidMap = null;
-        try { oidMap = await ModelNameResolver.ResolveAsync(_oidMapClient, m.ModelName ?? m.DisplayName); }
+        try { oidMap = await ModelNameResolver.ResolveAsync(_oidMapClient, model.ModelName ?? model.DisplayName); }
         catch { }
-        if (!_onConfirm(CheckingIp, m.Label, oidMap, false, m.TypeCode))
+        if (!_onConfirm(CheckingIp, model.Label, oidMap, false, model.TypeCode))
         {
             ErrorMessage = GetRejectMessage?.Invoke() ?? "이미 추가된 IP 입니다.";
             ViewState = IpInputView.Input;

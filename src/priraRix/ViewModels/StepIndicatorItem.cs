@@ -6,9 +6,9 @@ namespace PriraRix.Client.DesktopApp.ViewModels;
 // 왼쪽 사이드바 단계 표시 항목
 public partial class StepIndicatorItem : ViewModelBase
 {
-    public StepIndicatorItem(int n, string title, bool isLast = false)
+    public StepIndicatorItem(int number, string title, bool isLast = false)
     {
-        Number = n;
+        Number = number;
         Title = title;
         IsLast = isLast;
     }

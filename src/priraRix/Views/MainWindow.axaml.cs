@@ -48,27 +48,27 @@ public partial class MainWindow : Window
 
     private void OnScrimPressed(object? sender, PointerPressedEventArgs e)
     {
-        if (DataContext is not MainWindowViewModel window)
+        if (DataContext is not MainWindowViewModel vm)
         {
             return;
         }
 
-        if (window.ModalContent is { AllowScrimDismiss: false })
+        if (vm.ModalContent is { AllowScrimDismiss: false })
         {
             return;
         }
 
-        window.CloseModal();
+        vm.CloseModal();
     }
 
     private void OnZoomOverlayPressed(object? sender, PointerPressedEventArgs e)
     {
-        if (DataContext is not MainWindowViewModel window)
+        if (DataContext is not MainWindowViewModel vm)
         {
             return;
         }
 
         // 배경 클릭으로 확대 이미지 팝업 닫기
-        window.CloseImageZoomCommand.Execute(null);
+        vm.CloseImageZoomCommand.Execute(null);
     }
 }

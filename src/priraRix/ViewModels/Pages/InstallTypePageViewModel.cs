@@ -32,9 +32,9 @@ public class InstallTypePageViewModel : PageViewModelBase
         return base.OnEnterAsync();
     }
 
-    public void Choose(InstallType t)
+    public void Choose(InstallType type)
     {
-        Owner!.InstallType = t;
+        Owner!.InstallType = type;
         RaiseAll();
     }
 

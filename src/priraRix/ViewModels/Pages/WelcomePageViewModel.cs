@@ -105,7 +105,7 @@ namespace PriraRix.Client.DesktopApp.ViewModels.Pages
         [RelayCommand]
         private void OpenUpdateOptional()
         {
-            var r = new UpdateCheckResult(
+            var update = new UpdateCheckResult(
                 "1.0.0",
                 "1.1.0",
                 isMandatory: false,
@@ -114,13 +114,13 @@ namespace PriraRix.Client.DesktopApp.ViewModels.Pages
                 assetSize: 12_000_000,
                 releaseNotes: "- UI 리디자인\n- 설치 안정성 개선",
                 assetName: "priraRix-1.1.0.pkg");
-            Owner.ShowModal(new UpdateDialogViewModel(Owner, r));
+            Owner.ShowModal(new UpdateDialogViewModel(Owner, update));
         }
 
         [RelayCommand]
         private void OpenUpdateMandatory()
         {
-            var r = new UpdateCheckResult(
+            var update = new UpdateCheckResult(
                 "1.0.0",
                 "1.2.0",
                 isMandatory: true,
@@ -129,7 +129,7 @@ namespace PriraRix.Client.DesktopApp.ViewModels.Pages
                 assetSize: 15_000_000,
                 releaseNotes: "필수 보안 업데이트입니다.",
                 assetName: "priraRix-1.2.0.pkg");
-            Owner.ShowModal(new UpdateDialogViewModel(Owner, r));
+            Owner.ShowModal(new UpdateDialogViewModel(Owner, update));
         }
     }
 }
