@@ -353,7 +353,7 @@ public partial class IpInputDialogViewModel : ViewModelBase
     [RelayCommand]
     private void AddGenericOffline()
     {
-        if (!_onConfirm(CheckingIp, null, null, false, "GENERIC"))
+        if (!_onConfirm(CheckingIp, null, null, false, DeviceRow.GenericTypeCode))
         {
             ErrorMessage = GetRejectMessage?.Invoke() ?? "이미 추가된 IP 입니다.";
             ViewState = IpInputView.Input;

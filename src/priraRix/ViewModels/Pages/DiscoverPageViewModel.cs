@@ -212,7 +212,7 @@ public partial class DiscoverPageViewModel : PageViewModelBase
         {
             await Task.WhenAll(
                 RunBroadcastLoopAsync(discovery, oidMapClient, knownIps, collected, enrichTasks, ct),
-                new Func<Task>(async () => { await Task.Delay(6000, ct); }).Invoke()
+                Task.Delay(6000, ct)
             );
         }
         catch (OperationCanceledException) { }

@@ -5,5 +5,5 @@ public record FailedInstallItem(string Ip, string Model, string Phase, string Re
 {
     /// <summary>단계 분류 — "스캔 주소록 등록" → "주소록 등록", 그 외 → "드라이버 설치".</summary>
     public string PhaseLabel =>
-        Phase == "스캔 주소록 등록" ? "주소록 등록" : "드라이버 설치";
+        Phase == InstallPageViewModel.PhaseScan ? "주소록 등록" : "드라이버 설치";
 }
