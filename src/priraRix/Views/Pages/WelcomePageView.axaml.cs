@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace PriraRix.Client.DesktopApp.Views.Pages;
+
+public partial class WelcomePageView : UserControl
+{
+    public WelcomePageView()
+    {
+        InitializeComponent();
+    }
+}
