@@ -235,7 +235,7 @@ public partial class IpInputDialogViewModel : ViewModelBase
             using var snmp = new SnmpClient(ip, port: 161, version: SnmpVersion.V2c, community: "public",
                 timeout: TimeSpan.FromSeconds(2.5), retries: 1);
             using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(7));
-            var vb = await snmp.GetAsync("1.3.6.1.2.1.25.3.2.1.3.1", cts.Token);
+            var vb = await snmp.GetAsync(SnmpDiscovery.HrDeviceDescrOid, cts.Token);
             sysName = vb?.Value?.AsString()?.Trim().TrimEnd('\0');
         }
         catch

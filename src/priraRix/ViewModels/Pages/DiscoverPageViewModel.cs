@@ -493,7 +493,7 @@ public partial class DiscoverPageViewModel : PageViewModelBase
                     using var probeCts = CancellationTokenSource.CreateLinkedTokenSource(cancel);
                     probeCts.CancelAfter(TimeSpan.FromMilliseconds(400));
 
-                    var value = await snmp.GetAsync("1.3.6.1.2.1.25.3.2.1.3.1", probeCts.Token).ConfigureAwait(false);
+                    var value = await snmp.GetAsync(SnmpDiscovery.HrDeviceDescrOid, probeCts.Token).ConfigureAwait(false);
                     sysName = value?.Value?.AsString()?.Trim().TrimEnd('\0');
                 }
                 catch
