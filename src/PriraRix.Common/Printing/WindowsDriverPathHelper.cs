@@ -30,11 +30,7 @@ public static class WindowsDriverPathHelper
         {
             var seg = segments[i];
             if (seg.Length == 0) continue;
-            if (IsAsciiSegment(seg))
-            {
-                segments[i] = seg;
-                continue;
-            }
+            if (IsAsciiSegment(seg)) continue;
             if (!rename.TryGetValue(seg, out var mapped))
             {
                 mapped = $"s{rename.Count}";
