@@ -31,7 +31,7 @@ public sealed partial class AbbrService
         }
         catch (MfpException ex) when (ex.Message.StartsWith(MfpClient.HtmlInsteadOfJson, StringComparison.Ordinal))
         {
-            var (token, all) = await FetchChunkXmlAsync(ct);
+            var (token, all) = await FetchWholeBookXmlAsync(ct);
             return (token, all.Skip(start - 1).Take(length).ToList());
         }
         return (root["MFP"]?["Token"]?.ToString() ?? "", ParseEntries(root["MFP"]?["AbbrList"]?["Abbr"]));

@@ -65,7 +65,7 @@ public sealed partial class AbbrService : IAbbrService
     /// identically.
     /// Present-and-empty book = <c>&lt;AbbrList/&gt;</c> (no children) → [].
     /// </summary>
-    private async Task<(string Token, List<AbbrEntry> Entries)> FetchChunkXmlAsync(CancellationToken ct)
+    private async Task<(string Token, List<AbbrEntry> Entries)> FetchWholeBookXmlAsync(CancellationToken ct)
     {
         var raw = await _client.RequestAsync("/wcd/abbr.xml", referer: "/wcd/index.html", ct);
         XDocument doc;
