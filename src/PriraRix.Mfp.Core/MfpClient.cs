@@ -103,7 +103,7 @@ public sealed class MfpClient : IDisposable
             try
             {
                 using HttpResponseMessage probe = await _http.GetAsync("/wcd/index.html", ct);
-                if (probe.StatusCode == System.Net.HttpStatusCode.InternalServerError)
+                if (probe.StatusCode == HttpStatusCode.InternalServerError)
                 {
                     lastError = new MfpException("HTTP 500 GET /wcd/index.html");
                     continue;

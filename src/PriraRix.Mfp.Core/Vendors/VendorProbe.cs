@@ -22,8 +22,7 @@ namespace PriraRix.Mfp.Core.Vendors;
 public static class VendorProbe
 {
     /// <summary>기본 UA.</summary>
-    public const string DefaultUserAgent =
-        "Mozilla/5.0 (Macintosh; Intel Mac OS X 10_15_7) AppleWebKit/537.36";
+    public const string DefaultUserAgent = MfpClient.DefaultUserAgent;
 
     /// <summary>스킴이 포함된 host 문자열을 파싱한다 — <c>http://10.1.1.1</c> → <c>("10.1.1.1", "http")</c>.</summary>
     public static (string Host, string Scheme) SplitHost(string host)
