@@ -378,7 +378,7 @@ public sealed class LexmarkAbbrService : IAbbrService
 
     /// <summary>
     /// Load the shortcut's full profile form schema (parallel to the destination
-    /// edit flow but using the profile route with edit=yes). Used by UpdateShortcut
+    /// edit flow but using the profile route with edit=yes). Used by UpdateShortcutAsync
     /// to patch wf_workflow_* fields without recreating the destination.
     /// </summary>
     public Task<JsonObject> LoadShortcutForEditAsync(string wfguid, CancellationToken ct = default)
