@@ -1,12 +1,14 @@
 namespace PriraRix.Snmp;
 
 /// <summary>
-/// RFC 3805 (Printer MIB) and KMWAgent-v2 state bit/value constants, kept as
-/// plain consts.
+/// RFC 3805 (Printer MIB) and KMWAgent-v2 state bit/value constants. Mirrors
+/// src/pc-client/printer_status.py — kept as plain consts for direct parity.
 /// </summary>
 public static class PrinterStatusBits
 {
-    // disconnected is a synthetic bit for a printer that is unreachable.
+    // disconnected is a synthetic bit we set on the emitted payload when the
+    // printer is unreachable, so the app's existing dashboard logic (which
+    // reads the `disconnected` bit) keeps working without app-side changes.
     public const long Disconnected = 0x40000;
 
     // hrDeviceStatus (RFC 2790)

@@ -4,7 +4,9 @@ namespace PriraRix.Snmp;
 /// Normalize sysName into the "manufacturer + model" portion by cutting at the
 /// first whitespace-delimited token that looks like a serial number or firmware
 /// version (long alphanumeric string, or a "v1.2.3"-style version with dots).
-/// Agnostic of vendor.
+/// Mirrors python_old_version/snmp_task.py normalize_printer_model_from_sysname.
+/// Each connection/collector layer matches the appropriate manufacturer prefix
+/// before calling this; agnostic of vendor.
 /// </summary>
 public static class SysNameNormalizer
 {

@@ -7,7 +7,7 @@ namespace PriraRix.Common.Devices;
 
 /// <summary>
 /// Local-authoritative store for the device registry. The co-resident local service is the only
-/// writer. The wizard never writes this directly; it drops a take-effect-now intent
+/// writer. The MSI and tech portal never write this directly; they drop a take-effect-now intent
 /// file into the inbox that the local service claims and applies. One JSON file per device plus
 /// any intent files in inbox; no shared-file locking across processes.
 /// </summary>
@@ -26,7 +26,7 @@ public static class ManagedDeviceStore
 
     private static string NowUtc() => DateTimeOffset.UtcNow.ToString("o");
 
-    // Wizard side: append the intent; the co-resident local service claims and applies it.
+    // MSI/portal side: append the intent; the co-resident local service claims and applies it.
     public static void WriteIntent(DeviceIntent intent)
     {
         try
@@ -68,7 +68,7 @@ public static class ManagedDeviceStore
     // ---- local-service writes (authoritative) ----------------------------
 
     // Apply queued intent files into device records. This is the co-resident local service's
-    // reaction to the wizard's requests, so writes take effect before the next telemetry cycle.
+    // reaction to MSI/portal requests, so writes take effect before the next telemetry cycle.
     public static int IngestInbox()
     {
         if (!Directory.Exists(InboxDir)) return 0;

@@ -31,7 +31,7 @@ public static class PrinterUriParser
         };
     }
 
-    /// <summary>CUPS·URI authority 부분에서 호스트만. ipp/mdns 등은 포트를 호스트로 오인하지 않음.</summary>
+    /// <summary>CUPS·URI authority 부분에서 호스트(IPv4 문자열)만. ipp/mdns 등은 포트를 호스트로 오인하지 않음.</summary>
     public static string? ExtractHost(string? deviceUri)
     {
         if (string.IsNullOrWhiteSpace(deviceUri)) return null;
@@ -69,7 +69,7 @@ public static class PrinterUriParser
         return host.Length == 0 ? null : host;
     }
 
-    /// <summary>device-uri/포트에서 IP 주소만 반환. 호스트명은 제외(호환 유지).</summary>
+    /// <summary>device-uri/포트에서 IPv4만 반환. IPv6·호스트명은 제외(호환 유지).</summary>
     public static string? ExtractIp(string? deviceUri)
     {
         var host = ExtractHost(deviceUri);

@@ -2,7 +2,7 @@ using PriraRix.Mfp.Core.Vendors.Lexmark;
 
 namespace PriraRix.Mfp.Core.Models;
 
-/// <summary><see cref="LexmarkAbbrService.ListNetworkDestinationsAsync"/> 가 읽은 Lexmark 자체 Host(스캔 목적지).</summary>
+/// <summary>base_file_transfer_service.db 에서 읽은 Lexmark 자체 Host(스캔 목적지).</summary>
 public sealed record LexmarkNetworkDestination(
     string Guid,
     string Name,

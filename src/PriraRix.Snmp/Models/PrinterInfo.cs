@@ -16,9 +16,9 @@ namespace PriraRix.Snmp.Models;
 /// <param name="Function">プリンターの機能状態</param>
 /// <param name="PrintStatus">印刷機能の動作状態（VARIABLE_BITS型4バイト）</param>
 /// <param name="TotalCounter">総印刷枚数</param>
-/// <param name="ModelName">製品名（OIDマップの modelName）</param>
-/// <param name="ModelType">機種名（OIDマップの modelType）</param>
-/// <param name="Manufacturer">製造会社名（OIDマップの manufacturer）</param>
+/// <param name="ModelName">製品名（OID: 1.3.6.1.2.1.43.5.1.1.16.1）</param>
+/// <param name="ModelType">機種名（OID: 1.3.6.1.2.1.1.1.0）</param>
+/// <param name="Manufacturer">製造会社名（OID: 1.3.6.1.2.1.1.1.0）</param>
 public sealed record PrinterBasicInfo(
     string IpAddress,
     string MacAddress,
