@@ -58,9 +58,9 @@ public sealed class ScanConnectivityService : BackgroundService
 
                 var delay = pending ? prefs.PollWhilePending() : Tick;
                 using var delayCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                var d = Task.Delay(delay, delayCts.Token);
-                var n = _nudge.WaitAsync(delayCts.Token);
-                try { await Task.WhenAny(d, n).ConfigureAwait(false); }
+                var delayTask = Task.Delay(delay, delayCts.Token);
+                var nudgeTask = _nudge.WaitAsync(delayCts.Token);
+                try { await Task.WhenAny(delayTask, nudgeTask).ConfigureAwait(false); }
                 catch (OperationCanceledException) { return; }
                 delayCts.Cancel();
                 if (ct.IsCancellationRequested) return;
@@ -135,8 +135,8 @@ public sealed class ScanConnectivityService : BackgroundService
     {
         try
         {
-            var prn = PrinterDiscoveryFactory.Create();
-            var installed = await prn.ListAsync(ct).ConfigureAwait(false);
+            var discovery = PrinterDiscoveryFactory.Create();
+            var installed = await discovery.ListAsync(ct).ConfigureAwait(false);
             ManagedDeviceStore.ReconcilePrintQueues(installed.Select(p => new ObservedQueue(p.Name, p.Ip)).ToList());
         }
         catch (Exception ex) { _log?.LogDebug(ex, "프린터 reconcile 생략"); }
@@ -158,11 +158,11 @@ public sealed class ScanConnectivityService : BackgroundService
             var candidateIp = LocalNetwork.LocalIpToReach(dev.Mfp.LastIp);
             var reachable = await LocalNetwork.ReachableAsync(dev.Mfp.LastIp, MfpProbePorts, 1200).ConfigureAwait(false);
             _pending.TryGetValue(dev.DeviceId, out var pend);
-            var r = ScanDriftEvaluator.Evaluate(new DriftInput(registeredIp, candidateIp, reachable,
+            var drift = ScanDriftEvaluator.Evaluate(new DriftInput(registeredIp, candidateIp, reachable,
                 pend.Ip, pend.Since, DateTimeOffset.UtcNow, settle));
-            _pending[dev.DeviceId] = (r.PendingForIp, r.PendingSince);
+            _pending[dev.DeviceId] = (drift.PendingForIp, drift.PendingSince);
 
-            switch (r.Decision)
+            switch (drift.Decision)
             {
                 case DriftDecision.InSync:
                     _nextRetry.TryRemove(dev.DeviceId, out _);

@@ -16,11 +16,11 @@ public static class MfpScanUpdater
     /// 값이 없거나 Unprotect 실패 시 null 반환.</summary>
     public static string? DecryptCylarelPassword(ManagedDevice dev)
     {
-        var protected_ = dev.Scan.CylarelAdminPasswordProtected;
-        if (string.IsNullOrEmpty(protected_)) return null;
+        var protectedPassword = dev.Scan.CylarelAdminPasswordProtected;
+        if (string.IsNullOrEmpty(protectedPassword)) return null;
         try
         {
-            return SecretProtector.CreateDefault().Unprotect(protected_);
+            return SecretProtector.CreateDefault().Unprotect(protectedPassword);
         }
         catch { return null; }
     }

@@ -7,19 +7,19 @@ namespace PriraRix.Client.Agent.Ui;
 /// </summary>
 internal static class AppIcons
 {
-    private static WindowIcon? _window;
+    private static WindowIcon? _icon;
     private static bool _loaded;
 
     public static WindowIcon? Window()
     {
-        if (_loaded) return _window;
+        if (_loaded) return _icon;
         _loaded = true;
         try
         {
             using var stream = typeof(AppIcons).Assembly.GetManifestResourceStream("app-icon.ico");
-            if (stream != null) _window = new WindowIcon(stream);
+            if (stream != null) _icon = new WindowIcon(stream);
         }
         catch { /* 아이콘 로드 실패 → 아이콘 없이 표시 */ }
-        return _window;
+        return _icon;
     }
 }

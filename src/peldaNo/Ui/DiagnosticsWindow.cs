@@ -72,13 +72,13 @@ public static class DiagnosticsService
     {
         var pingTask = PingAsync(d.Host);
         var portTask = d.Port > 0 ? TcpOpenAsync(d.Host, d.Port) : null;
-        var (ping, ms) = await pingTask.ConfigureAwait(false);
-        bool? port = null;
-        if (portTask is not null) port = await portTask.ConfigureAwait(false);
+        var (pingOk, pingMs) = await pingTask.ConfigureAwait(false);
+        bool? portOk = null;
+        if (portTask is not null) portOk = await portTask.ConfigureAwait(false);
         var detail = d.Port > 0
-            ? (port == true ? $"{d.Port} 포트 연결 성공" : $"{d.Port} 포트 연결 실패")
+            ? (portOk == true ? $"{d.Port} 포트 연결 성공" : $"{d.Port} 포트 연결 실패")
             : "포트 확인 대상 아님";
-        return new PrinterCheck(ping, ms, d.Port, port, detail);
+        return new PrinterCheck(pingOk, pingMs, d.Port, portOk, detail);
     }
 
     private static async Task<bool> TcpOpenAsync(string host, int port, int timeoutMs = 1500)
@@ -163,9 +163,9 @@ public sealed class DiagnosticsWindow : Window
         content.Children.Add(_servicesHost);
 
         // 2: 구분선 (서비스/복합기 섹션 사이, margin-top 20)
-        var dividerA = Divider(new Thickness(0, 20, 0, 0));
-        Grid.SetRow(dividerA, 2);
-        content.Children.Add(dividerA);
+        var servicesDivider = Divider(new Thickness(0, 20, 0, 0));
+        Grid.SetRow(servicesDivider, 2);
+        content.Children.Add(servicesDivider);
 
         // 3: "복합기 연결" 라벨 (12,32: 이전 구분선 20 + 추가 여백 12 = 32)
         var printerLabel = new TextBlock
@@ -183,9 +183,9 @@ public sealed class DiagnosticsWindow : Window
         content.Children.Add(_printerHost);
 
         // 5: 구분선
-        var dividerC = Divider(new Thickness(0));
-        Grid.SetRow(dividerC, 5);
-        content.Children.Add(dividerC);
+        var printersDivider = Divider(new Thickness(0));
+        Grid.SetRow(printersDivider, 5);
+        content.Children.Add(printersDivider);
 
         // 6: 권한 상태 카드 (margin-top 32)
         _permHost.Margin = new Thickness(0, 32, 0, 0);

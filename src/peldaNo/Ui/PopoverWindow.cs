@@ -1300,13 +1300,13 @@ public sealed class PopoverWindow : Window
         changeBtn.Margin = new Thickness(8, 0, 5, 0);
         DockPanel.SetDock(changeBtn, Dock.Right);
         _scanPathText.Margin = new Thickness(14, 0, 0, 0); // left padding
-        var pathGrid = new DockPanel
+        var pathRow = new DockPanel
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
             LastChildFill = true,
         };
-        pathGrid.Children.Add(changeBtn);
-        pathGrid.Children.Add(_scanPathText);
+        pathRow.Children.Add(changeBtn);
+        pathRow.Children.Add(_scanPathText);
 
         return new Border
         {
@@ -1316,7 +1316,7 @@ public sealed class PopoverWindow : Window
             BorderThickness = new Thickness(0.5),
             CornerRadius = new CornerRadius(4),
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            Child = pathGrid,
+            Child = pathRow,
         };
     }
 
