@@ -254,10 +254,9 @@ public sealed class ScanConnectionsWindow : Window
         }
 
         // 열기 직후라 Header 측정이 덜 됐을 수 있다.
-        double notifyHeight = NotifyTitleOffsetYMany;
         double headerHeight = _header.Bounds.Height > 0 ? _header.Bounds.Height : 68;
 
-        double h = notifyHeight - 26 - headerHeight - 18 - 45;
+        double h = NotifyTitleOffsetYMany - 26 - headerHeight - 18 - 45;
         if (h < 146)
         {
             h = 146;
