@@ -43,12 +43,12 @@ namespace PriraRix.Client.Agent
             // 다운로드 폴더 probe + 권한 현황 기록을 백그라운드로 수행(서버 기동을 막지 않게 fire-and-forget).
             _ = Task.Run(() => ProbePermissions(triggerPrompts: false), stoppingToken);
 
-            // UI → 리스너 재기동 훅(설정 저장 후 새 폴더/포트 즉시 반영)
+            // UI → 리스너 재기동 훅(설정 저장 후 새 폴더 즉시 반영)
             AgentRuntimeStatus.RestartServers = RestartServersAsync;
-            // 리스너 수동 일시중지/재개(트레이·설정창 버튼)
+            // 세션 비활성/활성 전환 때 리스너 일시중지/재개(MacSessionMonitor)
             AgentRuntimeStatus.PauseServers = StopServersAsync;
             AgentRuntimeStatus.ResumeServers = StartServersAsync;
-            // 보안 설정 창 "권한 다시 확인하기" 버튼 → 권한 현황 재확인
+            // 장애진단 창의 권한 상태 검사 → 권한 현황 재확인
             AgentRuntimeStatus.RecheckPermissions = () => ProbePermissions(triggerPrompts: false);
 
             // 비활성 세션이면 리스너를 시작하지 않는다(다른 사용자가 사용 중→서버 보류).
@@ -238,7 +238,7 @@ namespace PriraRix.Client.Agent
             return false;
         }
 
-        /// <summary>리스너 중지 — WebDAV/SFTP 포트 해제(트레이 일시중지·재시작 공용).</summary>
+        /// <summary>리스너 중지 — WebDAV/SFTP 포트 해제(세션 일시중지·재시작 공용).</summary>
         public async Task StopServersAsync()
         {
             await _serverGate.WaitAsync().ConfigureAwait(false);
@@ -269,7 +269,7 @@ namespace PriraRix.Client.Agent
             }
         }
 
-        /// <summary>설정 저장 후 리스너 재가동(폴더/포트 변경 반영).</summary>
+        /// <summary>설정 저장 후 리스너 재가동(폴더 변경 반영).</summary>
         public async Task RestartServersAsync()
         {
             _logger.LogInformation("서비스 재시작 — 스캔 저장 위치 반영 ({root})", ScanLocation.CurrentTarget());

@@ -80,7 +80,7 @@ builder.Services.AddSingleton(sp => new PrinterTelemetryCollector(
     telemetry.AgentId,
     sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<PrinterTelemetryCollector>>()));
 
-// 트레이에서 바꾼 모니터링 주기를 서비스 재시작 없이 반영합니다.
+// 서버에서 받은 수집 주기를 서비스 재시작 없이 반영합니다.
 builder.Services.AddSingleton<TelemetryScheduleProvider>();
 builder.Services.AddHostedService(
     sp => sp.GetRequiredService<TelemetryScheduleProvider>());

@@ -13,7 +13,7 @@ namespace PriraRix.Client.Agent;
 
 /// <summary>
 /// 스캔 연결의 능동 관리. 관리대상(스캔 IP 관리 ON)의 복합기에서 이 PC의 IP가 바뀌면
-/// 사용자 승인 후 스캔 목적지 IP를 갱신. 즉시 판정은 AgentRuntimeStatus.RequestScanChangeNow,
+/// 사용자 승인 후 스캔 목적지 IP를 갱신. 즉시 변경은 AgentRuntimeStatus.RequestScanChangeNow,
 /// 연결 해제는 RequestScanDisableNow.
 /// </summary>
 public sealed class ScanConnectivityService : BackgroundService

@@ -6,7 +6,7 @@ using PriraRix.Common.Agent;
 namespace PriraRix.Client.Agent.Ui;
 
 /// <summary>
-/// 에이전트의 시스템 알림(토스트) 진입점. 트랩(새 장치 발견) 등을 표시합니다.
+/// 에이전트의 시스템 알림(토스트) 진입점. 업데이트 안내 등을 표시합니다.
 /// 크로스플랫폼 — 팝오버 컨트롤이 아닌 OS 알림 센터를 사용합니다.
 ///   macOS   : 알림 센터 표시
 ///   Windows : Windows 토스트(ToastNotificationManager)

@@ -17,7 +17,7 @@ public static class AgentRuntimeStatus
     public static int SftpPort;
     /// <summary>WebDAV SSL 포트.</summary>
     public static int WebDavPort;
-    /// <summary>셋업 등으로 장치에서 받은 설정을 반영하려 서버를 내렸다 올림.</summary>
+    /// <summary>스캔 저장 위치 변경을 반영하려 서버를 내렸다 올림.</summary>
     public static Func<Task>? RestartServers;
     /// <summary>이 호스트가 지금 스캔 서버를 띄울지(MacSessionMonitor.IsActiveConsoleSession 주입). 비활성 세션은 false.</summary>
     public static Func<bool>? ShouldServe;
@@ -33,15 +33,15 @@ public static class AgentRuntimeStatus
 
     /// <summary>스캔 연결에 조치가 필요한 복합기 수(0=정상).</summary>
     public static volatile int ScanNeedsAttention;
-    /// <summary>스캔 연결 상태가 바뀌었을 때 GUI에 다시 그리라고 알림(팝오버 Subscribe가 주입).</summary>
+    /// <summary>스캔 연결 상태가 바뀌었을 때 GUI에 다시 그리라고 알림(팝오버·스캔 연결 창이 구독).</summary>
     public static Action? ScanStateChanged;
-    /// <summary>"다시 확인"(스캔 연결 창): 스캔 연결 상태를 바로 다시 판정.</summary>
+    /// <summary>알림 설정 변경(스캔 연결 창): 스캔 연결 상태를 바로 다시 판정.</summary>
     public static Action? RequestScanReeval;
     /// <summary>지정 장치(DeviceId)의 스캔 주소를 지금 변경 요청.</summary>
     public static Func<string, Task>? RequestScanChangeNow;
     /// <summary>지정 장치(DeviceId)의 스캔 연결 끄기 요청.</summary>
     public static Func<string, Task>? RequestScanDisableNow;
-    /// <summary>팝오버 열릴 때 권한 상태를 GUI 프로세스에서 직접 다시 확인(데몬 캐시 stale 회피, 빠름).</summary>
+    /// <summary>장애진단 창이 검사할 때 권한 상태를 GUI 프로세스에서 직접 다시 확인(데몬 캐시 stale 회피, 빠름).</summary>
     public static Func<AgentPermissionStatus>? RecheckPermissions;
     /// <summary>현재 스캔 폴더 경로(표시용).</summary>
     public static string ScanRoot = "";

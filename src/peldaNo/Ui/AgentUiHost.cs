@@ -4,7 +4,7 @@ using PriraRix.Client.Agent.Internal;
 namespace PriraRix.Client.Agent.Ui;
 
 /// <summary>
-/// 데몬(호스트)과 트레이 GUI를 한 프로세스에서 돌립니다(--tray 모드).
+/// 데몬(호스트)과 트레이 GUI를 한 프로세스에서 돌립니다.
 /// 호스트는 백그라운드 서비스로 먼저 시작하고, Avalonia App은 메인 스레드에서 돌며,
 /// GUI가 끝나면 호스트를 멈춥니다. 트레이가 없는 OS(Linux 등)에서는 호스트만 종료 신호까지 돕니다.
 /// </summary>

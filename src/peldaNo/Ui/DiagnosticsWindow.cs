@@ -113,7 +113,7 @@ public static class DiagnosticsService
 
 public sealed class DiagnosticsWindow : Window
 {
-    // ── DESIGN.md 색상 토큰 ─────────────────────────────────────────────────
+    // ── 색상 토큰 ───────────────────────────────────────────────────────────
     private static readonly IBrush Gray1      = C("#FAFAFA");  // 창/푸터 배경
     private static readonly IBrush Gray2      = C("#F5F5F5");  // 카드/섹션 배경
     private static readonly IBrush Gray4Line  = C("#E0E0E0");  // 구분선

@@ -4,6 +4,6 @@ namespace PriraRix.Client.Agent.Ui;
 public enum ScanChangeChoice
 {
     Change,        // 변경 — 새 IP로 스캔 등록 갱신
-    Later,         // 아니요 — 이번만 해제
+    Later,         // 나중에 — 이번만 해제
     StopManaging,  // 이 MFP는 스캔 대상에서 제외
 }
