@@ -2,9 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using Avalonia.Threading;
 using PriraRix.Client.DesktopApp.ViewModels;
 using PriraRix.Client.DesktopApp.Services;
 using PriraRix.Client.DesktopApp.Views;
@@ -14,7 +12,6 @@ using PriraRix.Common;
 using PriraRix.Common.Printing;
 using PriraRix.Common.Update;
 using PriraRix.Common.Agent;
-using CommunityToolkit.Mvvm.Messaging;
 using PriraRix.Client.DesktopApp.ViewModels.Pages;
 
 namespace PriraRix.Client.DesktopApp;

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
 using System.Security.Principal;
 using System.Threading;
@@ -11,7 +10,6 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Threading;
 using PriraRix.Common.Agent;
 
 namespace PriraRix.Client.DesktopApp;

@@ -4,7 +4,7 @@ namespace PriraRix.Client.DesktopApp.Services;
 
 public static class DefaultDriverPaths
 {
-    public static string CacheDir => System.IO.Path.Combine(PriraRix.Common.Agent.AgentPaths.ConfigDirectory, "drivers-cache");
+    public static string CacheDir => System.IO.Path.Combine(AgentPaths.ConfigDirectory, "drivers-cache");
 
     public static string ForManufacturer(string manufacturer)
     {

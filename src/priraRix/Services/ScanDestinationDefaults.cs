@@ -3,7 +3,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using PriraRix.Common.Agent;
 using PriraRix.Common.Devices;
-using PriraRix.Common.Security;
 
 namespace PriraRix.Client.DesktopApp.Services;
 

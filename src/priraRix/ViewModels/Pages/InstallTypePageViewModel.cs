@@ -1,6 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
-using PriraRix.Client.DesktopApp.Services;
-
 namespace PriraRix.Client.DesktopApp.ViewModels.Pages;
 
 public class InstallTypePageViewModel : PageViewModelBase

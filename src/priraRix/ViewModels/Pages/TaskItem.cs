@@ -1,8 +1,4 @@
-using PriraRix.Common;
-using PriraRix.Mfp.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using PriraRix.Client.DesktopApp.Services;
 
 namespace PriraRix.Client.DesktopApp.ViewModels.Pages;
 
