@@ -11,6 +11,8 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using PriraRix.Client.DesktopApp.ViewModels;
+using PriraRix.Common.Devices;
+using PriraRix.Common.Printing;
 
 namespace PriraRix.Client.DesktopApp.Views.Pages;
 
@@ -218,7 +220,7 @@ public partial class ConfigurePageView : UserControl
 
             nameGrid.Children.Add(BuildRequiredLabel("프린터 이름"));
 
-            var nameBox = new TextBox { MaxLength = 30 };
+            var nameBox = new TextBox { MaxLength = PrinterNameRules.MaxLength };
             Grid.SetRow(nameBox, 0);
             Grid.SetColumn(nameBox, 1);
             nameBox.Bind(TextBox.TextProperty, new Binding("PrinterName") { Mode = BindingMode.TwoWay });
@@ -310,7 +312,7 @@ public partial class ConfigurePageView : UserControl
             var scanBox = new TextBox
             {
                 PlaceholderText = "복합기에 표시될 주소록 이름을 입력해 주세요. (예:홍길동)",
-                MaxLength = 10
+                MaxLength = ScanEntryNameRules.MaxLength
             };
             Grid.SetRow(scanBox, 0);
             Grid.SetColumn(scanBox, 1);

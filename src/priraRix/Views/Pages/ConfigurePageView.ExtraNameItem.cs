@@ -7,6 +7,7 @@ using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
+using PriraRix.Common.Printing;
 
 namespace PriraRix.Client.DesktopApp.Views.Pages;
 
@@ -35,7 +36,7 @@ public partial class ConfigurePageView : UserControl
             var nameBox = new TextBox
             {
                 PlaceholderText = "추가 프린터 이름 (예: 흑백용)",
-                MaxLength = 30
+                MaxLength = PrinterNameRules.MaxLength
             };
             grid.Children.Add(nameBox);
             Grid.SetRow(nameBox, 0);
