@@ -78,8 +78,8 @@ public partial class DiscoverPageViewModel : PageViewModelBase
         _installedIps = new(StringComparer.OrdinalIgnoreCase);
         try
         {
-            var printer = App.Services.GetRequiredService<IPrinterDiscovery>();
-            foreach (var p in await printer.ListAsync().ConfigureAwait(true))
+            var printerDiscovery = App.Services.GetRequiredService<IPrinterDiscovery>();
+            foreach (var p in await printerDiscovery.ListAsync().ConfigureAwait(true))
             {
                 if (!string.IsNullOrWhiteSpace(p.Ip)) _installedIps.Add(p.Ip!);
             }
@@ -119,10 +119,10 @@ public partial class DiscoverPageViewModel : PageViewModelBase
 
     private async Task RefreshInstalledFlagsAsync()
     {
-        IPrinterDiscovery printer;
+        IPrinterDiscovery printerDiscovery;
         try
         {
-            printer = App.Services.GetRequiredService<IPrinterDiscovery>();
+            printerDiscovery = App.Services.GetRequiredService<IPrinterDiscovery>();
         }
         catch
         {
@@ -134,7 +134,7 @@ public partial class DiscoverPageViewModel : PageViewModelBase
             try
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-                var installed = await printer.FindByIpAsync(row.Ip, cts.Token).ConfigureAwait(true);
+                var installed = await printerDiscovery.FindByIpAsync(row.Ip, cts.Token).ConfigureAwait(true);
                 row.IsInstalled = installed is not null;
             }
             catch
@@ -315,7 +315,7 @@ public partial class DiscoverPageViewModel : PageViewModelBase
         var guide      = App.Services.GetRequiredService<GuideService>();
         var modelApi   = App.Services.GetRequiredService<ModelApiService>();
         var oidMapClient = App.Services.GetRequiredService<OidMapClient>();
-        var printer    = App.Services.GetRequiredService<IPrinterDiscovery>();
+        var printerDiscovery = App.Services.GetRequiredService<IPrinterDiscovery>();
 
         // validator 가 GetRejectMessage 로 거부 사유 노출 (스캔 전용 × 오프라인·비스캔)
         string? scanOnlyError = null;
@@ -379,7 +379,7 @@ public partial class DiscoverPageViewModel : PageViewModelBase
             guide,
             modelApi,
             oidMapClient,
-            printer)
+            printerDiscovery)
         {
             Owner = Owner,
             IsScanOnly = Owner!.InstallType == InstallType.Scan,
