@@ -26,7 +26,6 @@ public static class ScanDestinationDefaults
         }
         catch
         {
-            credentials = null;
         }
 
         string user = Environment.GetEnvironmentVariable("SCAN_USER") ?? credentials?.Username ?? throw NoCredentials();
