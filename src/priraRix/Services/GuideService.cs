@@ -57,8 +57,8 @@ public class GuideService
     public string AbsoluteUrl(string path) => new Uri(_http.BaseAddress!, path).ToString();
 
     /// <summary>
-    /// Idle banner 등 네이티브 Avalonia Image 용 — 호출자가 응답 bytes 를 그대로 Bitmap 으로 디코드.
-    /// 동일 url 캐시 + 동시 중복 호출 차단(inflight TCS) 으로 빠른 갱신에 대응.
+    /// 가이드 단계 그림 등 네이티브 Avalonia Image 용 — 응답 bytes 를 그대로 Bitmap 으로 디코드해 돌려준다.
+    /// 동일 url 캐시 + 동시 중복 호출 차단(inflight Task) 으로 빠른 갱신에 대응.
     /// null 반환 = 실패 (caller 는 빈 상태 또는 명시 fallback 유지).
     /// </summary>
     private readonly ConcurrentDictionary<string, Bitmap> _bitmapCache = new();
@@ -69,7 +69,7 @@ public class GuideService
         if (string.IsNullOrWhiteSpace(absoluteUrl)) return null;
         if (_bitmapCache.TryGetValue(absoluteUrl, out var cached)) return cached;
 
-        // 같은 url 동시 호출은 한 번의 fetch 로 묶음 (Idle 슬라이드쇼가 빠른 주기로 갱신할 때
+        // 같은 url 동시 호출은 한 번의 fetch 로 묶음 (가이드 단계를 빠르게 넘길 때
         // 백엔드 부하 + 디코드 경합 방지).
         var task = _inflight.GetOrAdd(absoluteUrl, FetchAsync);
         try

@@ -104,8 +104,8 @@ public partial class DeviceRow : ObservableObject
         ExtraPrinterNames.Add(new ExtraQueueName(this));
     }
 
-    /// <summary>TCP/Ping rapid-detect 단계에서 측정한 응답 시간(ms).
-    /// 0 이면 측정 안 됨(가짜 행 등), 그 외에는 ≥ 1 정수.</summary>
+    /// <summary>SNMP broadcast 에 응답하기까지 걸린 시간(ms).
+    /// 0 이면 측정 안 됨(직접 추가·유니캐스트 행 등), 그 외에는 ≥ 1 정수.</summary>
     public int ResponseMs { get; }
 
     /// <summary>장치가 온라인 상태인지 여부.</summary>
@@ -121,8 +121,8 @@ public partial class DeviceRow : ObservableObject
     /// </summary>
     public string? RawSysName { get; }
 
-    /// <summary>Rapid-detect 의 TCP/Ping 측정값을 표시용으로 변환한 문자열.
-    /// 0 → 빈 문자열(가짜 행), 1+ → "응답 {ms}ms" 형식.</summary>
+    /// <summary>SNMP broadcast 응답 시간을 표시용으로 변환한 문자열.
+    /// 0 → 빈 문자열(측정 안 됨), 1+ → "응답 {ms}ms" 형식.</summary>
     public string ResponseText => ResponseMs > 0 ? $"응답 {ResponseMs}ms" : "";
 
     /// <summary>식별(SNMP) 으로 알아낸 Oid 카탈로그 매칭 결과(없으면 null).

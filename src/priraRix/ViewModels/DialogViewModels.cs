@@ -21,8 +21,8 @@ namespace PriraRix.Client.DesktopApp.ViewModels;
 /// </summary>
 public static class MfpErrorText
 {
-    // Prefixes distinguish failure class so the AP install page can colour the reason red
-    // (connection/env failure) vs orange (access denied). Kept stable: the install view keys off them.
+    // Prefixes mark the failure class at the start of a reason:
+    // connection/env failure vs access denied.
     public const string Connection = "[연결 실패] ";
     public const string Permission = "[권한 없음] ";
 

@@ -4,7 +4,7 @@ using PriraRix.Client.DesktopApp.Services;
 
 namespace PriraRix.Client.DesktopApp.ViewModels;
 
-// 완료 페이지의 사용권 계약/개인정보처리방침 보기용 모달 VM.
+// 환영 페이지의 사용권 계약/개인정보처리방침 보기용 모달 VM.
 // 문서 원문(마크다운)을 불러와 표시합니다.
 public partial class LegalDocDialogViewModel : ViewModelBase
 {

@@ -56,11 +56,11 @@ public partial class MainWindowViewModel : ViewModelBase
 
     partial void OnModalContentChanged(ViewModelBase? value) => OnPropertyChanged(nameof(IsModalOpen));
 
-    // 완료 페이지의 사용권 계약/개인정보처리방침 보기 등, 다른 페이지에서 모달을 여는 데 사용
+    // 환영 페이지의 사용권 계약 보기 등, 다른 페이지에서 모달을 여는 데 사용
     public void ShowModal(ViewModelBase vm) => ModalContent = vm;
     public void CloseModal() => ModalContent = null;
 
-    // 설치 단계 카드/캐러셀 이미지를 모달에서 확대해 보여줍니다.
+    // 가이드 캐러셀 이미지를 모달에서 확대해 보여줍니다.
     public void ShowZoomedImage(Avalonia.Media.Imaging.Bitmap bitmap) => ZoomedImage = bitmap;
     [RelayCommand]
     private void CloseImageZoom() => ZoomedImage = null;
