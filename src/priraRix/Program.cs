@@ -123,7 +123,7 @@ internal sealed class SingleInstanceGuard : IDisposable
             }
             catch (AbandonedMutexException)
             {
-                // 이전 주인이 비정상 종료 — 미뤄진 상태를 인수해 취급한다.
+                // 이전 주인이 비정상 종료 — 버려진 mutex 를 인수해 취급한다.
                 owned = true;
             }
 
@@ -138,7 +138,7 @@ internal sealed class SingleInstanceGuard : IDisposable
         catch
         {
             mutex?.Dispose();
-            // 전역 mutex를 만들 수 없는 환경 — 단일 인스턴스 보장 없이 계속 실행한다.
+            // mutex를 만들 수 없는 환경 — 단일 인스턴스 보장 없이 계속 실행한다.
             return new SingleInstanceGuard(null, listen: false);
         }
     }

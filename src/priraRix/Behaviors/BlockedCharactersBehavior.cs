@@ -7,7 +7,7 @@ namespace PriraRix.Client.DesktopApp.Behaviors;
 
 /// <summary>
 /// 인쇄인터페이스 설정창의 프린터 이름 입력창(<c>printerNameInput</c>)만 대상으로
-/// 허용하지 않는 문자(\ / : * ? &quot; &lt; &gt; |)가 들어오면
+/// 허용하지 않는 문자(<see cref="PrinterNameRules.IsAllowedChar"/> 밖의 문자)가 들어오면
 /// 화면에는 안 보이게 + 등록에도 안 나가도록 막는다.
 /// 다른 입력창은 손대지 않는다.
 /// </summary>
