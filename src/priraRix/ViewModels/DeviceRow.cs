@@ -91,7 +91,6 @@ public partial class DeviceRow : ObservableObject
         OidMap = oidMap;
         RawSysName = rawSysName;
         PrinterName = model;
-        ScanName = string.Empty;
 
         ExtraPrinterNames.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasExtraPrinterNames));
     }
