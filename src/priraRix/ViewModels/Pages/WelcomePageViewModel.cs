@@ -73,8 +73,8 @@ namespace PriraRix.Client.DesktopApp.ViewModels.Pages
         {
             var items = new List<FailedInstallItem>
             {
-                new("172.31.1.10", "Cylarel D410", "드라이버 설치", "관리자 권한이 취소되었습니다."),
-                new("172.31.1.20", "Cylarel N633", "프린터 큐 등록", "큐 등록에 실패했습니다."),
+                new("172.31.1.10", "Cylarel D410", InstallPageViewModel.PhaseDriver, "관리자 권한이 취소되었습니다."),
+                new("172.31.1.20", "Cylarel N633", InstallPageViewModel.PhaseQueue, "큐 등록에 실패했습니다."),
             };
             Owner.ShowModal(new FailureListDialogViewModel(items, () => Task.CompletedTask) { Owner = Owner });
         }
